@@ -141,9 +141,9 @@ namespace ExtraShopItems
                 _pieces[p.Key] = file.Bind(Decor, p.ConfigName, true, p.Description);
 
             // Per item type: the shop number, the purchase limit, and the count of extra entries.
-            Kind(SemiFunc.itemType.upgrade, "Upgrades", 2, 20, 20, 0);
-            Kind(SemiFunc.itemType.item_health, "Health packs", -1, 20, 20);
-            Kind(SemiFunc.itemType.item_battery, "Energy crystals", -1, 20, 20, 1);
+            Kind(SemiFunc.itemType.item_upgrade, "Upgrades", 2, 20, 20, 0);
+            Kind(SemiFunc.itemType.healthPack, "Health packs", -1, 20, 20);
+            Kind(SemiFunc.itemType.power_crystal, "Energy crystals", -1, 20, 20, 1);
             Kind(SemiFunc.itemType.item_melee, "Melee weapons", 2, 20, 20);
             Kind(SemiFunc.itemType.gun_ammo, "Guns", 2, 20, 20);
             Kind(SemiFunc.itemType.gun_grenade, "Grenades", -1, 20, 20);

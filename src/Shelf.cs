@@ -149,9 +149,9 @@ namespace ExtraShopItems
                 if (look.Animate) FloatFx.Add(floatRoot, _phase * 6f);
             }
             _lamps = look.Lamps ? ShelfFrame.BuildLamps(_look.transform, p.Lamp) : null;
-            // Motion is Still unless the look animates and has some glow, so Update then never
+            // Motion is None unless the look animates and has some glow, so Update then never
             // calls Blink.
-            _motion = (look.Animate && look.Glow > 0f) ? Themes.MotionOf(look.Theme) : Motion.Still;
+            _motion = (look.Animate && look.Glow > 0f) ? Themes.MotionOf(look.Theme) : Motion.None;
             _glow = look.Glow;
             if (look.Log) ShelfEnv.Log?.Invoke("[SHELF] " + SpotId + ": " + Themes.Title(look.Theme) + ", " + b.Pieces + " pieces");
         }
@@ -179,7 +179,7 @@ namespace ExtraShopItems
             float now = Time.time;
             if (now >= _nextGuard) { _nextGuard = now + GuardEvery; GuardItemLamps(); }
             // The blink timer is checked only while a motion is active.
-            if (_motion != Motion.Still && now >= _nextBlink) { _nextBlink = now + BlinkEvery; Blink(now); }
+            if (_motion != Motion.None && now >= _nextBlink) { _nextBlink = now + BlinkEvery; Blink(now); }
         }
 
         /// <summary>

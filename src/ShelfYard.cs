@@ -147,7 +147,7 @@ namespace ExtraShopItems
                 // The theme is written as the enum's name by Pack, so it is read back by name. An
                 // unknown name throws and lands in the catch.
                 theme = (ShelfTheme)Enum.Parse(typeof(ShelfTheme), outer[1]);
-                if (theme == ShelfTheme.None) theme = ShelfTheme.Classic;
+                if (theme == ShelfTheme.Auto) theme = ShelfTheme.Classic;
                 // Empty entries are dropped, so an empty plan section gives an empty list and
                 // still returns true.
                 foreach (var entry in outer[2].Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))

@@ -132,7 +132,7 @@ namespace ExtraShopItems
             {
                 // Secret-shop volumes, and volumes with an ItemAttributes in their parents, are
                 // not counted as free.
-                if (iv == null || iv.itemSecretShopType != SemiFunc.itemSecretShopType.None) continue;
+                if (iv == null || iv.itemSecretShopType != SemiFunc.itemSecretShopType.none) continue;
                 if (iv.GetComponentInParent<ItemAttributes>() != null) continue;
                 free[(int)iv.itemVolume]++;
             }

@@ -1,0 +1,170 @@
+// Stands in for Photon PUN 2 (namespaces ExitGames.Client.Photon, Photon.Realtime, Photon.Pun): a plain
+// stand-in written from the callers in src/. It holds only what src/ calls (see
+// ../../shared/surface.txt) plus the few members the host's part needs to play the roles: rooms live in
+// this process; PhotonNetwork.CreateRoom / JoinRoom / LeaveRoom / Disconnect and the settable
+// IsMasterClient let the host be offline, the master of a room, or a client in it.
+using System;
+using System.Collections.Generic;
+using ExitGames.Client.Photon;
+using Photon.Realtime;
+
+namespace ExitGames.Client.Photon
+{
+    /// <summary>Photon's property table: a dictionary whose indexer gives null for a missing key.</summary>
+    public class Hashtable : Dictionary<object, object>
+    {
+        public Hashtable() { }
+
+        public Hashtable(int x) : base(x) { }
+
+        public new object this[object key]
+        {
+            get
+            {
+                object ret;
+                TryGetValue(key, out ret);
+                return ret;
+            }
+            set { base[key] = value; }
+        }
+
+        public override string ToString()
+        {
+            var parts = new List<string>();
+            foreach (KeyValuePair<object, object> kv in this)
+                parts.Add("(" + (kv.Key == null ? "null" : kv.Key.GetType().Name) + ")" + kv.Key + "=" +
+                          (kv.Value == null ? "null" : "(" + kv.Value.GetType().Name + ")" + kv.Value));
+            return "{" + string.Join(", ", parts) + "}";
+        }
+    }
+}
+
+namespace Photon.Realtime
+{
+    /// <summary>What is known of a room: its name and its custom properties.</summary>
+    public class RoomInfo
+    {
+        protected Hashtable customProperties = new Hashtable();
+
+        protected RoomInfo(string roomName)
+        {
+            Name = roomName;
+        }
+
+        public string Name { get; }
+
+        public Hashtable CustomProperties { get { return customProperties; } }
+    }
+
+    /// <summary>The room the local player is in.</summary>
+    public class Room : RoomInfo
+    {
+        public Room(string roomName) : base(roomName) { }
+
+        /// <summary>
+        /// Merges the given properties into CustomProperties: keys are strings (others are left out, as
+        /// Photon does), a null value removes the key. With expectedProperties, nothing changes and false
+        /// is returned unless every expected key currently holds the expected value.
+        /// </summary>
+        public virtual bool SetCustomProperties(Hashtable propertiesToSet, Hashtable expectedProperties = null, object webFlags = null)
+        {
+            if (propertiesToSet == null || propertiesToSet.Count == 0) return false;
+            if (expectedProperties != null)
+            {
+                foreach (KeyValuePair<object, object> kv in expectedProperties)
+                    if (!Equals(customProperties[kv.Key], kv.Value)) return false;
+            }
+            foreach (KeyValuePair<object, object> kv in propertiesToSet)
+            {
+                if (!(kv.Key is string)) continue;
+                if (kv.Value == null) customProperties.Remove(kv.Key);
+                else customProperties[kv.Key] = kv.Value;
+            }
+            return true;
+        }
+
+        public override string ToString()
+        {
+            return "Room '" + Name + "' " + customProperties;
+        }
+    }
+}
+
+namespace Photon.Pun
+{
+    /// <summary>
+    /// The network. Rooms are kept in this process by name, so a room made by CreateRoom can be joined
+    /// later by JoinRoom (as a client would find it on the server).
+    /// </summary>
+    public static class PhotonNetwork
+    {
+        private static readonly Dictionary<string, Room> Rooms = new Dictionary<string, Room>();
+        private static bool _master;
+
+        /// <summary>The room the local player is in; null when offline.</summary>
+        public static Room CurrentRoom { get; private set; }
+
+        /// <summary>True only while in a room and set as its master. Host: set by CreateRoom / JoinRoom or directly.</summary>
+        public static bool IsMasterClient
+        {
+            get { return CurrentRoom != null && _master; }
+            set { _master = value; }
+        }
+
+        public static bool InRoom { get { return CurrentRoom != null; } }
+
+        /// <summary>Host: makes a new room, enters it and becomes its master. False if the name is taken.</summary>
+        public static bool CreateRoom(string roomName)
+        {
+            if (string.IsNullOrEmpty(roomName)) throw new ArgumentException("A room needs a name.", nameof(roomName));
+            if (Rooms.ContainsKey(roomName)) return false;
+            var room = new Room(roomName);
+            Rooms.Add(roomName, room);
+            CurrentRoom = room;
+            _master = true;
+            return true;
+        }
+
+        /// <summary>Host: enters an existing room as a client (not master). False if there is no such room.</summary>
+        public static bool JoinRoom(string roomName)
+        {
+            Room room;
+            if (roomName == null || !Rooms.TryGetValue(roomName, out room)) return false;
+            CurrentRoom = room;
+            _master = false;
+            return true;
+        }
+
+        /// <summary>Host: leaves the current room (the room and its properties stay for others to join).</summary>
+        public static bool LeaveRoom()
+        {
+            if (CurrentRoom == null) return false;
+            CurrentRoom = null;
+            _master = false;
+            return true;
+        }
+
+        /// <summary>Host: leaves the room and forgets every room.</summary>
+        public static void Disconnect()
+        {
+            CurrentRoom = null;
+            _master = false;
+            Rooms.Clear();
+        }
+    }
+
+    /// <summary>The network identity of an object; src/ only looks for it.</summary>
+    public class PhotonView : UnityEngine.MonoBehaviour
+    {
+    }
+}
+
+// src/Themes.2.cs names this namespace only in a using line and uses nothing from it; a namespace
+// exists only while it holds a type, so it holds this one empty class of the kind a Photon sample
+// game keeps there.
+namespace MyCasualPhotonGame
+{
+    public static class GameConstants
+    {
+    }
+}

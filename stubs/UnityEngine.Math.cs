@@ -1,0 +1,1013 @@
+// Stands in for the engine's maths (UnityEngine: Vector2/3/4, Quaternion, Matrix4x4, Color, Color32, Bounds,
+// Rect, RectOffset, Mathf). A plain stand-in, written from the callers and the engine's known conventions
+// (left-handed, Euler in degrees applied z then x then y, column-major matrices); everything computes.
+using System;
+using System.Globalization;
+
+namespace UnityEngine;
+
+internal static class MathFmt
+{
+    internal static string F(float v, string format, IFormatProvider provider) =>
+        v.ToString(format, provider ?? CultureInfo.InvariantCulture);
+    internal static IFormatProvider P(IFormatProvider provider) => provider ?? CultureInfo.InvariantCulture;
+}
+
+public struct Vector2 : IEquatable<Vector2>, IFormattable
+{
+    public const float kEpsilon = 1E-05f;
+    public const float kEpsilonNormalSqrt = 1E-15f;
+    public float x, y;
+
+    public Vector2(float x, float y) { this.x = x; this.y = y; }
+
+    public float this[int index]
+    {
+        get => index switch { 0 => x, 1 => y, _ => throw new IndexOutOfRangeException("Invalid Vector2 index!") };
+        set { if (index == 0) x = value; else if (index == 1) y = value; else throw new IndexOutOfRangeException("Invalid Vector2 index!"); }
+    }
+
+    public void Set(float newX, float newY) { x = newX; y = newY; }
+
+    public static Vector2 zero => new Vector2(0f, 0f);
+    public static Vector2 one => new Vector2(1f, 1f);
+    public static Vector2 up => new Vector2(0f, 1f);
+    public static Vector2 down => new Vector2(0f, -1f);
+    public static Vector2 left => new Vector2(-1f, 0f);
+    public static Vector2 right => new Vector2(1f, 0f);
+    public static Vector2 positiveInfinity => new Vector2(float.PositiveInfinity, float.PositiveInfinity);
+    public static Vector2 negativeInfinity => new Vector2(float.NegativeInfinity, float.NegativeInfinity);
+
+    public float magnitude => (float)Math.Sqrt(x * x + y * y);
+    public float sqrMagnitude => x * x + y * y;
+    public Vector2 normalized { get { var v = this; v.Normalize(); return v; } }
+    public void Normalize() { float m = magnitude; this = m > kEpsilon ? this / m : zero; }
+    public void Scale(Vector2 scale) { x *= scale.x; y *= scale.y; }
+
+    public static float Dot(Vector2 lhs, Vector2 rhs) => lhs.x * rhs.x + lhs.y * rhs.y;
+    public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
+    public static Vector2 Lerp(Vector2 a, Vector2 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
+    public static Vector2 LerpUnclamped(Vector2 a, Vector2 b, float t) => new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t);
+    public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
+    public static Vector2 ClampMagnitude(Vector2 vector, float maxLength) =>
+        vector.sqrMagnitude > maxLength * maxLength ? vector.normalized * maxLength : vector;
+    public static Vector2 Min(Vector2 a, Vector2 b) => new Vector2(Math.Min(a.x, b.x), Math.Min(a.y, b.y));
+    public static Vector2 Max(Vector2 a, Vector2 b) => new Vector2(Math.Max(a.x, b.x), Math.Max(a.y, b.y));
+    public static Vector2 Perpendicular(Vector2 d) => new Vector2(-d.y, d.x);
+    public static Vector2 Reflect(Vector2 d, Vector2 n) => d - 2f * Dot(n, d) * n;
+    public static Vector2 MoveTowards(Vector2 current, Vector2 target, float maxDistanceDelta)
+    {
+        Vector2 d = target - current; float m = d.magnitude;
+        return m <= maxDistanceDelta || m == 0f ? target : current + d / m * maxDistanceDelta;
+    }
+    public static float Angle(Vector2 from, Vector2 to)
+    {
+        float den = (float)Math.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
+        if (den < kEpsilonNormalSqrt) return 0f;
+        return (float)Math.Acos(Mathf.Clamp(Dot(from, to) / den, -1f, 1f)) * Mathf.Rad2Deg;
+    }
+    public static float SignedAngle(Vector2 from, Vector2 to) => Angle(from, to) * Mathf.Sign(from.x * to.y - from.y * to.x);
+
+    public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
+    public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
+    public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
+    public static Vector2 operator *(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
+    public static Vector2 operator /(Vector2 a, Vector2 b) => new Vector2(a.x / b.x, a.y / b.y);
+    public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
+    public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
+    public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
+    public static bool operator ==(Vector2 lhs, Vector2 rhs) => (lhs - rhs).sqrMagnitude < kEpsilon * kEpsilon;
+    public static bool operator !=(Vector2 lhs, Vector2 rhs) => !(lhs == rhs);
+    public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
+    public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
+
+    public bool Equals(Vector2 other) => x == other.x && y == other.y;
+    public override bool Equals(object other) => other is Vector2 v && Equals(v);
+    public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
+    public override string ToString() => ToString(null, null);
+    public string ToString(string format) => ToString(format, null);
+    public string ToString(string format, IFormatProvider formatProvider)
+    {
+        format = string.IsNullOrEmpty(format) ? "F2" : format;
+        return string.Format(MathFmt.P(formatProvider), "({0}, {1})", MathFmt.F(x, format, formatProvider), MathFmt.F(y, format, formatProvider));
+    }
+}
+
+public struct Vector3 : IEquatable<Vector3>, IFormattable
+{
+    public const float kEpsilon = 1E-05f;
+    public const float kEpsilonNormalSqrt = 1E-15f;
+    public float x, y, z;
+
+    public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
+    public Vector3(float x, float y) { this.x = x; this.y = y; z = 0f; }
+
+    public float this[int index]
+    {
+        get => index switch { 0 => x, 1 => y, 2 => z, _ => throw new IndexOutOfRangeException("Invalid Vector3 index!") };
+        set
+        {
+            switch (index)
+            {
+                case 0: x = value; break;
+                case 1: y = value; break;
+                case 2: z = value; break;
+                default: throw new IndexOutOfRangeException("Invalid Vector3 index!");
+            }
+        }
+    }
+
+    public void Set(float newX, float newY, float newZ) { x = newX; y = newY; z = newZ; }
+
+    public static Vector3 zero => new Vector3(0f, 0f, 0f);
+    public static Vector3 one => new Vector3(1f, 1f, 1f);
+    public static Vector3 up => new Vector3(0f, 1f, 0f);
+    public static Vector3 down => new Vector3(0f, -1f, 0f);
+    public static Vector3 left => new Vector3(-1f, 0f, 0f);
+    public static Vector3 right => new Vector3(1f, 0f, 0f);
+    public static Vector3 forward => new Vector3(0f, 0f, 1f);
+    public static Vector3 back => new Vector3(0f, 0f, -1f);
+    public static Vector3 positiveInfinity => new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity);
+    public static Vector3 negativeInfinity => new Vector3(float.NegativeInfinity, float.NegativeInfinity, float.NegativeInfinity);
+
+    public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
+    public float sqrMagnitude => x * x + y * y + z * z;
+    public Vector3 normalized => Normalize(this);
+    public void Normalize() { this = Normalize(this); }
+    public void Scale(Vector3 scale) { x *= scale.x; y *= scale.y; z *= scale.z; }
+
+    public static Vector3 Normalize(Vector3 value) { float m = value.magnitude; return m > kEpsilon ? value / m : zero; }
+    public static float Magnitude(Vector3 v) => v.magnitude;
+    public static float SqrMagnitude(Vector3 v) => v.sqrMagnitude;
+    public static float Dot(Vector3 lhs, Vector3 rhs) => lhs.x * rhs.x + lhs.y * rhs.y + lhs.z * rhs.z;
+    public static Vector3 Cross(Vector3 lhs, Vector3 rhs) =>
+        new Vector3(lhs.y * rhs.z - lhs.z * rhs.y, lhs.z * rhs.x - lhs.x * rhs.z, lhs.x * rhs.y - lhs.y * rhs.x);
+    public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
+    public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
+    public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) =>
+        new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
+    public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
+    public static Vector3 ClampMagnitude(Vector3 vector, float maxLength) =>
+        vector.sqrMagnitude > maxLength * maxLength ? vector.normalized * maxLength : vector;
+    public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
+    public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
+    public static Vector3 Project(Vector3 vector, Vector3 onNormal)
+    {
+        float sq = Dot(onNormal, onNormal);
+        return sq < Mathf.Epsilon ? zero : onNormal * (Dot(vector, onNormal) / sq);
+    }
+    public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal)
+    {
+        float sq = Dot(planeNormal, planeNormal);
+        return sq < Mathf.Epsilon ? vector : vector - planeNormal * (Dot(vector, planeNormal) / sq);
+    }
+    public static Vector3 Reflect(Vector3 inDirection, Vector3 inNormal) => inDirection - 2f * Dot(inNormal, inDirection) * inNormal;
+    public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta)
+    {
+        Vector3 d = target - current; float m = d.magnitude;
+        return m <= maxDistanceDelta || m == 0f ? target : current + d / m * maxDistanceDelta;
+    }
+    public static float Angle(Vector3 from, Vector3 to)
+    {
+        float den = (float)Math.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
+        if (den < kEpsilonNormalSqrt) return 0f;
+        return (float)Math.Acos(Mathf.Clamp(Dot(from, to) / den, -1f, 1f)) * Mathf.Rad2Deg;
+    }
+    public static float SignedAngle(Vector3 from, Vector3 to, Vector3 axis) =>
+        Angle(from, to) * Mathf.Sign(Dot(axis, Cross(from, to)));
+
+    public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
+    public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
+    public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
+    public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
+    public static Vector3 operator *(float d, Vector3 a) => new Vector3(a.x * d, a.y * d, a.z * d);
+    public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
+    public static bool operator ==(Vector3 lhs, Vector3 rhs) => (lhs - rhs).sqrMagnitude < kEpsilon * kEpsilon;
+    public static bool operator !=(Vector3 lhs, Vector3 rhs) => !(lhs == rhs);
+
+    public bool Equals(Vector3 other) => x == other.x && y == other.y && z == other.z;
+    public override bool Equals(object other) => other is Vector3 v && Equals(v);
+    public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2);
+    public override string ToString() => ToString(null, null);
+    public string ToString(string format) => ToString(format, null);
+    public string ToString(string format, IFormatProvider formatProvider)
+    {
+        format = string.IsNullOrEmpty(format) ? "F2" : format;
+        return string.Format(MathFmt.P(formatProvider), "({0}, {1}, {2})", MathFmt.F(x, format, formatProvider),
+            MathFmt.F(y, format, formatProvider), MathFmt.F(z, format, formatProvider));
+    }
+}
+
+public struct Vector4 : IEquatable<Vector4>, IFormattable
+{
+    public const float kEpsilon = 1E-05f;
+    public float x, y, z, w;
+
+    public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
+    public Vector4(float x, float y, float z) : this(x, y, z, 0f) { }
+    public Vector4(float x, float y) : this(x, y, 0f, 0f) { }
+
+    public float this[int index]
+    {
+        get => index switch { 0 => x, 1 => y, 2 => z, 3 => w, _ => throw new IndexOutOfRangeException("Invalid Vector4 index!") };
+        set
+        {
+            switch (index)
+            {
+                case 0: x = value; break;
+                case 1: y = value; break;
+                case 2: z = value; break;
+                case 3: w = value; break;
+                default: throw new IndexOutOfRangeException("Invalid Vector4 index!");
+            }
+        }
+    }
+
+    public void Set(float newX, float newY, float newZ, float newW) { x = newX; y = newY; z = newZ; w = newW; }
+
+    public static Vector4 zero => new Vector4(0f, 0f, 0f, 0f);
+    public static Vector4 one => new Vector4(1f, 1f, 1f, 1f);
+
+    public float magnitude => (float)Math.Sqrt(Dot(this, this));
+    public float sqrMagnitude => Dot(this, this);
+    public Vector4 normalized => Normalize(this);
+    public void Normalize() { this = Normalize(this); }
+    public void Scale(Vector4 scale) { x *= scale.x; y *= scale.y; z *= scale.z; w *= scale.w; }
+
+    public static Vector4 Normalize(Vector4 a) { float m = a.magnitude; return m > kEpsilon ? a / m : zero; }
+    public static float Dot(Vector4 a, Vector4 b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
+    public static Vector4 Scale(Vector4 a, Vector4 b) => new Vector4(a.x * b.x, a.y * b.y, a.z * b.z, a.w * b.w);
+    public static Vector4 Lerp(Vector4 a, Vector4 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
+    public static Vector4 LerpUnclamped(Vector4 a, Vector4 b, float t) =>
+        new Vector4(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t);
+    public static float Distance(Vector4 a, Vector4 b) => (a - b).magnitude;
+    public static Vector4 Min(Vector4 a, Vector4 b) => new Vector4(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z), Math.Min(a.w, b.w));
+    public static Vector4 Max(Vector4 a, Vector4 b) => new Vector4(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z), Math.Max(a.w, b.w));
+
+    public static Vector4 operator +(Vector4 a, Vector4 b) => new Vector4(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
+    public static Vector4 operator -(Vector4 a, Vector4 b) => new Vector4(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
+    public static Vector4 operator -(Vector4 a) => new Vector4(-a.x, -a.y, -a.z, -a.w);
+    public static Vector4 operator *(Vector4 a, float d) => new Vector4(a.x * d, a.y * d, a.z * d, a.w * d);
+    public static Vector4 operator *(float d, Vector4 a) => new Vector4(a.x * d, a.y * d, a.z * d, a.w * d);
+    public static Vector4 operator /(Vector4 a, float d) => new Vector4(a.x / d, a.y / d, a.z / d, a.w / d);
+    public static bool operator ==(Vector4 lhs, Vector4 rhs) => (lhs - rhs).sqrMagnitude < kEpsilon * kEpsilon;
+    public static bool operator !=(Vector4 lhs, Vector4 rhs) => !(lhs == rhs);
+    public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
+    public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
+    public static implicit operator Vector4(Vector2 v) => new Vector4(v.x, v.y, 0f, 0f);
+    public static implicit operator Vector2(Vector4 v) => new Vector2(v.x, v.y);
+
+    public bool Equals(Vector4 other) => x == other.x && y == other.y && z == other.z && w == other.w;
+    public override bool Equals(object other) => other is Vector4 v && Equals(v);
+    public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
+    public override string ToString() => ToString(null, null);
+    public string ToString(string format) => ToString(format, null);
+    public string ToString(string format, IFormatProvider formatProvider)
+    {
+        format = string.IsNullOrEmpty(format) ? "F2" : format;
+        return string.Format(MathFmt.P(formatProvider), "({0}, {1}, {2}, {3})", MathFmt.F(x, format, formatProvider),
+            MathFmt.F(y, format, formatProvider), MathFmt.F(z, format, formatProvider), MathFmt.F(w, format, formatProvider));
+    }
+}
+
+public struct Quaternion : IEquatable<Quaternion>, IFormattable
+{
+    public const float kEpsilon = 1E-06f;
+    public float x, y, z, w;
+
+    public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
+
+    public float this[int index]
+    {
+        get => index switch { 0 => x, 1 => y, 2 => z, 3 => w, _ => throw new IndexOutOfRangeException("Invalid Quaternion index!") };
+        set
+        {
+            switch (index)
+            {
+                case 0: x = value; break;
+                case 1: y = value; break;
+                case 2: z = value; break;
+                case 3: w = value; break;
+                default: throw new IndexOutOfRangeException("Invalid Quaternion index!");
+            }
+        }
+    }
+
+    public void Set(float newX, float newY, float newZ, float newW) { x = newX; y = newY; z = newZ; w = newW; }
+    public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
+
+    // Rotates z degrees about z, then x about x, then y about y: q = qy * qx * qz.
+    public static Quaternion Euler(float x, float y, float z)
+    {
+        double hx = x * Math.PI / 360.0, hy = y * Math.PI / 360.0, hz = z * Math.PI / 360.0;
+        double sx = Math.Sin(hx), cx = Math.Cos(hx), sy = Math.Sin(hy), cy = Math.Cos(hy), sz = Math.Sin(hz), cz = Math.Cos(hz);
+        return new Quaternion(
+            (float)(cy * sx * cz + sy * cx * sz),
+            (float)(sy * cx * cz - cy * sx * sz),
+            (float)(cy * cx * sz - sy * sx * cz),
+            (float)(cy * cx * cz + sy * sx * sz));
+    }
+    public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
+
+    public Vector3 eulerAngles
+    {
+        get
+        {
+            double n = Math.Sqrt((double)x * x + (double)y * y + (double)z * z + (double)w * w);
+            if (n == 0) return Vector3.zero;
+            double qx = x / n, qy = y / n, qz = z / n, qw = w / n;
+            double r02 = 2 * (qx * qz + qw * qy), r22 = 1 - 2 * (qx * qx + qy * qy);
+            double r10 = 2 * (qx * qy + qw * qz), r11 = 1 - 2 * (qx * qx + qz * qz);
+            double r12 = 2 * (qy * qz - qw * qx), r00 = 1 - 2 * (qy * qy + qz * qz), r20 = 2 * (qx * qz - qw * qy);
+            double sx = Math.Max(-1.0, Math.Min(1.0, -r12));
+            double ex, ey, ez;
+            if (Math.Abs(sx) < 0.999999)
+            {
+                ex = Math.Asin(sx); ey = Math.Atan2(r02, r22); ez = Math.Atan2(r10, r11);
+            }
+            else
+            {
+                ex = sx > 0 ? Math.PI / 2 : -Math.PI / 2; ey = Math.Atan2(-r20, r00); ez = 0;
+            }
+            return new Vector3(Wrap360(ex), Wrap360(ey), Wrap360(ez));
+        }
+        set { this = Euler(value); }
+    }
+
+    static float Wrap360(double rad)
+    {
+        double d = rad * 180.0 / Math.PI % 360.0;
+        if (d < 0) d += 360.0;
+        if (d < 1e-4 || d > 360.0 - 1e-4) d = 0;
+        return (float)d;
+    }
+
+    public static Quaternion AngleAxis(float angle, Vector3 axis)
+    {
+        Vector3 n = axis.normalized;
+        if (n.sqrMagnitude == 0f) return identity;
+        double h = angle * Math.PI / 360.0; float s = (float)Math.Sin(h);
+        return new Quaternion(n.x * s, n.y * s, n.z * s, (float)Math.Cos(h));
+    }
+
+    public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
+    public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
+    {
+        Vector3 f = forward.normalized;
+        if (f.sqrMagnitude == 0f) return identity;
+        Vector3 r = Vector3.Cross(upwards, f);
+        if (r.sqrMagnitude < 1e-12f) return FromToRotation(Vector3.forward, f);
+        r = r.normalized;
+        Vector3 u = Vector3.Cross(f, r);
+        return FromBasis(r.x, u.x, f.x, r.y, u.y, f.y, r.z, u.z, f.z);
+    }
+
+    // Quaternion of a rotation matrix given row by row (columns are the rotated x, y and z axes).
+    internal static Quaternion FromBasis(float m00, float m01, float m02, float m10, float m11, float m12, float m20, float m21, float m22)
+    {
+        double tr = m00 + m11 + m22, s; Quaternion q;
+        if (tr > 0)
+        {
+            s = Math.Sqrt(tr + 1.0) * 2;
+            q = new Quaternion((float)((m21 - m12) / s), (float)((m02 - m20) / s), (float)((m10 - m01) / s), (float)(0.25 * s));
+        }
+        else if (m00 > m11 && m00 > m22)
+        {
+            s = Math.Sqrt(1.0 + m00 - m11 - m22) * 2;
+            q = new Quaternion((float)(0.25 * s), (float)((m01 + m10) / s), (float)((m02 + m20) / s), (float)((m21 - m12) / s));
+        }
+        else if (m11 > m22)
+        {
+            s = Math.Sqrt(1.0 + m11 - m00 - m22) * 2;
+            q = new Quaternion((float)((m01 + m10) / s), (float)(0.25 * s), (float)((m12 + m21) / s), (float)((m02 - m20) / s));
+        }
+        else
+        {
+            s = Math.Sqrt(1.0 + m22 - m00 - m11) * 2;
+            q = new Quaternion((float)((m02 + m20) / s), (float)((m12 + m21) / s), (float)(0.25 * s), (float)((m10 - m01) / s));
+        }
+        return q.normalized;
+    }
+
+    public static Quaternion FromToRotation(Vector3 fromDirection, Vector3 toDirection)
+    {
+        Vector3 a = fromDirection.normalized, b = toDirection.normalized;
+        if (a.sqrMagnitude == 0f || b.sqrMagnitude == 0f) return identity;
+        float d = Vector3.Dot(a, b);
+        if (d < -0.999999f)
+        {
+            Vector3 axis = Vector3.Cross(Vector3.right, a);
+            if (axis.sqrMagnitude < 1e-6f) axis = Vector3.Cross(Vector3.up, a);
+            axis = axis.normalized;
+            return new Quaternion(axis.x, axis.y, axis.z, 0f);
+        }
+        Vector3 c = Vector3.Cross(a, b);
+        return new Quaternion(c.x, c.y, c.z, 1f + d).normalized;
+    }
+
+    public static Quaternion Inverse(Quaternion rotation)
+    {
+        float n = Dot(rotation, rotation);
+        if (n == 0f) return rotation;
+        return new Quaternion(-rotation.x / n, -rotation.y / n, -rotation.z / n, rotation.w / n);
+    }
+
+    public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
+    public static float Angle(Quaternion a, Quaternion b)
+    {
+        float d = Math.Min(Math.Abs(Dot(a, b)), 1f);
+        return d > 1f - kEpsilon ? 0f : (float)Math.Acos(d) * 2f * Mathf.Rad2Deg;
+    }
+    public static Quaternion Normalize(Quaternion q)
+    {
+        float m = (float)Math.Sqrt(Dot(q, q));
+        return m < Mathf.Epsilon ? identity : new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m);
+    }
+    public Quaternion normalized => Normalize(this);
+    public void Normalize() { this = Normalize(this); }
+
+    public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
+    public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
+    {
+        double d = Dot(a, b);
+        if (d < 0) { b = new Quaternion(-b.x, -b.y, -b.z, -b.w); d = -d; }
+        double wa, wb;
+        if (d > 0.9995) { wa = 1 - t; wb = t; }
+        else
+        {
+            double th = Math.Acos(Math.Min(d, 1.0)), st = Math.Sin(th);
+            wa = Math.Sin((1 - t) * th) / st; wb = Math.Sin(t * th) / st;
+        }
+        return Normalize(new Quaternion((float)(wa * a.x + wb * b.x), (float)(wa * a.y + wb * b.y), (float)(wa * a.z + wb * b.z), (float)(wa * a.w + wb * b.w)));
+    }
+    public static Quaternion Lerp(Quaternion a, Quaternion b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
+    public static Quaternion LerpUnclamped(Quaternion a, Quaternion b, float t)
+    {
+        float s = Dot(a, b) < 0f ? -1f : 1f;
+        return Normalize(new Quaternion(a.x + (s * b.x - a.x) * t, a.y + (s * b.y - a.y) * t, a.z + (s * b.z - a.z) * t, a.w + (s * b.w - a.w) * t));
+    }
+    public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta)
+    {
+        float angle = Angle(from, to);
+        return angle == 0f ? to : SlerpUnclamped(from, to, Math.Min(1f, maxDegreesDelta / angle));
+    }
+
+    public static Quaternion operator *(Quaternion lhs, Quaternion rhs) => new Quaternion(
+        lhs.w * rhs.x + lhs.x * rhs.w + lhs.y * rhs.z - lhs.z * rhs.y,
+        lhs.w * rhs.y + lhs.y * rhs.w + lhs.z * rhs.x - lhs.x * rhs.z,
+        lhs.w * rhs.z + lhs.z * rhs.w + lhs.x * rhs.y - lhs.y * rhs.x,
+        lhs.w * rhs.w - lhs.x * rhs.x - lhs.y * rhs.y - lhs.z * rhs.z);
+
+    public static Vector3 operator *(Quaternion rotation, Vector3 point)
+    {
+        float x2 = rotation.x * 2f, y2 = rotation.y * 2f, z2 = rotation.z * 2f;
+        float xx = rotation.x * x2, yy = rotation.y * y2, zz = rotation.z * z2;
+        float xy = rotation.x * y2, xz = rotation.x * z2, yz = rotation.y * z2;
+        float wx = rotation.w * x2, wy = rotation.w * y2, wz = rotation.w * z2;
+        return new Vector3(
+            (1f - (yy + zz)) * point.x + (xy - wz) * point.y + (xz + wy) * point.z,
+            (xy + wz) * point.x + (1f - (xx + zz)) * point.y + (yz - wx) * point.z,
+            (xz - wy) * point.x + (yz + wx) * point.y + (1f - (xx + yy)) * point.z);
+    }
+
+    public static bool operator ==(Quaternion lhs, Quaternion rhs) => Dot(lhs, rhs) > 1f - kEpsilon;
+    public static bool operator !=(Quaternion lhs, Quaternion rhs) => !(lhs == rhs);
+
+    public bool Equals(Quaternion other) => x == other.x && y == other.y && z == other.z && w == other.w;
+    public override bool Equals(object other) => other is Quaternion q && Equals(q);
+    public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
+    public override string ToString() => ToString(null, null);
+    public string ToString(string format) => ToString(format, null);
+    public string ToString(string format, IFormatProvider formatProvider)
+    {
+        format = string.IsNullOrEmpty(format) ? "F5" : format;
+        return string.Format(MathFmt.P(formatProvider), "({0}, {1}, {2}, {3})", MathFmt.F(x, format, formatProvider),
+            MathFmt.F(y, format, formatProvider), MathFmt.F(z, format, formatProvider), MathFmt.F(w, format, formatProvider));
+    }
+}
+
+// Column-major: mRC is row R, column C; this[i] walks down the columns (i = row + column * 4).
+public struct Matrix4x4 : IEquatable<Matrix4x4>, IFormattable
+{
+    public float m00, m10, m20, m30;
+    public float m01, m11, m21, m31;
+    public float m02, m12, m22, m32;
+    public float m03, m13, m23, m33;
+
+    public Matrix4x4(Vector4 column0, Vector4 column1, Vector4 column2, Vector4 column3)
+    {
+        m00 = column0.x; m10 = column0.y; m20 = column0.z; m30 = column0.w;
+        m01 = column1.x; m11 = column1.y; m21 = column1.z; m31 = column1.w;
+        m02 = column2.x; m12 = column2.y; m22 = column2.z; m32 = column2.w;
+        m03 = column3.x; m13 = column3.y; m23 = column3.z; m33 = column3.w;
+    }
+
+    public float this[int row, int column] { get => this[row + column * 4]; set => this[row + column * 4] = value; }
+    public float this[int index]
+    {
+        get => index switch
+        {
+            0 => m00, 1 => m10, 2 => m20, 3 => m30, 4 => m01, 5 => m11, 6 => m21, 7 => m31,
+            8 => m02, 9 => m12, 10 => m22, 11 => m32, 12 => m03, 13 => m13, 14 => m23, 15 => m33,
+            _ => throw new IndexOutOfRangeException("Invalid matrix index!")
+        };
+        set
+        {
+            switch (index)
+            {
+                case 0: m00 = value; break; case 1: m10 = value; break; case 2: m20 = value; break; case 3: m30 = value; break;
+                case 4: m01 = value; break; case 5: m11 = value; break; case 6: m21 = value; break; case 7: m31 = value; break;
+                case 8: m02 = value; break; case 9: m12 = value; break; case 10: m22 = value; break; case 11: m32 = value; break;
+                case 12: m03 = value; break; case 13: m13 = value; break; case 14: m23 = value; break; case 15: m33 = value; break;
+                default: throw new IndexOutOfRangeException("Invalid matrix index!");
+            }
+        }
+    }
+
+    public static Matrix4x4 zero => new Matrix4x4();
+    public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
+    public bool isIdentity => this == identity;
+
+    public Vector4 GetColumn(int index) => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
+    public Vector4 GetRow(int index) => new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
+    public void SetColumn(int index, Vector4 column) { for (int r = 0; r < 4; r++) this[r, index] = column[r]; }
+    public void SetRow(int index, Vector4 row) { for (int c = 0; c < 4; c++) this[index, c] = row[c]; }
+
+    public static Matrix4x4 operator *(Matrix4x4 lhs, Matrix4x4 rhs)
+    {
+        var res = new Matrix4x4();
+        for (int r = 0; r < 4; r++)
+            for (int c = 0; c < 4; c++)
+                res[r, c] = lhs[r, 0] * rhs[0, c] + lhs[r, 1] * rhs[1, c] + lhs[r, 2] * rhs[2, c] + lhs[r, 3] * rhs[3, c];
+        return res;
+    }
+    public static Vector4 operator *(Matrix4x4 lhs, Vector4 v) => new Vector4(
+        lhs.m00 * v.x + lhs.m01 * v.y + lhs.m02 * v.z + lhs.m03 * v.w,
+        lhs.m10 * v.x + lhs.m11 * v.y + lhs.m12 * v.z + lhs.m13 * v.w,
+        lhs.m20 * v.x + lhs.m21 * v.y + lhs.m22 * v.z + lhs.m23 * v.w,
+        lhs.m30 * v.x + lhs.m31 * v.y + lhs.m32 * v.z + lhs.m33 * v.w);
+    public static bool operator ==(Matrix4x4 lhs, Matrix4x4 rhs) =>
+        lhs.GetColumn(0) == rhs.GetColumn(0) && lhs.GetColumn(1) == rhs.GetColumn(1) &&
+        lhs.GetColumn(2) == rhs.GetColumn(2) && lhs.GetColumn(3) == rhs.GetColumn(3);
+    public static bool operator !=(Matrix4x4 lhs, Matrix4x4 rhs) => !(lhs == rhs);
+
+    public Vector3 MultiplyPoint(Vector3 p)
+    {
+        Vector4 v = this * new Vector4(p.x, p.y, p.z, 1f);
+        float inv = 1f / v.w;
+        return new Vector3(v.x * inv, v.y * inv, v.z * inv);
+    }
+    public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
+        m00 * p.x + m01 * p.y + m02 * p.z + m03,
+        m10 * p.x + m11 * p.y + m12 * p.z + m13,
+        m20 * p.x + m21 * p.y + m22 * p.z + m23);
+    public Vector3 MultiplyVector(Vector3 v) => new Vector3(
+        m00 * v.x + m01 * v.y + m02 * v.z,
+        m10 * v.x + m11 * v.y + m12 * v.z,
+        m20 * v.x + m21 * v.y + m22 * v.z);
+
+    public static Matrix4x4 Scale(Vector3 vector) => new Matrix4x4 { m00 = vector.x, m11 = vector.y, m22 = vector.z, m33 = 1f };
+    public static Matrix4x4 Translate(Vector3 vector)
+    {
+        var m = identity; m.m03 = vector.x; m.m13 = vector.y; m.m23 = vector.z; return m;
+    }
+    public static Matrix4x4 Rotate(Quaternion q) => TRS(Vector3.zero, q, Vector3.one);
+    public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
+    {
+        Vector3 cx = q * new Vector3(s.x, 0f, 0f), cy = q * new Vector3(0f, s.y, 0f), cz = q * new Vector3(0f, 0f, s.z);
+        return new Matrix4x4(new Vector4(cx.x, cx.y, cx.z, 0f), new Vector4(cy.x, cy.y, cy.z, 0f),
+            new Vector4(cz.x, cz.y, cz.z, 0f), new Vector4(pos.x, pos.y, pos.z, 1f));
+    }
+    public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) { this = TRS(pos, q, s); }
+
+    public Matrix4x4 transpose
+    {
+        get { var t = new Matrix4x4(); for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) t[r, c] = this[c, r]; return t; }
+    }
+    public Matrix4x4 inverse => Inverse(this);
+    public float determinant => Determinant(this);
+    public Quaternion rotation
+    {
+        get
+        {
+            Vector3 x = new Vector3(m00, m10, m20).normalized, y = new Vector3(m01, m11, m21).normalized, z = new Vector3(m02, m12, m22).normalized;
+            return Quaternion.FromBasis(x.x, y.x, z.x, x.y, y.y, z.y, x.z, y.z, z.z);
+        }
+    }
+    public Vector3 lossyScale => new Vector3(new Vector3(m00, m10, m20).magnitude, new Vector3(m01, m11, m21).magnitude, new Vector3(m02, m12, m22).magnitude);
+
+    public static float Determinant(Matrix4x4 m) { Eliminate(m, out double det); return (float)det; }
+    public static Matrix4x4 Inverse(Matrix4x4 m) { var inv = Eliminate(m, out double det); return det == 0 ? zero : inv; }
+
+    // Gauss-Jordan with partial pivoting, in doubles: the inverse and the determinant.
+    static Matrix4x4 Eliminate(Matrix4x4 m, out double det)
+    {
+        var a = new double[4, 8];
+        for (int r = 0; r < 4; r++) { for (int c = 0; c < 4; c++) a[r, c] = m[r, c]; a[r, 4 + r] = 1; }
+        det = 1;
+        for (int c = 0; c < 4; c++)
+        {
+            int p = c;
+            for (int r = c + 1; r < 4; r++) if (Math.Abs(a[r, c]) > Math.Abs(a[p, c])) p = r;
+            if (Math.Abs(a[p, c]) < 1e-30) { det = 0; return zero; }
+            if (p != c) { det = -det; for (int k = 0; k < 8; k++) { double t = a[c, k]; a[c, k] = a[p, k]; a[p, k] = t; } }
+            double piv = a[c, c]; det *= piv;
+            for (int k = 0; k < 8; k++) a[c, k] /= piv;
+            for (int r = 0; r < 4; r++)
+            {
+                if (r == c || a[r, c] == 0) continue;
+                double f = a[r, c];
+                for (int k = 0; k < 8; k++) a[r, k] -= f * a[c, k];
+            }
+        }
+        var res = new Matrix4x4();
+        for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) res[r, c] = (float)a[r, 4 + c];
+        return res;
+    }
+
+    public bool Equals(Matrix4x4 other)
+    {
+        for (int i = 0; i < 16; i++) if (this[i] != other[i]) return false;
+        return true;
+    }
+    public override bool Equals(object other) => other is Matrix4x4 m && Equals(m);
+    public override int GetHashCode() => GetColumn(0).GetHashCode() ^ (GetColumn(1).GetHashCode() << 2) ^ (GetColumn(2).GetHashCode() >> 2) ^ (GetColumn(3).GetHashCode() >> 1);
+    public override string ToString() => ToString(null, null);
+    public string ToString(string format) => ToString(format, null);
+    public string ToString(string format, IFormatProvider formatProvider)
+    {
+        format = string.IsNullOrEmpty(format) ? "F5" : format;
+        var sb = new System.Text.StringBuilder();
+        for (int r = 0; r < 4; r++)
+            sb.Append(MathFmt.F(this[r, 0], format, formatProvider)).Append('\t').Append(MathFmt.F(this[r, 1], format, formatProvider)).Append('\t')
+              .Append(MathFmt.F(this[r, 2], format, formatProvider)).Append('\t').Append(MathFmt.F(this[r, 3], format, formatProvider)).Append('\n');
+        return sb.ToString();
+    }
+}
+
+public struct Color : IEquatable<Color>, IFormattable
+{
+    public float r, g, b, a;
+
+    public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+    public Color(float r, float g, float b) : this(r, g, b, 1f) { }
+
+    public float this[int index]
+    {
+        get => index switch { 0 => r, 1 => g, 2 => b, 3 => a, _ => throw new IndexOutOfRangeException("Invalid Color index(" + index + ")!") };
+        set
+        {
+            switch (index)
+            {
+                case 0: r = value; break;
+                case 1: g = value; break;
+                case 2: b = value; break;
+                case 3: a = value; break;
+                default: throw new IndexOutOfRangeException("Invalid Color index(" + index + ")!");
+            }
+        }
+    }
+
+    public static Color white => new Color(1f, 1f, 1f, 1f);
+    public static Color black => new Color(0f, 0f, 0f, 1f);
+    public static Color clear => new Color(0f, 0f, 0f, 0f);
+    public static Color red => new Color(1f, 0f, 0f, 1f);
+    public static Color green => new Color(0f, 1f, 0f, 1f);
+    public static Color blue => new Color(0f, 0f, 1f, 1f);
+    public static Color yellow => new Color(1f, 0.921568632f, 0.0156862754f, 1f);
+    public static Color cyan => new Color(0f, 1f, 1f, 1f);
+    public static Color magenta => new Color(1f, 0f, 1f, 1f);
+    public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
+    public static Color grey => gray;
+
+    public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
+    public float maxColorComponent => Math.Max(Math.Max(r, g), b);
+
+    public static Color Lerp(Color a, Color b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
+    public static Color LerpUnclamped(Color a, Color b, float t) =>
+        new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
+
+    public static Color operator +(Color a, Color b) => new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
+    public static Color operator -(Color a, Color b) => new Color(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a);
+    public static Color operator *(Color a, Color b) => new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
+    public static Color operator *(Color a, float b) => new Color(a.r * b, a.g * b, a.b * b, a.a * b);
+    public static Color operator *(float b, Color a) => new Color(a.r * b, a.g * b, a.b * b, a.a * b);
+    public static Color operator /(Color a, float b) => new Color(a.r / b, a.g / b, a.b / b, a.a / b);
+    // As the engine: equal when the four components, taken as a Vector4, differ by less than 1e-5.
+    public static bool operator ==(Color lhs, Color rhs) => (Vector4)lhs == (Vector4)rhs;
+    public static bool operator !=(Color lhs, Color rhs) => !(lhs == rhs);
+    public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
+    public static implicit operator Color(Vector4 v) => new Color(v.x, v.y, v.z, v.w);
+    public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
+    public static implicit operator Color32(Color c) => new Color32(To8(c.r), To8(c.g), To8(c.b), To8(c.a));
+    static byte To8(float v) => (byte)Math.Round(Mathf.Clamp01(v) * 255f);
+
+    public bool Equals(Color other) => r == other.r && g == other.g && b == other.b && a == other.a;
+    public override bool Equals(object other) => other is Color c && Equals(c);
+    public override int GetHashCode() => ((Vector4)this).GetHashCode();
+    public override string ToString() => ToString(null, null);
+    public string ToString(string format) => ToString(format, null);
+    public string ToString(string format, IFormatProvider formatProvider)
+    {
+        format = string.IsNullOrEmpty(format) ? "F3" : format;
+        return string.Format(MathFmt.P(formatProvider), "RGBA({0}, {1}, {2}, {3})", MathFmt.F(r, format, formatProvider),
+            MathFmt.F(g, format, formatProvider), MathFmt.F(b, format, formatProvider), MathFmt.F(a, format, formatProvider));
+    }
+}
+
+public struct Color32 : IFormattable
+{
+    public byte r, g, b, a;
+
+    public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+
+    public byte this[int index]
+    {
+        get => index switch { 0 => r, 1 => g, 2 => b, 3 => a, _ => throw new IndexOutOfRangeException("Invalid Color32 index(" + index + ")!") };
+        set
+        {
+            switch (index)
+            {
+                case 0: r = value; break;
+                case 1: g = value; break;
+                case 2: b = value; break;
+                case 3: a = value; break;
+                default: throw new IndexOutOfRangeException("Invalid Color32 index(" + index + ")!");
+            }
+        }
+    }
+
+    public static Color32 Lerp(Color32 a, Color32 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
+    public static Color32 LerpUnclamped(Color32 a, Color32 b, float t) => new Color32(
+        (byte)(a.r + (b.r - a.r) * t), (byte)(a.g + (b.g - a.g) * t), (byte)(a.b + (b.b - a.b) * t), (byte)(a.a + (b.a - a.a) * t));
+
+    public override string ToString() => ToString(null, null);
+    public string ToString(string format) => ToString(format, null);
+    public string ToString(string format, IFormatProvider formatProvider)
+    {
+        IFormatProvider p = MathFmt.P(formatProvider);
+        return string.IsNullOrEmpty(format)
+            ? string.Format(p, "RGBA({0}, {1}, {2}, {3})", r, g, b, a)
+            : string.Format(p, "RGBA({0}, {1}, {2}, {3})", r.ToString(format, p), g.ToString(format, p), b.ToString(format, p), a.ToString(format, p));
+    }
+}
+
+public struct Bounds : IEquatable<Bounds>, IFormattable
+{
+    Vector3 m_Center, m_Extents;
+
+    public Bounds(Vector3 center, Vector3 size) { m_Center = center; m_Extents = size * 0.5f; }
+
+    public Vector3 center { get => m_Center; set => m_Center = value; }
+    public Vector3 size { get => m_Extents * 2f; set => m_Extents = value * 0.5f; }
+    public Vector3 extents { get => m_Extents; set => m_Extents = value; }
+    public Vector3 min { get => m_Center - m_Extents; set => SetMinMax(value, max); }
+    public Vector3 max { get => m_Center + m_Extents; set => SetMinMax(min, value); }
+
+    public void SetMinMax(Vector3 min, Vector3 max) { m_Extents = (max - min) * 0.5f; m_Center = min + m_Extents; }
+    public void Encapsulate(Vector3 point) { SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point)); }
+    public void Encapsulate(Bounds bounds) { Encapsulate(bounds.center - bounds.extents); Encapsulate(bounds.center + bounds.extents); }
+    public void Expand(float amount) { amount *= 0.5f; m_Extents += new Vector3(amount, amount, amount); }
+    public void Expand(Vector3 amount) { m_Extents += amount * 0.5f; }
+
+    public bool Contains(Vector3 point)
+    {
+        Vector3 lo = min, hi = max;
+        return point.x >= lo.x && point.x <= hi.x && point.y >= lo.y && point.y <= hi.y && point.z >= lo.z && point.z <= hi.z;
+    }
+    public bool Intersects(Bounds bounds)
+    {
+        Vector3 lo = min, hi = max, olo = bounds.min, ohi = bounds.max;
+        return lo.x <= ohi.x && hi.x >= olo.x && lo.y <= ohi.y && hi.y >= olo.y && lo.z <= ohi.z && hi.z >= olo.z;
+    }
+    public Vector3 ClosestPoint(Vector3 point) => Vector3.Min(Vector3.Max(point, min), max);
+    public float SqrDistance(Vector3 point) => (ClosestPoint(point) - point).sqrMagnitude;
+
+    public static bool operator ==(Bounds lhs, Bounds rhs) => lhs.center == rhs.center && lhs.extents == rhs.extents;
+    public static bool operator !=(Bounds lhs, Bounds rhs) => !(lhs == rhs);
+    public bool Equals(Bounds other) => m_Center.Equals(other.m_Center) && m_Extents.Equals(other.m_Extents);
+    public override bool Equals(object other) => other is Bounds b && Equals(b);
+    public override int GetHashCode() => m_Center.GetHashCode() ^ (m_Extents.GetHashCode() << 2);
+    public override string ToString() => ToString(null, null);
+    public string ToString(string format) => ToString(format, null);
+    public string ToString(string format, IFormatProvider formatProvider)
+    {
+        format = string.IsNullOrEmpty(format) ? "F2" : format;
+        return string.Format(MathFmt.P(formatProvider), "Center: {0}, Extents: {1}",
+            m_Center.ToString(format, formatProvider), m_Extents.ToString(format, formatProvider));
+    }
+}
+
+public struct Rect : IEquatable<Rect>, IFormattable
+{
+    float m_XMin, m_YMin, m_Width, m_Height;
+
+    public Rect(float x, float y, float width, float height) { m_XMin = x; m_YMin = y; m_Width = width; m_Height = height; }
+    public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
+    public Rect(Rect source) : this(source.m_XMin, source.m_YMin, source.m_Width, source.m_Height) { }
+
+    public static Rect zero => new Rect(0f, 0f, 0f, 0f);
+    public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
+    public void Set(float x, float y, float width, float height) { m_XMin = x; m_YMin = y; m_Width = width; m_Height = height; }
+
+    public float x { get => m_XMin; set => m_XMin = value; }
+    public float y { get => m_YMin; set => m_YMin = value; }
+    public float width { get => m_Width; set => m_Width = value; }
+    public float height { get => m_Height; set => m_Height = value; }
+    public Vector2 position { get => new Vector2(m_XMin, m_YMin); set { m_XMin = value.x; m_YMin = value.y; } }
+    public Vector2 size { get => new Vector2(m_Width, m_Height); set { m_Width = value.x; m_Height = value.y; } }
+    public Vector2 center
+    {
+        get => new Vector2(m_XMin + m_Width / 2f, m_YMin + m_Height / 2f);
+        set { m_XMin = value.x - m_Width / 2f; m_YMin = value.y - m_Height / 2f; }
+    }
+    public Vector2 min { get => new Vector2(xMin, yMin); set { xMin = value.x; yMin = value.y; } }
+    public Vector2 max { get => new Vector2(xMax, yMax); set { xMax = value.x; yMax = value.y; } }
+    // Setting a min edge keeps the max edge where it is; setting a max edge changes the size.
+    public float xMin { get => m_XMin; set { float old = xMax; m_XMin = value; m_Width = old - m_XMin; } }
+    public float yMin { get => m_YMin; set { float old = yMax; m_YMin = value; m_Height = old - m_YMin; } }
+    public float xMax { get => m_Width + m_XMin; set => m_Width = value - m_XMin; }
+    public float yMax { get => m_Height + m_YMin; set => m_Height = value - m_YMin; }
+
+    public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
+    public bool Contains(Vector3 point) => Contains(new Vector2(point.x, point.y));
+    public bool Overlaps(Rect other) => other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
+
+    public static bool operator ==(Rect lhs, Rect rhs) => lhs.x == rhs.x && lhs.y == rhs.y && lhs.width == rhs.width && lhs.height == rhs.height;
+    public static bool operator !=(Rect lhs, Rect rhs) => !(lhs == rhs);
+    public bool Equals(Rect other) => this == other;
+    public override bool Equals(object other) => other is Rect r && Equals(r);
+    public override int GetHashCode() => x.GetHashCode() ^ (width.GetHashCode() << 2) ^ (y.GetHashCode() >> 2) ^ (height.GetHashCode() >> 1);
+    public override string ToString() => ToString(null, null);
+    public string ToString(string format) => ToString(format, null);
+    public string ToString(string format, IFormatProvider formatProvider)
+    {
+        format = string.IsNullOrEmpty(format) ? "F2" : format;
+        return string.Format(MathFmt.P(formatProvider), "(x:{0}, y:{1}, width:{2}, height:{3})", MathFmt.F(x, format, formatProvider),
+            MathFmt.F(y, format, formatProvider), MathFmt.F(width, format, formatProvider), MathFmt.F(height, format, formatProvider));
+    }
+}
+
+public class RectOffset
+{
+    public RectOffset() { }
+    public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
+
+    public int left { get; set; }
+    public int right { get; set; }
+    public int top { get; set; }
+    public int bottom { get; set; }
+    public int horizontal => left + right;
+    public int vertical => top + bottom;
+
+    public Rect Add(Rect rect) => new Rect(rect.x - left, rect.y - top, rect.width + left + right, rect.height + top + bottom);
+    public Rect Remove(Rect rect) => new Rect(rect.x + left, rect.y + top, rect.width - left - right, rect.height - top - bottom);
+    public override string ToString() =>
+        string.Format(CultureInfo.InvariantCulture, "RectOffset (l:{0} r:{1} t:{2} b:{3})", left, right, top, bottom);
+}
+
+public static class Mathf
+{
+    public const float PI = (float)Math.PI;
+    public const float Infinity = float.PositiveInfinity;
+    public const float NegativeInfinity = float.NegativeInfinity;
+    public const float Deg2Rad = PI * 2f / 360f;
+    public const float Rad2Deg = 1f / Deg2Rad;
+    public static readonly float Epsilon = float.Epsilon;
+
+    public static float Sin(float f) => (float)Math.Sin(f);
+    public static float Cos(float f) => (float)Math.Cos(f);
+    public static float Tan(float f) => (float)Math.Tan(f);
+    public static float Asin(float f) => (float)Math.Asin(f);
+    public static float Acos(float f) => (float)Math.Acos(f);
+    public static float Atan(float f) => (float)Math.Atan(f);
+    public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
+    public static float Sqrt(float f) => (float)Math.Sqrt(f);
+    public static float Pow(float f, float p) => (float)Math.Pow(f, p);
+    public static float Exp(float power) => (float)Math.Exp(power);
+    public static float Log(float f, float p) => (float)Math.Log(f, p);
+    public static float Log(float f) => (float)Math.Log(f);
+    public static float Log10(float f) => (float)Math.Log10(f);
+
+    public static float Abs(float f) => Math.Abs(f);
+    public static int Abs(int value) => Math.Abs(value);
+    public static float Min(float a, float b) => a < b ? a : b;
+    public static int Min(int a, int b) => a < b ? a : b;
+    public static float Min(params float[] values)
+    {
+        if (values == null || values.Length == 0) return 0f;
+        float m = values[0]; for (int i = 1; i < values.Length; i++) if (values[i] < m) m = values[i];
+        return m;
+    }
+    public static int Min(params int[] values)
+    {
+        if (values == null || values.Length == 0) return 0;
+        int m = values[0]; for (int i = 1; i < values.Length; i++) if (values[i] < m) m = values[i];
+        return m;
+    }
+    public static float Max(float a, float b) => a > b ? a : b;
+    public static int Max(int a, int b) => a > b ? a : b;
+    public static float Max(params float[] values)
+    {
+        if (values == null || values.Length == 0) return 0f;
+        float m = values[0]; for (int i = 1; i < values.Length; i++) if (values[i] > m) m = values[i];
+        return m;
+    }
+    public static int Max(params int[] values)
+    {
+        if (values == null || values.Length == 0) return 0;
+        int m = values[0]; for (int i = 1; i < values.Length; i++) if (values[i] > m) m = values[i];
+        return m;
+    }
+
+    // Round and RoundToInt round halves to even, as the engine does.
+    public static float Floor(float f) => (float)Math.Floor(f);
+    public static float Ceil(float f) => (float)Math.Ceiling(f);
+    public static float Round(float f) => (float)Math.Round(f);
+    public static int FloorToInt(float f) => (int)Math.Floor(f);
+    public static int CeilToInt(float f) => (int)Math.Ceiling(f);
+    public static int RoundToInt(float f) => (int)Math.Round(f);
+    public static float Sign(float f) => f >= 0f ? 1f : -1f;
+
+    public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
+    public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
+    public static float Clamp01(float value) => value < 0f ? 0f : value > 1f ? 1f : value;
+    public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
+    public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
+    public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
+    public static float LerpAngle(float a, float b, float t) => a + DeltaAngle(a, b) * Clamp01(t);
+    public static float MoveTowards(float current, float target, float maxDelta) =>
+        Math.Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
+    public static float MoveTowardsAngle(float current, float target, float maxDelta)
+    {
+        float d = DeltaAngle(current, target);
+        return -maxDelta < d && d < maxDelta ? target : MoveTowards(current, current + d, maxDelta);
+    }
+    public static float SmoothStep(float from, float to, float t)
+    {
+        t = Clamp01(t);
+        t = -2f * t * t * t + 3f * t * t;
+        return to * t + from * (1f - t);
+    }
+    public static bool Approximately(float a, float b) =>
+        Math.Abs(b - a) < Math.Max(1E-06f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
+    public static float Repeat(float t, float length) => Clamp(t - (float)Math.Floor(t / length) * length, 0f, length);
+    public static float PingPong(float t, float length) { t = Repeat(t, length * 2f); return length - Math.Abs(t - length); }
+    public static float DeltaAngle(float current, float target)
+    {
+        float d = Repeat(target - current, 360f);
+        return d > 180f ? d - 360f : d;
+    }
+    public static bool IsPowerOfTwo(int value) => value > 0 && (value & (value - 1)) == 0;
+    public static int NextPowerOfTwo(int value)
+    {
+        if (value <= 0) return 0;
+        value--; value |= value >> 1; value |= value >> 2; value |= value >> 4; value |= value >> 8; value |= value >> 16;
+        return value + 1;
+    }
+
+    // Gradient noise (Perlin's improved noise, 2D) over a fixed shuffled lattice, scaled into 0..1.
+    static readonly int[] perm = BuildPermutation();
+    static int[] BuildPermutation()
+    {
+        var p = new int[256];
+        for (int i = 0; i < 256; i++) p[i] = i;
+        uint s = 0x2545F491u;
+        for (int i = 255; i > 0; i--)
+        {
+            s = s * 1664525u + 1013904223u;
+            int j = (int)((s >> 8) % (uint)(i + 1));
+            (p[i], p[j]) = (p[j], p[i]);
+        }
+        var q = new int[512];
+        for (int i = 0; i < 512; i++) q[i] = p[i & 255];
+        return q;
+    }
+    static double Fade(double t) => t * t * t * (t * (t * 6 - 15) + 10);
+    static double Grad(int hash, double x, double y)
+    {
+        const double d = 0.70710678118654752;
+        switch (hash & 7)
+        {
+            case 0: return x;
+            case 1: return -x;
+            case 2: return y;
+            case 3: return -y;
+            case 4: return (x + y) * d;
+            case 5: return (x - y) * d;
+            case 6: return (-x + y) * d;
+            default: return (-x - y) * d;
+        }
+    }
+    public static float PerlinNoise(float x, float y)
+    {
+        double fx = Math.Floor(x), fy = Math.Floor(y);
+        int X = (int)((long)fx & 255), Y = (int)((long)fy & 255);
+        double xf = x - fx, yf = y - fy, u = Fade(xf), v = Fade(yf);
+        int aa = perm[perm[X] + Y], ab = perm[perm[X] + Y + 1], ba = perm[perm[X + 1] + Y], bb = perm[perm[X + 1] + Y + 1];
+        double x1 = Grad(aa, xf, yf) + u * (Grad(ba, xf - 1, yf) - Grad(aa, xf, yf));
+        double x2 = Grad(ab, xf, yf - 1) + u * (Grad(bb, xf - 1, yf - 1) - Grad(ab, xf, yf - 1));
+        double n = x1 + v * (x2 - x1); // within about -0.71..0.71
+        return Clamp01((float)(0.5 + n * 0.70710678));
+    }
+}
