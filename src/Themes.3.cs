@@ -203,12 +203,12 @@ namespace ExtraShopItems
                 // toward -z and the one at -Inner toward +z.
                 Web(b, Inner, -1f, silk);
                 Web(b, -Inner, 1f, silk);
-                // Webs beside the dividers are added only when Amount is above 1. They sit 0.025
-                // outside each divider and open away from it.
-                if (look.Amount > 1f)
+                // Webs beside the first and last divider are added only when Amount is above 1 and
+                // the layout has dividers. They sit 0.025 outside the divider and open away from it.
+                if (look.Amount > 1f && Dividers.Length > 0)
                 {
                     Web(b, Dividers[0] - 0.025f, -1f, silk);
-                    Web(b, Dividers[1] + 0.025f, 1f, silk);
+                    Web(b, Dividers[Dividers.Length - 1] + 0.025f, 1f, silk);
                 }
             }
         }

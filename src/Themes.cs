@@ -72,9 +72,9 @@ internal static partial class Themes
     {
         // The date is read once, so the unlock check and the fallback both use the same instant.
         DateTime now = DateTime.Now;
-        // Choosing Classic never forces it and always falls through to the date; a locked choice
-        // does the same.
-        if (chosen != ShelfTheme.Classic && IsOpen(chosen, now, out _)) return chosen;
+        // Auto never forces a theme and always falls through to the date; a locked choice does
+        // the same.
+        if (chosen != ShelfTheme.Auto && IsOpen(chosen, now, out _)) return chosen;
         return ByDate(now);
     }
 
