@@ -19,8 +19,8 @@ using UnityEngine;
 internal static class Program
 {
     private const string Help =
-        "commands: frames N | shop | leave | host | client VALUE | room | key NAME | click X Y |\n" +
-        "          drag X1 Y1 X2 Y2 | type TEXT | screen | quit";
+        "commands: frames N | shop | leave | host | client VALUE | room | shelves | key NAME |\n" +
+        "          click X Y | drag X1 Y1 X2 Y2 | type TEXT | screen | quit";
 
     private static int Main(string[] args)
     {
@@ -67,6 +67,10 @@ internal static class Program
                 PhotonNetwork.CreateRoom("ESI room");
                 PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { { "ESI.shelves", line.Trim().Substring(7).Trim() } });
                 PhotonNetwork.IsMasterClient = false;
+                break;
+            case "shelves":
+                foreach (Shelf s in ShelfYard.Live.Where(s => s != null))
+                    Console.WriteLine(s.SpotId + " " + s.Layout.Code + " at " + s.transform.position.ToString("0.###") + " yaw " + s.transform.eulerAngles.y.ToString("0.#", CultureInfo.InvariantCulture) + ", " + s.Theme);
                 break;
             case "room":
                 if (PhotonNetwork.CurrentRoom == null) Console.WriteLine("(offline)");

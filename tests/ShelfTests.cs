@@ -42,5 +42,35 @@ namespace ExtraShopItems.Tests
             Assert.Equal(ShelfTheme.Halloween, shelf.Theme);
             Assert.NotNull(shelf.transform.Find("ESI Look"));
         }
+    
+        [Fact]
+        public void BakedColoursReachTheMaterialThroughTheUvsAndEmptyLayersStayEmpty()
+        {
+            var b = new Baker();
+            var red = new Color(1f, 0f, 0f);
+            var blue = new Color(0f, 0.2f, 1f);
+            b.Box(Layer.Solid, red, Vector3.zero, new Vector3(1f, 2f, 0.5f));
+            b.Cyl(Layer.Solid, blue, new Vector3(0f, 2f, 0f), 0.4f, 1f);
+            b.Ball(Layer.Glow, red, new Vector3(1f, 0f, 0f), 0.3f);
+            var owned = new List<Object>();
+            var mats = new Material[5];
+            var look = new GameObject("look").transform;
+            b.Bake(look, new ShelfLook(), owned, mats);
+
+            Assert.NotNull(mats[(int)Layer.Solid]);
+            Assert.NotNull(mats[(int)Layer.Glow]);
+            Assert.Null(mats[(int)Layer.Shiny]);
+            var sheet = (Texture2D)mats[0].mainTexture;
+            Assert.Equal(FilterMode.Point, sheet.filterMode);
+            Mesh solid = look.GetComponentsInChildren<MeshRenderer>().Single(r => r.sharedMaterial == mats[0]).GetComponent<MeshFilter>().sharedMesh;
+            var colours = solid.uv.Select(uv => (Color32)sheet.GetPixel((int)(uv.x * sheet.width), (int)(uv.y * sheet.height))).ToList();
+            Assert.Contains((Color32)red, colours);
+            Assert.Contains((Color32)blue, colours);
+            Assert.Equal(2, colours.Distinct().Count());
+            int top = solid.vertices.Select((v, i) => (v, i)).OrderByDescending(p => p.v.y).First().i;
+            Assert.Equal((Color32)blue, colours[top]);
+            Assert.Contains(sheet, owned);
+            Assert.Equal(solid.vertexCount, solid.uv.Length);
+        }
     }
 }
