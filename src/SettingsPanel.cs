@@ -663,8 +663,8 @@ namespace ExtraShopItems
             _saveAt = -1;
             try
             {
-                // Only the plugin's own config file is saved here.
-                if (ShopItemsPlugin.Self != null) ShopItemsPlugin.Self.Config.Save();
+                // Both files are saved: the plugin's main file and the panel file (Settings.Hidden).
+                if (ShopItemsPlugin.Self != null) { ShopItemsPlugin.Self.Config.Save(); P.PanelKey.ConfigFile.Save(); }
             }
             catch (Exception e)
             {
@@ -1506,8 +1506,8 @@ namespace ExtraShopItems
         private int ResetAll()
         {
             int n = 0;
-            // Walks every entry of the plugin's config file, not only those shown on a page.
-            foreach (var kv in ShopItemsPlugin.Self.Config)
+            // Walks every entry of both files, the main one and the panel's, not only those shown on a page.
+            foreach (var kv in System.Linq.Enumerable.Concat(ShopItemsPlugin.Self.Config, P.PanelKey.ConfigFile))
             {
                 var e = kv.Value;
                 if (e == null || e == P.PanelKey || e == P.PanelX || e == P.PanelY || e == P.PanelW

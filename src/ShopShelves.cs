@@ -93,10 +93,9 @@ namespace ExtraShopItems
                 {
                     ShelfYard.Place(plan, look, true, Plans.Count);
                     Plans.Add(plan);
-                    // The column count is the number of layout characters before a '@' that is not
-                    // first, or else the full length; "UW@x" gives 2. A Clear of 1 or 2 adds a
-                    // back-room or fixed-place note.
-                    LastSpots.Add(plan.Id + " (" + (plan.Layout.IndexOf('@') > 0 ? plan.Layout.IndexOf('@') : plan.Layout.Length) + " columns, " + ShelfFrame.WidthOf(plan.Layout).ToString("0.00") + " m" + (plan.Clear == 1 ? ", back room" : plan.Clear == 2 ? ", fixed place" : "") + ")");
+                    // The column count is the layout's columns; "UW@4.0h1.40" gives 2. A Clear of 1
+                    // or 2 adds a back-room or fixed-place note.
+                    LastSpots.Add(plan.Id + " (" + ShelfFrame.Layout(plan.Layout).Columns.Count + " columns, " + ShelfFrame.WidthOf(plan.Layout).ToString("0.00") + " m" + (plan.Clear == 1 ? ", back room" : plan.Clear == 2 ? ", fixed place" : "") + ")");
                 }
             }
 
