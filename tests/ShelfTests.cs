@@ -41,6 +41,7 @@ namespace ExtraShopItems.Tests
             Assert.All(first, o => Assert.True(o == null));
             Assert.Equal(ShelfTheme.Halloween, shelf.Theme);
             Assert.NotNull(shelf.transform.Find("ESI Look"));
+            Object.DestroyImmediate(parent.gameObject);
         }
     
         [Fact]
@@ -71,6 +72,7 @@ namespace ExtraShopItems.Tests
             Assert.Equal((Color32)blue, colours[top]);
             Assert.Contains(sheet, owned);
             Assert.Equal(solid.vertexCount, solid.uv.Length);
+            Object.DestroyImmediate(look.gameObject);
         }
     }
 }
