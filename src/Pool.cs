@@ -32,9 +32,9 @@ namespace ExtraShopItems
         /// <summary>
         /// These are filled once by Remember, from the first ShopManager it sees.
         /// </summary>
-        private static int _items, _upgrades, _health;
+        private static int _items, _upgrades, _health, _crystals;
 
-        /// <summary>Puts back the game's own three amounts.</summary>
+        /// <summary>Puts back the game's own four amounts.</summary>
         internal static void GameAmounts(ShopManager s)
         {
             // Remember has to run first; otherwise, on the very first call, the fields would still
@@ -43,6 +43,7 @@ namespace ExtraShopItems
             s.itemSpawnTargetAmount = _items;
             s.itemUpgradesAmount = _upgrades;
             s.itemHealthPacksAmount = _health;
+            s.itemConsumablesAmount = _crystals;
         }
 
         private static void Remember(ShopManager s)
@@ -55,6 +56,7 @@ namespace ExtraShopItems
                 _items = s.itemSpawnTargetAmount;
                 _upgrades = s.itemUpgradesAmount;
                 _health = s.itemHealthPacksAmount;
+                _crystals = s.itemConsumablesAmount;
             }
         }
 
