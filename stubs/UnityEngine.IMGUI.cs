@@ -977,7 +977,6 @@ namespace UnityEngine
             public int ScrollId;
             public Rect View;
             public Vector2 Pos;
-            public float ContentW;
         }
 
         internal sealed class ScrollState { public float ContentH = -1f; public Vector2 Pos; public bool Apply; }

@@ -213,7 +213,6 @@ namespace UnityEngine.InputSystem.Controls
         internal bool pressed, down, up;
         public bool isPressed => pressed;
         public bool wasPressedThisFrame => down;
-        public bool wasReleasedThisFrame => up;
     }
 
     public class KeyControl : ButtonControl

@@ -35,8 +35,6 @@ public struct Vector2 : IEquatable<Vector2>, IFormattable
     public static Vector2 down => new Vector2(0f, -1f);
     public static Vector2 left => new Vector2(-1f, 0f);
     public static Vector2 right => new Vector2(1f, 0f);
-    public static Vector2 positiveInfinity => new Vector2(float.PositiveInfinity, float.PositiveInfinity);
-    public static Vector2 negativeInfinity => new Vector2(float.NegativeInfinity, float.NegativeInfinity);
 
     public float magnitude => (float)Math.Sqrt(x * x + y * y);
     public float sqrMagnitude => x * x + y * y;
@@ -49,24 +47,14 @@ public struct Vector2 : IEquatable<Vector2>, IFormattable
     public static Vector2 Lerp(Vector2 a, Vector2 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
     public static Vector2 LerpUnclamped(Vector2 a, Vector2 b, float t) => new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t);
     public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-    public static Vector2 ClampMagnitude(Vector2 vector, float maxLength) =>
-        vector.sqrMagnitude > maxLength * maxLength ? vector.normalized * maxLength : vector;
     public static Vector2 Min(Vector2 a, Vector2 b) => new Vector2(Math.Min(a.x, b.x), Math.Min(a.y, b.y));
     public static Vector2 Max(Vector2 a, Vector2 b) => new Vector2(Math.Max(a.x, b.x), Math.Max(a.y, b.y));
-    public static Vector2 Perpendicular(Vector2 d) => new Vector2(-d.y, d.x);
-    public static Vector2 Reflect(Vector2 d, Vector2 n) => d - 2f * Dot(n, d) * n;
-    public static Vector2 MoveTowards(Vector2 current, Vector2 target, float maxDistanceDelta)
-    {
-        Vector2 d = target - current; float m = d.magnitude;
-        return m <= maxDistanceDelta || m == 0f ? target : current + d / m * maxDistanceDelta;
-    }
     public static float Angle(Vector2 from, Vector2 to)
     {
         float den = (float)Math.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
         if (den < kEpsilonNormalSqrt) return 0f;
         return (float)Math.Acos(Mathf.Clamp(Dot(from, to) / den, -1f, 1f)) * Mathf.Rad2Deg;
     }
-    public static float SignedAngle(Vector2 from, Vector2 to) => Angle(from, to) * Mathf.Sign(from.x * to.y - from.y * to.x);
 
     public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
@@ -127,8 +115,6 @@ public struct Vector3 : IEquatable<Vector3>, IFormattable
     public static Vector3 right => new Vector3(1f, 0f, 0f);
     public static Vector3 forward => new Vector3(0f, 0f, 1f);
     public static Vector3 back => new Vector3(0f, 0f, -1f);
-    public static Vector3 positiveInfinity => new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity);
-    public static Vector3 negativeInfinity => new Vector3(float.NegativeInfinity, float.NegativeInfinity, float.NegativeInfinity);
 
     public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
     public float sqrMagnitude => x * x + y * y + z * z;
@@ -137,8 +123,6 @@ public struct Vector3 : IEquatable<Vector3>, IFormattable
     public void Scale(Vector3 scale) { x *= scale.x; y *= scale.y; z *= scale.z; }
 
     public static Vector3 Normalize(Vector3 value) { float m = value.magnitude; return m > kEpsilon ? value / m : zero; }
-    public static float Magnitude(Vector3 v) => v.magnitude;
-    public static float SqrMagnitude(Vector3 v) => v.sqrMagnitude;
     public static float Dot(Vector3 lhs, Vector3 rhs) => lhs.x * rhs.x + lhs.y * rhs.y + lhs.z * rhs.z;
     public static Vector3 Cross(Vector3 lhs, Vector3 rhs) =>
         new Vector3(lhs.y * rhs.z - lhs.z * rhs.y, lhs.z * rhs.x - lhs.x * rhs.z, lhs.x * rhs.y - lhs.y * rhs.x);
@@ -147,26 +131,8 @@ public struct Vector3 : IEquatable<Vector3>, IFormattable
     public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) =>
         new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
     public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-    public static Vector3 ClampMagnitude(Vector3 vector, float maxLength) =>
-        vector.sqrMagnitude > maxLength * maxLength ? vector.normalized * maxLength : vector;
     public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
     public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
-    public static Vector3 Project(Vector3 vector, Vector3 onNormal)
-    {
-        float sq = Dot(onNormal, onNormal);
-        return sq < Mathf.Epsilon ? zero : onNormal * (Dot(vector, onNormal) / sq);
-    }
-    public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal)
-    {
-        float sq = Dot(planeNormal, planeNormal);
-        return sq < Mathf.Epsilon ? vector : vector - planeNormal * (Dot(vector, planeNormal) / sq);
-    }
-    public static Vector3 Reflect(Vector3 inDirection, Vector3 inNormal) => inDirection - 2f * Dot(inNormal, inDirection) * inNormal;
-    public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta)
-    {
-        Vector3 d = target - current; float m = d.magnitude;
-        return m <= maxDistanceDelta || m == 0f ? target : current + d / m * maxDistanceDelta;
-    }
     public static float Angle(Vector3 from, Vector3 to)
     {
         float den = (float)Math.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
@@ -342,13 +308,6 @@ public struct Quaternion : IEquatable<Quaternion>, IFormattable
         return (float)d;
     }
 
-    public static Quaternion AngleAxis(float angle, Vector3 axis)
-    {
-        Vector3 n = axis.normalized;
-        if (n.sqrMagnitude == 0f) return identity;
-        double h = angle * Math.PI / 360.0; float s = (float)Math.Sin(h);
-        return new Quaternion(n.x * s, n.y * s, n.z * s, (float)Math.Cos(h));
-    }
 
     public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
     public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
@@ -426,30 +385,11 @@ public struct Quaternion : IEquatable<Quaternion>, IFormattable
     public Quaternion normalized => Normalize(this);
     public void Normalize() { this = Normalize(this); }
 
-    public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
-    public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
-    {
-        double d = Dot(a, b);
-        if (d < 0) { b = new Quaternion(-b.x, -b.y, -b.z, -b.w); d = -d; }
-        double wa, wb;
-        if (d > 0.9995) { wa = 1 - t; wb = t; }
-        else
-        {
-            double th = Math.Acos(Math.Min(d, 1.0)), st = Math.Sin(th);
-            wa = Math.Sin((1 - t) * th) / st; wb = Math.Sin(t * th) / st;
-        }
-        return Normalize(new Quaternion((float)(wa * a.x + wb * b.x), (float)(wa * a.y + wb * b.y), (float)(wa * a.z + wb * b.z), (float)(wa * a.w + wb * b.w)));
-    }
     public static Quaternion Lerp(Quaternion a, Quaternion b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
     public static Quaternion LerpUnclamped(Quaternion a, Quaternion b, float t)
     {
         float s = Dot(a, b) < 0f ? -1f : 1f;
         return Normalize(new Quaternion(a.x + (s * b.x - a.x) * t, a.y + (s * b.y - a.y) * t, a.z + (s * b.z - a.z) * t, a.w + (s * b.w - a.w) * t));
-    }
-    public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta)
-    {
-        float angle = Angle(from, to);
-        return angle == 0f ? to : SlerpUnclamped(from, to, Math.Min(1f, maxDegreesDelta / angle));
     }
 
     public static Quaternion operator *(Quaternion lhs, Quaternion rhs) => new Quaternion(
@@ -526,12 +466,8 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>, IFormattable
 
     public static Matrix4x4 zero => new Matrix4x4();
     public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
-    public bool isIdentity => this == identity;
 
     public Vector4 GetColumn(int index) => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
-    public Vector4 GetRow(int index) => new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
-    public void SetColumn(int index, Vector4 column) { for (int r = 0; r < 4; r++) this[r, index] = column[r]; }
-    public void SetRow(int index, Vector4 row) { for (int c = 0; c < 4; c++) this[index, c] = row[c]; }
 
     public static Matrix4x4 operator *(Matrix4x4 lhs, Matrix4x4 rhs)
     {
@@ -551,41 +487,22 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>, IFormattable
         lhs.GetColumn(2) == rhs.GetColumn(2) && lhs.GetColumn(3) == rhs.GetColumn(3);
     public static bool operator !=(Matrix4x4 lhs, Matrix4x4 rhs) => !(lhs == rhs);
 
-    public Vector3 MultiplyPoint(Vector3 p)
-    {
-        Vector4 v = this * new Vector4(p.x, p.y, p.z, 1f);
-        float inv = 1f / v.w;
-        return new Vector3(v.x * inv, v.y * inv, v.z * inv);
-    }
     public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
         m00 * p.x + m01 * p.y + m02 * p.z + m03,
         m10 * p.x + m11 * p.y + m12 * p.z + m13,
         m20 * p.x + m21 * p.y + m22 * p.z + m23);
-    public Vector3 MultiplyVector(Vector3 v) => new Vector3(
-        m00 * v.x + m01 * v.y + m02 * v.z,
-        m10 * v.x + m11 * v.y + m12 * v.z,
-        m20 * v.x + m21 * v.y + m22 * v.z);
 
     public static Matrix4x4 Scale(Vector3 vector) => new Matrix4x4 { m00 = vector.x, m11 = vector.y, m22 = vector.z, m33 = 1f };
     public static Matrix4x4 Translate(Vector3 vector)
     {
         var m = identity; m.m03 = vector.x; m.m13 = vector.y; m.m23 = vector.z; return m;
     }
-    public static Matrix4x4 Rotate(Quaternion q) => TRS(Vector3.zero, q, Vector3.one);
-    public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
-    {
-        Vector3 cx = q * new Vector3(s.x, 0f, 0f), cy = q * new Vector3(0f, s.y, 0f), cz = q * new Vector3(0f, 0f, s.z);
-        return new Matrix4x4(new Vector4(cx.x, cx.y, cx.z, 0f), new Vector4(cy.x, cy.y, cy.z, 0f),
-            new Vector4(cz.x, cz.y, cz.z, 0f), new Vector4(pos.x, pos.y, pos.z, 1f));
-    }
-    public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) { this = TRS(pos, q, s); }
 
     public Matrix4x4 transpose
     {
         get { var t = new Matrix4x4(); for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) t[r, c] = this[c, r]; return t; }
     }
     public Matrix4x4 inverse => Inverse(this);
-    public float determinant => Determinant(this);
     public Quaternion rotation
     {
         get
@@ -596,7 +513,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>, IFormattable
     }
     public Vector3 lossyScale => new Vector3(new Vector3(m00, m10, m20).magnitude, new Vector3(m01, m11, m21).magnitude, new Vector3(m02, m12, m22).magnitude);
 
-    public static float Determinant(Matrix4x4 m) { Eliminate(m, out double det); return (float)det; }
     public static Matrix4x4 Inverse(Matrix4x4 m) { var inv = Eliminate(m, out double det); return det == 0 ? zero : inv; }
 
     // Gauss-Jordan with partial pivoting, in doubles: the inverse and the determinant.
@@ -675,13 +591,9 @@ public struct Color : IEquatable<Color>, IFormattable
     public static Color green => new Color(0f, 1f, 0f, 1f);
     public static Color blue => new Color(0f, 0f, 1f, 1f);
     public static Color yellow => new Color(1f, 0.921568632f, 0.0156862754f, 1f);
-    public static Color cyan => new Color(0f, 1f, 1f, 1f);
-    public static Color magenta => new Color(1f, 0f, 1f, 1f);
     public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
     public static Color grey => gray;
 
-    public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
-    public float maxColorComponent => Math.Max(Math.Max(r, g), b);
 
     public static Color Lerp(Color a, Color b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
     public static Color LerpUnclamped(Color a, Color b, float t) =>
@@ -767,21 +679,12 @@ public struct Bounds : IEquatable<Bounds>, IFormattable
     public void SetMinMax(Vector3 min, Vector3 max) { m_Extents = (max - min) * 0.5f; m_Center = min + m_Extents; }
     public void Encapsulate(Vector3 point) { SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point)); }
     public void Encapsulate(Bounds bounds) { Encapsulate(bounds.center - bounds.extents); Encapsulate(bounds.center + bounds.extents); }
-    public void Expand(float amount) { amount *= 0.5f; m_Extents += new Vector3(amount, amount, amount); }
-    public void Expand(Vector3 amount) { m_Extents += amount * 0.5f; }
 
     public bool Contains(Vector3 point)
     {
         Vector3 lo = min, hi = max;
         return point.x >= lo.x && point.x <= hi.x && point.y >= lo.y && point.y <= hi.y && point.z >= lo.z && point.z <= hi.z;
     }
-    public bool Intersects(Bounds bounds)
-    {
-        Vector3 lo = min, hi = max, olo = bounds.min, ohi = bounds.max;
-        return lo.x <= ohi.x && hi.x >= olo.x && lo.y <= ohi.y && hi.y >= olo.y && lo.z <= ohi.z && hi.z >= olo.z;
-    }
-    public Vector3 ClosestPoint(Vector3 point) => Vector3.Min(Vector3.Max(point, min), max);
-    public float SqrDistance(Vector3 point) => (ClosestPoint(point) - point).sqrMagnitude;
 
     public static bool operator ==(Bounds lhs, Bounds rhs) => lhs.center == rhs.center && lhs.extents == rhs.extents;
     public static bool operator !=(Bounds lhs, Bounds rhs) => !(lhs == rhs);
@@ -807,7 +710,6 @@ public struct Rect : IEquatable<Rect>, IFormattable
     public Rect(Rect source) : this(source.m_XMin, source.m_YMin, source.m_Width, source.m_Height) { }
 
     public static Rect zero => new Rect(0f, 0f, 0f, 0f);
-    public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
     public void Set(float x, float y, float width, float height) { m_XMin = x; m_YMin = y; m_Width = width; m_Height = height; }
 
     public float x { get => m_XMin; set => m_XMin = value; }
@@ -869,7 +771,6 @@ public class RectOffset
 public static class Mathf
 {
     public const float PI = (float)Math.PI;
-    public const float Infinity = float.PositiveInfinity;
     public const float NegativeInfinity = float.NegativeInfinity;
     public const float Deg2Rad = PI * 2f / 360f;
     public const float Rad2Deg = 1f / Deg2Rad;
@@ -877,17 +778,12 @@ public static class Mathf
 
     public static float Sin(float f) => (float)Math.Sin(f);
     public static float Cos(float f) => (float)Math.Cos(f);
-    public static float Tan(float f) => (float)Math.Tan(f);
-    public static float Asin(float f) => (float)Math.Asin(f);
     public static float Acos(float f) => (float)Math.Acos(f);
-    public static float Atan(float f) => (float)Math.Atan(f);
     public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
     public static float Sqrt(float f) => (float)Math.Sqrt(f);
-    public static float Pow(float f, float p) => (float)Math.Pow(f, p);
     public static float Exp(float power) => (float)Math.Exp(power);
     public static float Log(float f, float p) => (float)Math.Log(f, p);
     public static float Log(float f) => (float)Math.Log(f);
-    public static float Log10(float f) => (float)Math.Log10(f);
 
     public static float Abs(float f) => Math.Abs(f);
     public static int Abs(int value) => Math.Abs(value);
@@ -922,7 +818,6 @@ public static class Mathf
 
     // Round and RoundToInt round halves to even, as the engine does.
     public static float Floor(float f) => (float)Math.Floor(f);
-    public static float Ceil(float f) => (float)Math.Ceiling(f);
     public static float Round(float f) => (float)Math.Round(f);
     public static int FloorToInt(float f) => (int)Math.Floor(f);
     public static int CeilToInt(float f) => (int)Math.Ceiling(f);
@@ -934,15 +829,6 @@ public static class Mathf
     public static float Clamp01(float value) => value < 0f ? 0f : value > 1f ? 1f : value;
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
-    public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
-    public static float LerpAngle(float a, float b, float t) => a + DeltaAngle(a, b) * Clamp01(t);
-    public static float MoveTowards(float current, float target, float maxDelta) =>
-        Math.Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
-    public static float MoveTowardsAngle(float current, float target, float maxDelta)
-    {
-        float d = DeltaAngle(current, target);
-        return -maxDelta < d && d < maxDelta ? target : MoveTowards(current, current + d, maxDelta);
-    }
     public static float SmoothStep(float from, float to, float t)
     {
         t = Clamp01(t);
@@ -952,18 +838,10 @@ public static class Mathf
     public static bool Approximately(float a, float b) =>
         Math.Abs(b - a) < Math.Max(1E-06f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
     public static float Repeat(float t, float length) => Clamp(t - (float)Math.Floor(t / length) * length, 0f, length);
-    public static float PingPong(float t, float length) { t = Repeat(t, length * 2f); return length - Math.Abs(t - length); }
     public static float DeltaAngle(float current, float target)
     {
         float d = Repeat(target - current, 360f);
         return d > 180f ? d - 360f : d;
-    }
-    public static bool IsPowerOfTwo(int value) => value > 0 && (value & (value - 1)) == 0;
-    public static int NextPowerOfTwo(int value)
-    {
-        if (value <= 0) return 0;
-        value--; value |= value >> 1; value |= value >> 2; value |= value >> 4; value |= value >> 8; value |= value >> 16;
-        return value + 1;
     }
 
     // Gradient noise (Perlin's improved noise, 2D) over a fixed shuffled lattice, scaled into 0..1.

@@ -174,11 +174,8 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = Vector3.one;
         public Transform parent { get { return _parent; } set { SetParent(value, true); } }
         public Transform root { get { return _parent == null ? this : _parent.root; } }
-        public int childCount { get { return Children.Count; } }
-        public Transform GetChild(int index) { return Children[index]; }
         public IEnumerator GetEnumerator() { return Children.ToList().GetEnumerator(); }
         public Transform Find(string n) { return Children.FirstOrDefault(c => c.name == n); }
-        public bool IsChildOf(Transform p) { for (Transform t = this; t != null; t = t._parent) if (t == p) return true; return false; }
 
         public Vector3 position
         {
@@ -191,7 +188,6 @@ namespace UnityEngine
             set { localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value; }
         }
         public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value.x, value.y, value.z); } }
-        public Vector3 localEulerAngles { get { return localRotation.eulerAngles; } set { localRotation = Quaternion.Euler(value.x, value.y, value.z); } }
         public Vector3 lossyScale { get { return _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale); } }
         public Vector3 forward { get { return rotation * Vector3.forward; } }
         public Vector3 right { get { return rotation * Vector3.right; } }
@@ -210,8 +206,6 @@ namespace UnityEngine
             Vector3 s = localScale;
             return new Vector3(s.x != 0f ? v.x / s.x : 0f, s.y != 0f ? v.y / s.y : 0f, s.z != 0f ? v.z / s.z : 0f);
         }
-        public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
-        public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
 
         public void SetParent(Transform p) { SetParent(p, true); }
         public void SetParent(Transform p, bool worldPositionStays)
@@ -268,8 +262,6 @@ namespace UnityEngine
             if (!co.Done) World.Routines.Add(co);
             return co;
         }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Done = true; }
-        public void StopAllCoroutines() { foreach (Coroutine c in World.Routines) if (c.Owner == this) c.Done = true; }
     }
 
     /// <summary>The host's one call: it runs a frame.</summary>
@@ -303,7 +295,6 @@ namespace UnityEngine
 
     public static class Application
     {
-        public static bool isPlaying { get { return true; } }
         public static void Quit() { World.SendAll("OnApplicationQuit"); }
     }
 
@@ -437,16 +428,13 @@ namespace UnityEngine
         public static float deltaTime { get; private set; } = 1f / 60f;
         public static float unscaledTime { get { return time; } }
         public static float unscaledDeltaTime { get { return deltaTime; } }
-        public static float realtimeSinceStartup { get { return time; } }
-        public static float timeScale { get; set; } = 1f;
         internal static void Advance(float dt) { frameCount++; deltaTime = dt; time += dt; }
     }
 
     public static class Screen
     {
-        public static int width { get; private set; } = 1920;
-        public static int height { get; private set; } = 1080;
-        public static void SetResolution(int w, int h, bool fullscreen) { width = w; height = h; }
+        public static int width { get; } = 1920;
+        public static int height { get; } = 1080;
     }
 
     public static class Debug
@@ -486,7 +474,6 @@ namespace UnityEngine
         public static implicit operator int(LayerMask m) { return m.value; }
         public static implicit operator LayerMask(int v) { return new LayerMask { value = v }; }
         public static int NameToLayer(string layerName) { return Array.IndexOf(Names, layerName); }
-        public static string LayerToName(int layer) { return layer >= 0 && layer < 32 ? Names[layer] ?? "" : ""; }
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;
@@ -695,7 +682,6 @@ namespace UnityEngine
         }
         public Vector3[] normals { get; set; } = new Vector3[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
-        public Color32[] colors32 { get; set; } = new Color32[0];
         public int[] triangles
         {
             get { return (int[])_triangles.Clone(); }
@@ -715,7 +701,6 @@ namespace UnityEngine
         public void SetNormals(List<Vector3> inNormals) { normals = inNormals.ToArray(); }
         public void SetUVs(int channel, Vector2[] uvs) { if (channel == 0) uv = (Vector2[])uvs.Clone(); }
         public void SetUVs(int channel, List<Vector2> uvs) { SetUVs(channel, uvs.ToArray()); }
-        public void SetColors(List<Color32> inColors) { colors32 = inColors.ToArray(); }
         public void SetTriangles(List<int> tris, int submesh) { triangles = tris.ToArray(); }
         public void SetTriangles(int[] tris, int submesh) { triangles = tris; }
         public void RecalculateBounds()
@@ -725,7 +710,6 @@ namespace UnityEngine
             foreach (Vector3 v in _vertices) b.Encapsulate(v);
             bounds = b;
         }
-        public void RecalculateNormals() { normals = new Vector3[_vertices.Length]; }
         public void UploadMeshData(bool markNoLongerReadable) { }
     }
 
@@ -794,9 +778,7 @@ namespace UnityEngine
         public Texture GetTexture(string name) { return GetTexture(Shader.PropertyToID(name)); }
         public void EnableKeyword(string keyword) { Keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { Keywords.Remove(keyword); }
-        public bool IsKeywordEnabled(string keyword) { return Keywords.Contains(keyword); }
         public void SetOverrideTag(string tag, string val) { _tags[tag] = val; }
-        public string GetTag(string tag, bool searchFallbacks) { return _tags.TryGetValue(tag, out string v) ? v : ""; }
     }
 
     public class Texture : Object
@@ -841,10 +823,8 @@ namespace UnityEngine
             y = Mathf.Clamp(y, 0, height - 1);
             return _pixels[y * width + x];
         }
-        public Color GetPixelBilinear(float u, float v) { return GetPixel(Mathf.FloorToInt(u * width), Mathf.FloorToInt(v * height)); }
         public void SetPixels(Color[] colors) { Array.Copy(colors, _pixels, Math.Min(colors.Length, _pixels.Length)); }
         public void SetPixels32(Color32[] colors) { for (int i = 0; i < colors.Length && i < _pixels.Length; i++) _pixels[i] = colors[i]; }
-        public Color[] GetPixels() { return (Color[])_pixels.Clone(); }
         public Color32[] GetPixels32() { return _pixels.Select(c => (Color32)c).ToArray(); }
         public void Apply() { Applied++; }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { Applied++; }
