@@ -2273,6 +2273,8 @@ namespace ExtraShopItems
             // Step from the format: "0" gives 1, "0.0" gives 0.1, anything else 0.05.
             float step = fmt == "0" ? 1f : fmt == "0.0" ? 0.1f : 0.05f;
             float v = SliderRow(e, title, desc, e.Value, min, max, e.Value.ToString(fmt) + unit, dim, false);
+            // The entry's own value back (no drag, no typed number, no Reset) writes nothing.
+            if (v == e.Value) return;
             // Snapped to the step from min. Example: min 0.4, raw 0.63 gives 0.4 + round(4.6) ×
             // 0.05 = 0.65.
             v = Mathf.Clamp(min + Mathf.Round((v - min) / step) * step, min, max);

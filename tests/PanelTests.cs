@@ -127,6 +127,7 @@ namespace ExtraShopItems.Tests
             Scroll("Reset this page", -40);
             Click("Mod enabled");
             Click("This panel");
+            Assert.Equal(0.96f, P.PanelOpacity.Value);
             Rect size = InRow("Size", "1.00x");
             Drag(new Vector2(size.x - 10, size.center.y), new Vector2(0, size.center.y));
             Assert.Equal(0.75f, P.PanelScale.Value, 3);
@@ -138,6 +139,7 @@ namespace ExtraShopItems.Tests
             Click("Click again to confirm");
             Assert.True(P.Enabled.Value);
             Assert.Equal(1f, P.PanelScale.Value, 3);
+            Assert.Equal(0.96f, P.PanelOpacity.Value);
             Assert.False(P.WindowLocked.Value);
             Assert.False(P.CardsLocked.Value);
             Assert.Equal(KeyCode.F3, P.PanelKey.Value);
