@@ -1,7 +1,7 @@
 // Stands in for the BepInEx 5 mod loader (namespaces BepInEx, BepInEx.Configuration, BepInEx.Logging,
 // BepInEx.Bootstrap): a plain stand-in written from the callers in src/. It holds only what src/ calls
 // (see ../../shared/surface.txt) plus the few members the host's part needs to drive it:
-// Paths.SetRoot, the settable PluginInfo members, ManualLogSource.LogEvent / LogMessage / Log and the
+// Paths.SetRoot, the settable PluginInfo members, ManualLogSource.LogEvent / Log and the
 // LogLevel / LogEventArgs types. ConfigFile really reads and writes its .cfg file.
 using System;
 using System.Collections;
@@ -44,27 +44,11 @@ namespace BepInEx
         {
             BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>(false);
             if (metadata == null)
-                throw new InvalidOperationException("Can't create an instance of " + GetType().FullName +
-                                                    " because it doesn't have a BepInPlugin attribute.");
-
-            PluginInfo info;
-            if (metadata.GUID != null && Chainloader.PluginInfos.TryGetValue(metadata.GUID, out info) && info != null)
-            {
-                Info = info;
-                if (info.Metadata == null) info.Metadata = metadata;
-                info.Instance = this;
-            }
-            else
-            {
-                Info = new PluginInfo { Metadata = metadata, Instance = this };
-            }
+                throw new InvalidOperationException(GetType().FullName + " is not loadable: a plug-in class needs its BepInPlugin attribute.");
 
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), true, metadata);
         }
-
-        /// <summary>This plug-in's entry in Chainloader.PluginInfos (or a fresh one when the host added none).</summary>
-        public PluginInfo Info { get; }
 
         protected ManualLogSource Logger { get; }
 
@@ -83,7 +67,6 @@ namespace BepInEx
         /// <summary>Host: sets the BepInEx folder (made absolute; created when first written to).</summary>
         public static void SetRoot(string root)
         {
-            if (string.IsNullOrEmpty(root)) throw new ArgumentException("The root path is empty.", nameof(root));
             _root = Path.GetFullPath(root);
         }
     }
@@ -184,7 +167,6 @@ namespace BepInEx.Logging
         public void LogWarning(object data) { Log(LogLevel.Warning, data); }
         public void LogError(object data) { Log(LogLevel.Error, data); }
         public void LogDebug(object data) { Log(LogLevel.Debug, data); }
-        public void LogMessage(object data) { Log(LogLevel.Message, data); }
     }
 }
 
@@ -207,9 +189,9 @@ namespace BepInEx.Configuration
         {
             if (value == null) throw new ArgumentNullException(name);
             if (value != value.Trim())
-                throw new ArgumentException("Cannot use whitespace characters at start or end of section and key names", name);
+                throw new ArgumentException("\"" + value + "\" starts or ends with a blank, which the file would not keep", name);
             if (value.IndexOfAny(InvalidChars) >= 0)
-                throw new ArgumentException("Cannot use any of the following characters in section and key names: = \\n \\t \\ \" ' [ ]", name);
+                throw new ArgumentException("\"" + value + "\" holds a character that would break its line in the file", name);
         }
 
         public string Section { get; }
@@ -228,25 +210,20 @@ namespace BepInEx.Configuration
             unchecked { return (Section.GetHashCode() * 397) ^ Key.GetHashCode(); }
         }
 
-        public static bool operator ==(ConfigDefinition left, ConfigDefinition right) { return Equals(left, right); }
-        public static bool operator !=(ConfigDefinition left, ConfigDefinition right) { return !Equals(left, right); }
-
         public override string ToString() { return Section + "." + Key; }
     }
 
-    /// <summary>The text written above a setting, its accepted values and free tags.</summary>
+    /// <summary>The text written above a setting and its accepted values.</summary>
     public class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
             Description = description ?? throw new ArgumentNullException(nameof(description));
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
 
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
 
         internal static ConfigDescription Empty { get; } = new ConfigDescription("");
     }
@@ -259,7 +236,6 @@ namespace BepInEx.Configuration
         public Type ValueType { get; }
 
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         /// <summary>The comment line written above the setting in the file.</summary>
         public abstract string ToDescriptionString();
     }
@@ -272,7 +248,7 @@ namespace BepInEx.Configuration
             if (maxValue == null) throw new ArgumentNullException(nameof(maxValue));
             if (minValue == null) throw new ArgumentNullException(nameof(minValue));
             if (minValue.CompareTo(maxValue) >= 0)
-                throw new ArgumentException(nameof(minValue) + " has to be lower than " + nameof(maxValue));
+                throw new ArgumentException("a range of " + minValue + " to " + maxValue + " is empty: the least must come first");
             MinValue = minValue;
             MaxValue = maxValue;
         }
@@ -285,11 +261,6 @@ namespace BepInEx.Configuration
             if (MinValue.CompareTo(value) > 0) return MinValue;
             if (MaxValue.CompareTo(value) < 0) return MaxValue;
             return value;
-        }
-
-        public override bool IsValid(object value)
-        {
-            return MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
         }
 
         public override string ToDescriptionString()
@@ -310,8 +281,8 @@ namespace BepInEx.Configuration
             SettingType = settingType ?? throw new ArgumentNullException(nameof(settingType));
             Description = configDescription ?? ConfigDescription.Empty;
             if (Description.AcceptableValues != null && !SettingType.IsAssignableFrom(Description.AcceptableValues.ValueType))
-                throw new ArgumentException("AcceptableValues has a type (" + Description.AcceptableValues.ValueType.Name +
-                                            ") that is not the setting's type (" + SettingType.Name + ")");
+                throw new ArgumentException(Definition + " holds " + SettingType.Name + " values, but its range is of " +
+                                            Description.AcceptableValues.ValueType.Name);
             DefaultValue = defaultValue;
         }
 
@@ -339,8 +310,8 @@ namespace BepInEx.Configuration
             }
             catch (Exception e)
             {
-                ConfigFile.Log.LogWarning("Config value of setting \"" + Definition + "\" could not be parsed and will be ignored. Reason: " +
-                                          e.Message + "; Value: " + value);
+                ConfigFile.Log.LogWarning(Definition + ": \"" + value + "\" is no " + SettingType.Name + " (" + e.Message +
+                                          "); the value is left as it was");
                 return;
             }
             BoxedValue = parsed;
@@ -374,8 +345,6 @@ namespace BepInEx.Configuration
             else if (SettingType.IsEnum)
             {
                 writer.WriteLine("# Acceptable values: " + string.Join(", ", Enum.GetNames(SettingType)));
-                if (SettingType.IsDefined(typeof(FlagsAttribute), false))
-                    writer.WriteLine("# Multiple values can be set at the same time by separating them with , (e.g. Debug, Warning)");
             }
         }
 
@@ -476,7 +445,7 @@ namespace BepInEx.Configuration
         private ConfigEntry<T> Bind<T>(ConfigDefinition definition, T defaultValue, ConfigDescription configDescription)
         {
             if (!TomlText.CanConvert(typeof(T)))
-                throw new ArgumentException("Type " + typeof(T) + " is not supported by the config system.");
+                throw new ArgumentException(typeof(T) + " values cannot be written to a .cfg file.");
 
             lock (_ioLock)
             {
@@ -548,8 +517,8 @@ namespace BepInEx.Configuration
                     w.NewLine = "\n";
                     if (_owner != null)
                     {
-                        w.WriteLine("## Settings file was created by plugin " + _owner.Name + " v" + _owner.Version);
-                        w.WriteLine("## Plugin GUID: " + _owner.GUID);
+                        w.WriteLine("## " + _owner.Name + " " + _owner.Version + " keeps its settings here");
+                        w.WriteLine("## Plug-in id: " + _owner.GUID);
                         w.WriteLine();
                     }
                     foreach (string section in sections)

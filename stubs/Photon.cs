@@ -1,9 +1,8 @@
 // Stands in for Photon PUN 2 (namespaces ExitGames.Client.Photon, Photon.Realtime, Photon.Pun): a plain
 // stand-in written from the callers in src/. It holds only what src/ calls (see
 // ../../shared/surface.txt) plus the few members the host's part needs to play the roles: rooms live in
-// this process; PhotonNetwork.CreateRoom / JoinRoom / LeaveRoom / Disconnect and the settable
-// IsMasterClient let the host be offline, the master of a room, or a client in it.
-using System;
+// this process; PhotonNetwork.CreateRoom / Disconnect and the settable IsMasterClient let the host be
+// offline, the master of a room, or a client in it.
 using System.Collections.Generic;
 using ExitGames.Client.Photon;
 using Photon.Realtime;
@@ -14,8 +13,6 @@ namespace ExitGames.Client.Photon
     public class Hashtable : Dictionary<object, object>
     {
         public Hashtable() { }
-
-        public Hashtable(int x) : base(x) { }
 
         public new object this[object key]
         {
@@ -92,10 +89,7 @@ namespace Photon.Realtime
 
 namespace Photon.Pun
 {
-    /// <summary>
-    /// The network. Rooms are kept in this process by name, so a room made by CreateRoom can be joined
-    /// later by JoinRoom (as a client would find it on the server).
-    /// </summary>
+    /// <summary>The network. Rooms are kept in this process by name.</summary>
     public static class PhotonNetwork
     {
         private static readonly Dictionary<string, Room> Rooms = new Dictionary<string, Room>();
@@ -104,43 +98,21 @@ namespace Photon.Pun
         /// <summary>The room the local player is in; null when offline.</summary>
         public static Room CurrentRoom { get; private set; }
 
-        /// <summary>True only while in a room and set as its master. Host: set by CreateRoom / JoinRoom or directly.</summary>
+        /// <summary>True only while in a room and set as its master. Host: set by CreateRoom or directly.</summary>
         public static bool IsMasterClient
         {
             get { return CurrentRoom != null && _master; }
             set { _master = value; }
         }
 
-        public static bool InRoom { get { return CurrentRoom != null; } }
-
         /// <summary>Host: makes a new room, enters it and becomes its master. False if the name is taken.</summary>
         public static bool CreateRoom(string roomName)
         {
-            if (string.IsNullOrEmpty(roomName)) throw new ArgumentException("A room needs a name.", nameof(roomName));
             if (Rooms.ContainsKey(roomName)) return false;
             var room = new Room(roomName);
             Rooms.Add(roomName, room);
             CurrentRoom = room;
             _master = true;
-            return true;
-        }
-
-        /// <summary>Host: enters an existing room as a client (not master). False if there is no such room.</summary>
-        public static bool JoinRoom(string roomName)
-        {
-            Room room;
-            if (roomName == null || !Rooms.TryGetValue(roomName, out room)) return false;
-            CurrentRoom = room;
-            _master = false;
-            return true;
-        }
-
-        /// <summary>Host: leaves the current room (the room and its properties stay for others to join).</summary>
-        public static bool LeaveRoom()
-        {
-            if (CurrentRoom == null) return false;
-            CurrentRoom = null;
-            _master = false;
             return true;
         }
 

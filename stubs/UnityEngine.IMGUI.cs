@@ -38,11 +38,10 @@ namespace UnityEngine
 
     public class GUIContent
     {
-        private static readonly GUIContent s_None = new GUIContent("");
         public GUIContent() { text = ""; }
         public GUIContent(string text) { this.text = text ?? ""; }
         public string text { get; set; }
-        public static GUIContent none => s_None;
+        public static GUIContent none { get; } = new GUIContent("");
         public override string ToString() => text;
     }
 
@@ -68,7 +67,7 @@ namespace UnityEngine
     /// </summary>
     public class GUIStyle
     {
-        private static GUIStyle s_None;
+        private static GUIStyle _none;
 
         public GUIStyle()
         {
@@ -110,7 +109,7 @@ namespace UnityEngine
         internal float scrollbarWidth;
         internal string name = "";
 
-        public static GUIStyle none => s_None ??= new GUIStyle { name = "none" };
+        public static GUIStyle none => _none ??= new GUIStyle { name = "none" };
 
         private static GUIStyleState CopyOf(GUIStyleState s) => s == null ? new GUIStyleState() : s.Copy();
         private static RectOffset CopyOf(RectOffset o) => o == null ? new RectOffset(0, 0, 0, 0) : new RectOffset(o.left, o.right, o.top, o.bottom);
@@ -297,7 +296,6 @@ namespace UnityEngine
 
         public static Color color { get => GuiState.Color; set => GuiState.Color = value; }
         public static bool enabled { get => GuiState.Enabled; set => GuiState.Enabled = value; }
-        public static int depth { get => GuiState.Depth; set => GuiState.Depth = value; }
         public static Matrix4x4 matrix { get => GuiState.Matrix; set => GuiState.SetMatrix(value); }
         public static GUISkin skin { get => GuiState.Skin ??= GuiState.DefaultSkin; set => GuiState.Skin = value; }
 
@@ -612,7 +610,6 @@ namespace UnityEngine
             public EventType Type;
             public Vector2 Pos;
             public bool HasPos;
-            public int Button;
             public KeyCode Key;
             public char Character;
             public float Delta;
@@ -635,7 +632,7 @@ namespace UnityEngine
             _queue = new List<Queued>();
             InputDevices.NewFrame();
             foreach (Queued q in _frame)
-                if (q.HasPos) InputDevices.ApplyMouse(q.Type, q.Pos, q.Button);
+                if (q.HasPos) InputDevices.ApplyMouse(q.Type, q.Pos);
         }
 
         /// <summary>
@@ -653,10 +650,10 @@ namespace UnityEngine
             {
                 foreach (Queued q in events)
                 {
-                    if (q.HasPos) InputDevices.ApplyMouse(q.Type, q.Pos, q.Button);
+                    if (q.HasPos) InputDevices.ApplyMouse(q.Type, q.Pos);
                     Vector2 m = InputDevices.MouseGui;
                     Pass(handlers, new Event(EventType.Layout) { screenMouse = m });
-                    var e = new Event(q.Type) { screenMouse = m, button = q.Button, keyCode = q.Key, character = q.Character, delta = new Vector2(0f, q.Delta) };
+                    var e = new Event(q.Type) { screenMouse = m, keyCode = q.Key, character = q.Character, delta = new Vector2(0f, q.Delta) };
                     Pass(handlers, e);
                     if (q.Type == EventType.MouseUp) GUIUtility.hotControl = 0;
                 }
@@ -682,8 +679,6 @@ namespace UnityEngine
         public static void MouseDown(float x, float y) => _queue.Add(new Queued { Type = EventType.MouseDown, Pos = new Vector2(x, y), HasPos = true });
         public static void MouseDrag(float x, float y) => _queue.Add(new Queued { Type = EventType.MouseDrag, Pos = new Vector2(x, y), HasPos = true });
         public static void MouseUp(float x, float y) => _queue.Add(new Queued { Type = EventType.MouseUp, Pos = new Vector2(x, y), HasPos = true });
-        /// <summary>Moves the mouse without a button (hover).</summary>
-        public static void MouseMove(float x, float y) => _queue.Add(new Queued { Type = EventType.MouseMove, Pos = new Vector2(x, y), HasPos = true });
         /// <summary>MouseDown and MouseUp at (x, y), both in the next frame.</summary>
         public static void Click(float x, float y) { MouseDown(x, y); MouseUp(x, y); }
         /// <summary>The wheel at (x, y): delta in lines, positive scrolls down (20 px a line).</summary>
@@ -713,10 +708,10 @@ namespace UnityEngine
             return null;
         }
 
-        /// <summary>One line per drawn thing, e.g. "label  [22,10 360×34] EXTRA SHOP ITEMS".</summary>
-        public static string Dump() => Dump(false);
-
-        /// <summary>With textOnly, drawings without text (fills, images, invisible buttons) are left out.</summary>
+        /// <summary>
+        /// One line per drawn thing, e.g. "label  [22,10 360×34] EXTRA SHOP ITEMS"; with textOnly,
+        /// drawings without text (fills, images, invisible buttons) are left out.
+        /// </summary>
         public static string Dump(bool textOnly)
         {
             var sb = new StringBuilder();
@@ -766,7 +761,6 @@ namespace UnityEngine
         internal static Matrix4x4 Inverse = Matrix4x4.identity;
         internal static Color Color = Color.white;
         internal static bool Enabled = true;
-        internal static int Depth;
         internal static GUISkin Skin;
         private static GUISkin _defaultSkin;
         internal static GUISkin DefaultSkin => _defaultSkin ??= new GUISkin();
@@ -1224,7 +1218,6 @@ namespace UnityEngine
             Inverse = Matrix4x4.identity;
             Color = Color.white;
             Enabled = true;
-            Depth = 0;
             Skin = null;
             Window = null;
             Scopes.Clear();
@@ -1252,7 +1245,7 @@ namespace UnityEngine
         {
             Drawn.Clear(); Names.Clear(); PrevNames.Clear(); Slots.Clear(); FlexCache.Clear(); Scrolls.Clear(); WindowDrags.Clear();
             NextName = null; PendingFocus = null; FieldFocus = 0; FieldSelectAll = false;
-            Matrix = Matrix4x4.identity; Inverse = Matrix4x4.identity; Color = Color.white; Enabled = true; Depth = 0; Skin = null;
+            Matrix = Matrix4x4.identity; Inverse = Matrix4x4.identity; Color = Color.white; Enabled = true; Skin = null;
             Scopes.Clear(); Clips.Clear(); Window = null;
         }
     }

@@ -74,7 +74,6 @@ namespace UnityEngine
         internal static Vector2 MouseGui = new Vector2(0f, 0f);
         internal static readonly bool[] Buttons = new bool[3];
         internal static readonly bool[] ButtonDown = new bool[3];
-        internal static readonly bool[] ButtonUp = new bool[3];
         private static Vector2 _startMouse;
         private static readonly bool[] StartButtons = new bool[3];
 
@@ -82,7 +81,7 @@ namespace UnityEngine
 
         internal static KeyControl Control(Key key)
         {
-            if (!Keys.TryGetValue(key, out KeyControl c)) Keys[key] = c = new KeyControl(key);
+            if (!Keys.TryGetValue(key, out KeyControl c)) Keys[key] = c = new KeyControl();
             return c;
         }
 
@@ -110,7 +109,6 @@ namespace UnityEngine
             KeysDown.Clear();
             foreach (KeyControl c in Keys.Values)
             {
-                c.up = c.pressed;
                 c.pressed = false;
                 c.down = false;
             }
@@ -122,22 +120,20 @@ namespace UnityEngine
                 KeyControl c = Control(key);
                 c.down = true;
                 c.pressed = true;
-                c.up = false;
             }
             Queued.Clear();
-            for (int i = 0; i < 3; i++) { ButtonDown[i] = false; ButtonUp[i] = false; }
+            for (int i = 0; i < 3; i++) ButtonDown[i] = false;
             _startMouse = MouseGui;
             Array.Copy(Buttons, StartButtons, 3);
             Sync();
         }
 
-        /// <summary>A mouse event of this frame: it moves the mouse and presses or releases its button.</summary>
-        internal static void ApplyMouse(EventType type, Vector2 pos, int button)
+        /// <summary>A mouse event of this frame: it moves the mouse and presses or releases the left button.</summary>
+        internal static void ApplyMouse(EventType type, Vector2 pos)
         {
             MouseGui = pos;
-            int b = button >= 0 && button < 3 ? button : 0;
-            if (type == EventType.MouseDown) { Buttons[b] = true; ButtonDown[b] = true; }
-            else if (type == EventType.MouseUp) { Buttons[b] = false; ButtonUp[b] = true; }
+            if (type == EventType.MouseDown) { Buttons[0] = true; ButtonDown[0] = true; }
+            else if (type == EventType.MouseUp) Buttons[0] = false;
             Sync();
         }
 
@@ -154,14 +150,13 @@ namespace UnityEngine
             ButtonControl l = Mouse.current.leftButton;
             l.pressed = Buttons[0];
             l.down = ButtonDown[0];
-            l.up = ButtonUp[0];
         }
 
         internal static void Reset()
         {
             KeysDown.Clear(); Queued.Clear(); Keys.Clear();
             MouseGui = new Vector2(0f, 0f); _startMouse = MouseGui;
-            for (int i = 0; i < 3; i++) { Buttons[i] = ButtonDown[i] = ButtonUp[i] = StartButtons[i] = false; }
+            for (int i = 0; i < 3; i++) { Buttons[i] = ButtonDown[i] = StartButtons[i] = false; }
             Sync();
             Cursor.lockState = CursorLockMode.None;
             Cursor.visible = true;
@@ -189,18 +184,16 @@ namespace UnityEngine.InputSystem
     /// <summary>The keyboard; there always is one.</summary>
     public sealed class Keyboard
     {
-        private static readonly Keyboard s_Current = new Keyboard();
         private Keyboard() { }
-        public static Keyboard current => s_Current;
+        public static Keyboard current { get; } = new Keyboard();
         public KeyControl this[Key key] => InputDevices.Control(key);
     }
 
     /// <summary>The mouse; there always is one. position counts y up from the bottom.</summary>
     public sealed class Mouse
     {
-        private static readonly Mouse s_Current = new Mouse();
         private Mouse() { }
-        public static Mouse current => s_Current;
+        public static Mouse current { get; } = new Mouse();
         public ButtonControl leftButton { get; } = new ButtonControl();
         public Vector2Control position { get; } = new Vector2Control();
     }
@@ -210,16 +203,12 @@ namespace UnityEngine.InputSystem.Controls
 {
     public class ButtonControl
     {
-        internal bool pressed, down, up;
+        internal bool pressed, down;
         public bool isPressed => pressed;
         public bool wasPressedThisFrame => down;
     }
 
-    public class KeyControl : ButtonControl
-    {
-        internal readonly Key key;
-        internal KeyControl(Key key) { this.key = key; }
-    }
+    public class KeyControl : ButtonControl { }
 
     public class Vector2Control
     {

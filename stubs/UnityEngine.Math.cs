@@ -15,65 +15,22 @@ internal static class MathFmt
 
 public struct Vector2 : IEquatable<Vector2>, IFormattable
 {
-    public const float kEpsilon = 1E-05f;
-    public const float kEpsilonNormalSqrt = 1E-15f;
     public float x, y;
 
     public Vector2(float x, float y) { this.x = x; this.y = y; }
 
-    public float this[int index]
-    {
-        get => index switch { 0 => x, 1 => y, _ => throw new IndexOutOfRangeException("Invalid Vector2 index!") };
-        set { if (index == 0) x = value; else if (index == 1) y = value; else throw new IndexOutOfRangeException("Invalid Vector2 index!"); }
-    }
-
-    public void Set(float newX, float newY) { x = newX; y = newY; }
-
     public static Vector2 zero => new Vector2(0f, 0f);
-    public static Vector2 one => new Vector2(1f, 1f);
-    public static Vector2 up => new Vector2(0f, 1f);
-    public static Vector2 down => new Vector2(0f, -1f);
-    public static Vector2 left => new Vector2(-1f, 0f);
-    public static Vector2 right => new Vector2(1f, 0f);
 
     public float magnitude => (float)Math.Sqrt(x * x + y * y);
-    public float sqrMagnitude => x * x + y * y;
-    public Vector2 normalized { get { var v = this; v.Normalize(); return v; } }
-    public void Normalize() { float m = magnitude; this = m > kEpsilon ? this / m : zero; }
-    public void Scale(Vector2 scale) { x *= scale.x; y *= scale.y; }
-
-    public static float Dot(Vector2 lhs, Vector2 rhs) => lhs.x * rhs.x + lhs.y * rhs.y;
-    public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
-    public static Vector2 Lerp(Vector2 a, Vector2 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
-    public static Vector2 LerpUnclamped(Vector2 a, Vector2 b, float t) => new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t);
-    public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-    public static Vector2 Min(Vector2 a, Vector2 b) => new Vector2(Math.Min(a.x, b.x), Math.Min(a.y, b.y));
-    public static Vector2 Max(Vector2 a, Vector2 b) => new Vector2(Math.Max(a.x, b.x), Math.Max(a.y, b.y));
-    public static float Angle(Vector2 from, Vector2 to)
-    {
-        float den = (float)Math.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
-        if (den < kEpsilonNormalSqrt) return 0f;
-        return (float)Math.Acos(Mathf.Clamp(Dot(from, to) / den, -1f, 1f)) * Mathf.Rad2Deg;
-    }
 
     public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-    public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
-    public static Vector2 operator *(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
-    public static Vector2 operator /(Vector2 a, Vector2 b) => new Vector2(a.x / b.x, a.y / b.y);
-    public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-    public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
     public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
-    public static bool operator ==(Vector2 lhs, Vector2 rhs) => (lhs - rhs).sqrMagnitude < kEpsilon * kEpsilon;
-    public static bool operator !=(Vector2 lhs, Vector2 rhs) => !(lhs == rhs);
-    public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
-    public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
 
     public bool Equals(Vector2 other) => x == other.x && y == other.y;
     public override bool Equals(object other) => other is Vector2 v && Equals(v);
     public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
     public override string ToString() => ToString(null, null);
-    public string ToString(string format) => ToString(format, null);
     public string ToString(string format, IFormatProvider formatProvider)
     {
         format = string.IsNullOrEmpty(format) ? "F2" : format;
@@ -83,16 +40,13 @@ public struct Vector2 : IEquatable<Vector2>, IFormattable
 
 public struct Vector3 : IEquatable<Vector3>, IFormattable
 {
-    public const float kEpsilon = 1E-05f;
-    public const float kEpsilonNormalSqrt = 1E-15f;
     public float x, y, z;
 
     public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-    public Vector3(float x, float y) { this.x = x; this.y = y; z = 0f; }
 
     public float this[int index]
     {
-        get => index switch { 0 => x, 1 => y, 2 => z, _ => throw new IndexOutOfRangeException("Invalid Vector3 index!") };
+        get => index switch { 0 => x, 1 => y, 2 => z, _ => throw new IndexOutOfRangeException("a Vector3 has axes 0 to 2, not " + index) };
         set
         {
             switch (index)
@@ -100,56 +54,35 @@ public struct Vector3 : IEquatable<Vector3>, IFormattable
                 case 0: x = value; break;
                 case 1: y = value; break;
                 case 2: z = value; break;
-                default: throw new IndexOutOfRangeException("Invalid Vector3 index!");
+                default: throw new IndexOutOfRangeException("a Vector3 has axes 0 to 2, not " + index);
             }
         }
     }
-
-    public void Set(float newX, float newY, float newZ) { x = newX; y = newY; z = newZ; }
 
     public static Vector3 zero => new Vector3(0f, 0f, 0f);
     public static Vector3 one => new Vector3(1f, 1f, 1f);
     public static Vector3 up => new Vector3(0f, 1f, 0f);
     public static Vector3 down => new Vector3(0f, -1f, 0f);
-    public static Vector3 left => new Vector3(-1f, 0f, 0f);
     public static Vector3 right => new Vector3(1f, 0f, 0f);
     public static Vector3 forward => new Vector3(0f, 0f, 1f);
-    public static Vector3 back => new Vector3(0f, 0f, -1f);
 
     public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
     public float sqrMagnitude => x * x + y * y + z * z;
     public Vector3 normalized => Normalize(this);
-    public void Normalize() { this = Normalize(this); }
-    public void Scale(Vector3 scale) { x *= scale.x; y *= scale.y; z *= scale.z; }
 
-    public static Vector3 Normalize(Vector3 value) { float m = value.magnitude; return m > kEpsilon ? value / m : zero; }
+    public static Vector3 Normalize(Vector3 value) { float m = value.magnitude; return m > 1E-05f ? value / m : zero; }
     public static float Dot(Vector3 lhs, Vector3 rhs) => lhs.x * rhs.x + lhs.y * rhs.y + lhs.z * rhs.z;
     public static Vector3 Cross(Vector3 lhs, Vector3 rhs) =>
         new Vector3(lhs.y * rhs.z - lhs.z * rhs.y, lhs.z * rhs.x - lhs.x * rhs.z, lhs.x * rhs.y - lhs.y * rhs.x);
     public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
-    public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
-    public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) =>
-        new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
-    public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
     public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
     public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
-    public static float Angle(Vector3 from, Vector3 to)
-    {
-        float den = (float)Math.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
-        if (den < kEpsilonNormalSqrt) return 0f;
-        return (float)Math.Acos(Mathf.Clamp(Dot(from, to) / den, -1f, 1f)) * Mathf.Rad2Deg;
-    }
-    public static float SignedAngle(Vector3 from, Vector3 to, Vector3 axis) =>
-        Angle(from, to) * Mathf.Sign(Dot(axis, Cross(from, to)));
 
     public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
     public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
     public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-    public static Vector3 operator *(float d, Vector3 a) => new Vector3(a.x * d, a.y * d, a.z * d);
     public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
-    public static bool operator ==(Vector3 lhs, Vector3 rhs) => (lhs - rhs).sqrMagnitude < kEpsilon * kEpsilon;
-    public static bool operator !=(Vector3 lhs, Vector3 rhs) => !(lhs == rhs);
 
     public bool Equals(Vector3 other) => x == other.x && y == other.y && z == other.z;
     public override bool Equals(object other) => other is Vector3 v && Equals(v);
@@ -166,68 +99,14 @@ public struct Vector3 : IEquatable<Vector3>, IFormattable
 
 public struct Vector4 : IEquatable<Vector4>, IFormattable
 {
-    public const float kEpsilon = 1E-05f;
     public float x, y, z, w;
 
     public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-    public Vector4(float x, float y, float z) : this(x, y, z, 0f) { }
-    public Vector4(float x, float y) : this(x, y, 0f, 0f) { }
-
-    public float this[int index]
-    {
-        get => index switch { 0 => x, 1 => y, 2 => z, 3 => w, _ => throw new IndexOutOfRangeException("Invalid Vector4 index!") };
-        set
-        {
-            switch (index)
-            {
-                case 0: x = value; break;
-                case 1: y = value; break;
-                case 2: z = value; break;
-                case 3: w = value; break;
-                default: throw new IndexOutOfRangeException("Invalid Vector4 index!");
-            }
-        }
-    }
-
-    public void Set(float newX, float newY, float newZ, float newW) { x = newX; y = newY; z = newZ; w = newW; }
-
-    public static Vector4 zero => new Vector4(0f, 0f, 0f, 0f);
-    public static Vector4 one => new Vector4(1f, 1f, 1f, 1f);
-
-    public float magnitude => (float)Math.Sqrt(Dot(this, this));
-    public float sqrMagnitude => Dot(this, this);
-    public Vector4 normalized => Normalize(this);
-    public void Normalize() { this = Normalize(this); }
-    public void Scale(Vector4 scale) { x *= scale.x; y *= scale.y; z *= scale.z; w *= scale.w; }
-
-    public static Vector4 Normalize(Vector4 a) { float m = a.magnitude; return m > kEpsilon ? a / m : zero; }
-    public static float Dot(Vector4 a, Vector4 b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
-    public static Vector4 Scale(Vector4 a, Vector4 b) => new Vector4(a.x * b.x, a.y * b.y, a.z * b.z, a.w * b.w);
-    public static Vector4 Lerp(Vector4 a, Vector4 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
-    public static Vector4 LerpUnclamped(Vector4 a, Vector4 b, float t) =>
-        new Vector4(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t);
-    public static float Distance(Vector4 a, Vector4 b) => (a - b).magnitude;
-    public static Vector4 Min(Vector4 a, Vector4 b) => new Vector4(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z), Math.Min(a.w, b.w));
-    public static Vector4 Max(Vector4 a, Vector4 b) => new Vector4(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z), Math.Max(a.w, b.w));
-
-    public static Vector4 operator +(Vector4 a, Vector4 b) => new Vector4(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
-    public static Vector4 operator -(Vector4 a, Vector4 b) => new Vector4(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
-    public static Vector4 operator -(Vector4 a) => new Vector4(-a.x, -a.y, -a.z, -a.w);
-    public static Vector4 operator *(Vector4 a, float d) => new Vector4(a.x * d, a.y * d, a.z * d, a.w * d);
-    public static Vector4 operator *(float d, Vector4 a) => new Vector4(a.x * d, a.y * d, a.z * d, a.w * d);
-    public static Vector4 operator /(Vector4 a, float d) => new Vector4(a.x / d, a.y / d, a.z / d, a.w / d);
-    public static bool operator ==(Vector4 lhs, Vector4 rhs) => (lhs - rhs).sqrMagnitude < kEpsilon * kEpsilon;
-    public static bool operator !=(Vector4 lhs, Vector4 rhs) => !(lhs == rhs);
-    public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
-    public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
-    public static implicit operator Vector4(Vector2 v) => new Vector4(v.x, v.y, 0f, 0f);
-    public static implicit operator Vector2(Vector4 v) => new Vector2(v.x, v.y);
 
     public bool Equals(Vector4 other) => x == other.x && y == other.y && z == other.z && w == other.w;
     public override bool Equals(object other) => other is Vector4 v && Equals(v);
     public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
     public override string ToString() => ToString(null, null);
-    public string ToString(string format) => ToString(format, null);
     public string ToString(string format, IFormatProvider formatProvider)
     {
         format = string.IsNullOrEmpty(format) ? "F2" : format;
@@ -238,28 +117,10 @@ public struct Vector4 : IEquatable<Vector4>, IFormattable
 
 public struct Quaternion : IEquatable<Quaternion>, IFormattable
 {
-    public const float kEpsilon = 1E-06f;
     public float x, y, z, w;
 
     public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
 
-    public float this[int index]
-    {
-        get => index switch { 0 => x, 1 => y, 2 => z, 3 => w, _ => throw new IndexOutOfRangeException("Invalid Quaternion index!") };
-        set
-        {
-            switch (index)
-            {
-                case 0: x = value; break;
-                case 1: y = value; break;
-                case 2: z = value; break;
-                case 3: w = value; break;
-                default: throw new IndexOutOfRangeException("Invalid Quaternion index!");
-            }
-        }
-    }
-
-    public void Set(float newX, float newY, float newZ, float newW) { x = newX; y = newY; z = newZ; w = newW; }
     public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
 
     // Rotates z degrees about z, then x about x, then y about y: q = qy * qx * qz.
@@ -372,25 +233,12 @@ public struct Quaternion : IEquatable<Quaternion>, IFormattable
     }
 
     public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
-    public static float Angle(Quaternion a, Quaternion b)
-    {
-        float d = Math.Min(Math.Abs(Dot(a, b)), 1f);
-        return d > 1f - kEpsilon ? 0f : (float)Math.Acos(d) * 2f * Mathf.Rad2Deg;
-    }
     public static Quaternion Normalize(Quaternion q)
     {
         float m = (float)Math.Sqrt(Dot(q, q));
         return m < Mathf.Epsilon ? identity : new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m);
     }
     public Quaternion normalized => Normalize(this);
-    public void Normalize() { this = Normalize(this); }
-
-    public static Quaternion Lerp(Quaternion a, Quaternion b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
-    public static Quaternion LerpUnclamped(Quaternion a, Quaternion b, float t)
-    {
-        float s = Dot(a, b) < 0f ? -1f : 1f;
-        return Normalize(new Quaternion(a.x + (s * b.x - a.x) * t, a.y + (s * b.y - a.y) * t, a.z + (s * b.z - a.z) * t, a.w + (s * b.w - a.w) * t));
-    }
 
     public static Quaternion operator *(Quaternion lhs, Quaternion rhs) => new Quaternion(
         lhs.w * rhs.x + lhs.x * rhs.w + lhs.y * rhs.z - lhs.z * rhs.y,
@@ -410,14 +258,10 @@ public struct Quaternion : IEquatable<Quaternion>, IFormattable
             (xz - wy) * point.x + (yz + wx) * point.y + (1f - (xx + yy)) * point.z);
     }
 
-    public static bool operator ==(Quaternion lhs, Quaternion rhs) => Dot(lhs, rhs) > 1f - kEpsilon;
-    public static bool operator !=(Quaternion lhs, Quaternion rhs) => !(lhs == rhs);
-
     public bool Equals(Quaternion other) => x == other.x && y == other.y && z == other.z && w == other.w;
     public override bool Equals(object other) => other is Quaternion q && Equals(q);
     public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
     public override string ToString() => ToString(null, null);
-    public string ToString(string format) => ToString(format, null);
     public string ToString(string format, IFormatProvider formatProvider)
     {
         format = string.IsNullOrEmpty(format) ? "F5" : format;
@@ -434,14 +278,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>, IFormattable
     public float m02, m12, m22, m32;
     public float m03, m13, m23, m33;
 
-    public Matrix4x4(Vector4 column0, Vector4 column1, Vector4 column2, Vector4 column3)
-    {
-        m00 = column0.x; m10 = column0.y; m20 = column0.z; m30 = column0.w;
-        m01 = column1.x; m11 = column1.y; m21 = column1.z; m31 = column1.w;
-        m02 = column2.x; m12 = column2.y; m22 = column2.z; m32 = column2.w;
-        m03 = column3.x; m13 = column3.y; m23 = column3.z; m33 = column3.w;
-    }
-
     public float this[int row, int column] { get => this[row + column * 4]; set => this[row + column * 4] = value; }
     public float this[int index]
     {
@@ -449,7 +285,7 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>, IFormattable
         {
             0 => m00, 1 => m10, 2 => m20, 3 => m30, 4 => m01, 5 => m11, 6 => m21, 7 => m31,
             8 => m02, 9 => m12, 10 => m22, 11 => m32, 12 => m03, 13 => m13, 14 => m23, 15 => m33,
-            _ => throw new IndexOutOfRangeException("Invalid matrix index!")
+            _ => throw new IndexOutOfRangeException("a Matrix4x4 has cells 0 to 15, not " + index)
         };
         set
         {
@@ -459,7 +295,7 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>, IFormattable
                 case 4: m01 = value; break; case 5: m11 = value; break; case 6: m21 = value; break; case 7: m31 = value; break;
                 case 8: m02 = value; break; case 9: m12 = value; break; case 10: m22 = value; break; case 11: m32 = value; break;
                 case 12: m03 = value; break; case 13: m13 = value; break; case 14: m23 = value; break; case 15: m33 = value; break;
-                default: throw new IndexOutOfRangeException("Invalid matrix index!");
+                default: throw new IndexOutOfRangeException("a Matrix4x4 has cells 0 to 15, not " + index);
             }
         }
     }
@@ -477,15 +313,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>, IFormattable
                 res[r, c] = lhs[r, 0] * rhs[0, c] + lhs[r, 1] * rhs[1, c] + lhs[r, 2] * rhs[2, c] + lhs[r, 3] * rhs[3, c];
         return res;
     }
-    public static Vector4 operator *(Matrix4x4 lhs, Vector4 v) => new Vector4(
-        lhs.m00 * v.x + lhs.m01 * v.y + lhs.m02 * v.z + lhs.m03 * v.w,
-        lhs.m10 * v.x + lhs.m11 * v.y + lhs.m12 * v.z + lhs.m13 * v.w,
-        lhs.m20 * v.x + lhs.m21 * v.y + lhs.m22 * v.z + lhs.m23 * v.w,
-        lhs.m30 * v.x + lhs.m31 * v.y + lhs.m32 * v.z + lhs.m33 * v.w);
-    public static bool operator ==(Matrix4x4 lhs, Matrix4x4 rhs) =>
-        lhs.GetColumn(0) == rhs.GetColumn(0) && lhs.GetColumn(1) == rhs.GetColumn(1) &&
-        lhs.GetColumn(2) == rhs.GetColumn(2) && lhs.GetColumn(3) == rhs.GetColumn(3);
-    public static bool operator !=(Matrix4x4 lhs, Matrix4x4 rhs) => !(lhs == rhs);
 
     public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
         m00 * p.x + m01 * p.y + m02 * p.z + m03,
@@ -498,20 +325,7 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>, IFormattable
         var m = identity; m.m03 = vector.x; m.m13 = vector.y; m.m23 = vector.z; return m;
     }
 
-    public Matrix4x4 transpose
-    {
-        get { var t = new Matrix4x4(); for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) t[r, c] = this[c, r]; return t; }
-    }
     public Matrix4x4 inverse => Inverse(this);
-    public Quaternion rotation
-    {
-        get
-        {
-            Vector3 x = new Vector3(m00, m10, m20).normalized, y = new Vector3(m01, m11, m21).normalized, z = new Vector3(m02, m12, m22).normalized;
-            return Quaternion.FromBasis(x.x, y.x, z.x, x.y, y.y, z.y, x.z, y.z, z.z);
-        }
-    }
-    public Vector3 lossyScale => new Vector3(new Vector3(m00, m10, m20).magnitude, new Vector3(m01, m11, m21).magnitude, new Vector3(m02, m12, m22).magnitude);
 
     public static Matrix4x4 Inverse(Matrix4x4 m) { var inv = Eliminate(m, out double det); return det == 0 ? zero : inv; }
 
@@ -549,7 +363,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>, IFormattable
     public override bool Equals(object other) => other is Matrix4x4 m && Equals(m);
     public override int GetHashCode() => GetColumn(0).GetHashCode() ^ (GetColumn(1).GetHashCode() << 2) ^ (GetColumn(2).GetHashCode() >> 2) ^ (GetColumn(3).GetHashCode() >> 1);
     public override string ToString() => ToString(null, null);
-    public string ToString(string format) => ToString(format, null);
     public string ToString(string format, IFormatProvider formatProvider)
     {
         format = string.IsNullOrEmpty(format) ? "F5" : format;
@@ -568,48 +381,24 @@ public struct Color : IEquatable<Color>, IFormattable
     public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
     public Color(float r, float g, float b) : this(r, g, b, 1f) { }
 
-    public float this[int index]
-    {
-        get => index switch { 0 => r, 1 => g, 2 => b, 3 => a, _ => throw new IndexOutOfRangeException("Invalid Color index(" + index + ")!") };
-        set
-        {
-            switch (index)
-            {
-                case 0: r = value; break;
-                case 1: g = value; break;
-                case 2: b = value; break;
-                case 3: a = value; break;
-                default: throw new IndexOutOfRangeException("Invalid Color index(" + index + ")!");
-            }
-        }
-    }
-
     public static Color white => new Color(1f, 1f, 1f, 1f);
     public static Color black => new Color(0f, 0f, 0f, 1f);
     public static Color clear => new Color(0f, 0f, 0f, 0f);
-    public static Color red => new Color(1f, 0f, 0f, 1f);
-    public static Color green => new Color(0f, 1f, 0f, 1f);
-    public static Color blue => new Color(0f, 0f, 1f, 1f);
-    public static Color yellow => new Color(1f, 0.921568632f, 0.0156862754f, 1f);
-    public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
-    public static Color grey => gray;
 
 
     public static Color Lerp(Color a, Color b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
     public static Color LerpUnclamped(Color a, Color b, float t) =>
         new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
 
-    public static Color operator +(Color a, Color b) => new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
-    public static Color operator -(Color a, Color b) => new Color(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a);
-    public static Color operator *(Color a, Color b) => new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
     public static Color operator *(Color a, float b) => new Color(a.r * b, a.g * b, a.b * b, a.a * b);
-    public static Color operator *(float b, Color a) => new Color(a.r * b, a.g * b, a.b * b, a.a * b);
-    public static Color operator /(Color a, float b) => new Color(a.r / b, a.g / b, a.b / b, a.a / b);
-    // As the engine: equal when the four components, taken as a Vector4, differ by less than 1e-5.
-    public static bool operator ==(Color lhs, Color rhs) => (Vector4)lhs == (Vector4)rhs;
-    public static bool operator !=(Color lhs, Color rhs) => !(lhs == rhs);
+    // Equal when the four components, taken as one 4-vector, lie less than 1e-5 apart.
+    public static bool operator ==(Color lhs, Color rhs) => !(lhs != rhs);
+    public static bool operator !=(Color lhs, Color rhs)
+    {
+        float r = lhs.r - rhs.r, g = lhs.g - rhs.g, b = lhs.b - rhs.b, a = lhs.a - rhs.a;
+        return r * r + g * g + b * b + a * a >= 1e-10f;
+    }
     public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
-    public static implicit operator Color(Vector4 v) => new Color(v.x, v.y, v.z, v.w);
     public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
     public static implicit operator Color32(Color c) => new Color32(To8(c.r), To8(c.g), To8(c.b), To8(c.a));
     static byte To8(float v) => (byte)Math.Round(Mathf.Clamp01(v) * 255f);
@@ -618,7 +407,6 @@ public struct Color : IEquatable<Color>, IFormattable
     public override bool Equals(object other) => other is Color c && Equals(c);
     public override int GetHashCode() => ((Vector4)this).GetHashCode();
     public override string ToString() => ToString(null, null);
-    public string ToString(string format) => ToString(format, null);
     public string ToString(string format, IFormatProvider formatProvider)
     {
         format = string.IsNullOrEmpty(format) ? "F3" : format;
@@ -633,28 +421,7 @@ public struct Color32 : IFormattable
 
     public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
 
-    public byte this[int index]
-    {
-        get => index switch { 0 => r, 1 => g, 2 => b, 3 => a, _ => throw new IndexOutOfRangeException("Invalid Color32 index(" + index + ")!") };
-        set
-        {
-            switch (index)
-            {
-                case 0: r = value; break;
-                case 1: g = value; break;
-                case 2: b = value; break;
-                case 3: a = value; break;
-                default: throw new IndexOutOfRangeException("Invalid Color32 index(" + index + ")!");
-            }
-        }
-    }
-
-    public static Color32 Lerp(Color32 a, Color32 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
-    public static Color32 LerpUnclamped(Color32 a, Color32 b, float t) => new Color32(
-        (byte)(a.r + (b.r - a.r) * t), (byte)(a.g + (b.g - a.g) * t), (byte)(a.b + (b.b - a.b) * t), (byte)(a.a + (b.a - a.a) * t));
-
     public override string ToString() => ToString(null, null);
-    public string ToString(string format) => ToString(format, null);
     public string ToString(string format, IFormatProvider formatProvider)
     {
         IFormatProvider p = MathFmt.P(formatProvider);
@@ -666,17 +433,17 @@ public struct Color32 : IFormattable
 
 public struct Bounds : IEquatable<Bounds>, IFormattable
 {
-    Vector3 m_Center, m_Extents;
+    Vector3 _center, _extents;
 
-    public Bounds(Vector3 center, Vector3 size) { m_Center = center; m_Extents = size * 0.5f; }
+    public Bounds(Vector3 center, Vector3 size) { _center = center; _extents = size * 0.5f; }
 
-    public Vector3 center { get => m_Center; set => m_Center = value; }
-    public Vector3 size { get => m_Extents * 2f; set => m_Extents = value * 0.5f; }
-    public Vector3 extents { get => m_Extents; set => m_Extents = value; }
-    public Vector3 min { get => m_Center - m_Extents; set => SetMinMax(value, max); }
-    public Vector3 max { get => m_Center + m_Extents; set => SetMinMax(min, value); }
+    public Vector3 center { get => _center; set => _center = value; }
+    public Vector3 size { get => _extents * 2f; set => _extents = value * 0.5f; }
+    public Vector3 extents { get => _extents; set => _extents = value; }
+    public Vector3 min { get => _center - _extents; set => SetMinMax(value, max); }
+    public Vector3 max { get => _center + _extents; set => SetMinMax(min, value); }
 
-    public void SetMinMax(Vector3 min, Vector3 max) { m_Extents = (max - min) * 0.5f; m_Center = min + m_Extents; }
+    public void SetMinMax(Vector3 min, Vector3 max) { _extents = (max - min) * 0.5f; _center = min + _extents; }
     public void Encapsulate(Vector3 point) { SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point)); }
     public void Encapsulate(Bounds bounds) { Encapsulate(bounds.center - bounds.extents); Encapsulate(bounds.center + bounds.extents); }
 
@@ -686,62 +453,48 @@ public struct Bounds : IEquatable<Bounds>, IFormattable
         return point.x >= lo.x && point.x <= hi.x && point.y >= lo.y && point.y <= hi.y && point.z >= lo.z && point.z <= hi.z;
     }
 
-    public static bool operator ==(Bounds lhs, Bounds rhs) => lhs.center == rhs.center && lhs.extents == rhs.extents;
-    public static bool operator !=(Bounds lhs, Bounds rhs) => !(lhs == rhs);
-    public bool Equals(Bounds other) => m_Center.Equals(other.m_Center) && m_Extents.Equals(other.m_Extents);
+    public bool Equals(Bounds other) => _center.Equals(other._center) && _extents.Equals(other._extents);
     public override bool Equals(object other) => other is Bounds b && Equals(b);
-    public override int GetHashCode() => m_Center.GetHashCode() ^ (m_Extents.GetHashCode() << 2);
+    public override int GetHashCode() => _center.GetHashCode() ^ (_extents.GetHashCode() << 2);
     public override string ToString() => ToString(null, null);
-    public string ToString(string format) => ToString(format, null);
     public string ToString(string format, IFormatProvider formatProvider)
     {
         format = string.IsNullOrEmpty(format) ? "F2" : format;
         return string.Format(MathFmt.P(formatProvider), "Center: {0}, Extents: {1}",
-            m_Center.ToString(format, formatProvider), m_Extents.ToString(format, formatProvider));
+            _center.ToString(format, formatProvider), _extents.ToString(format, formatProvider));
     }
 }
 
 public struct Rect : IEquatable<Rect>, IFormattable
 {
-    float m_XMin, m_YMin, m_Width, m_Height;
+    float _x, _y, _w, _h;
 
-    public Rect(float x, float y, float width, float height) { m_XMin = x; m_YMin = y; m_Width = width; m_Height = height; }
-    public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
-    public Rect(Rect source) : this(source.m_XMin, source.m_YMin, source.m_Width, source.m_Height) { }
+    public Rect(float x, float y, float width, float height) { _x = x; _y = y; _w = width; _h = height; }
 
-    public static Rect zero => new Rect(0f, 0f, 0f, 0f);
-    public void Set(float x, float y, float width, float height) { m_XMin = x; m_YMin = y; m_Width = width; m_Height = height; }
-
-    public float x { get => m_XMin; set => m_XMin = value; }
-    public float y { get => m_YMin; set => m_YMin = value; }
-    public float width { get => m_Width; set => m_Width = value; }
-    public float height { get => m_Height; set => m_Height = value; }
-    public Vector2 position { get => new Vector2(m_XMin, m_YMin); set { m_XMin = value.x; m_YMin = value.y; } }
-    public Vector2 size { get => new Vector2(m_Width, m_Height); set { m_Width = value.x; m_Height = value.y; } }
+    public float x { get => _x; set => _x = value; }
+    public float y { get => _y; set => _y = value; }
+    public float width { get => _w; set => _w = value; }
+    public float height { get => _h; set => _h = value; }
+    public Vector2 position { get => new Vector2(_x, _y); set { _x = value.x; _y = value.y; } }
+    public Vector2 size { get => new Vector2(_w, _h); set { _w = value.x; _h = value.y; } }
     public Vector2 center
     {
-        get => new Vector2(m_XMin + m_Width / 2f, m_YMin + m_Height / 2f);
-        set { m_XMin = value.x - m_Width / 2f; m_YMin = value.y - m_Height / 2f; }
+        get => new Vector2(_x + _w / 2f, _y + _h / 2f);
+        set { _x = value.x - _w / 2f; _y = value.y - _h / 2f; }
     }
-    public Vector2 min { get => new Vector2(xMin, yMin); set { xMin = value.x; yMin = value.y; } }
     public Vector2 max { get => new Vector2(xMax, yMax); set { xMax = value.x; yMax = value.y; } }
     // Setting a min edge keeps the max edge where it is; setting a max edge changes the size.
-    public float xMin { get => m_XMin; set { float old = xMax; m_XMin = value; m_Width = old - m_XMin; } }
-    public float yMin { get => m_YMin; set { float old = yMax; m_YMin = value; m_Height = old - m_YMin; } }
-    public float xMax { get => m_Width + m_XMin; set => m_Width = value - m_XMin; }
-    public float yMax { get => m_Height + m_YMin; set => m_Height = value - m_YMin; }
+    public float xMin { get => _x; set { float old = xMax; _x = value; _w = old - _x; } }
+    public float yMin { get => _y; set { float old = yMax; _y = value; _h = old - _y; } }
+    public float xMax { get => _w + _x; set => _w = value - _x; }
+    public float yMax { get => _h + _y; set => _h = value - _y; }
 
     public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
-    public bool Contains(Vector3 point) => Contains(new Vector2(point.x, point.y));
-    public bool Overlaps(Rect other) => other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
 
-    public static bool operator ==(Rect lhs, Rect rhs) => lhs.x == rhs.x && lhs.y == rhs.y && lhs.width == rhs.width && lhs.height == rhs.height;
-    public static bool operator !=(Rect lhs, Rect rhs) => !(lhs == rhs);
-    public bool Equals(Rect other) => this == other;
+    public bool Equals(Rect other) => x == other.x && y == other.y && width == other.width && height == other.height;
     public override bool Equals(object other) => other is Rect r && Equals(r);
     public override int GetHashCode() => x.GetHashCode() ^ (width.GetHashCode() << 2) ^ (y.GetHashCode() >> 2) ^ (height.GetHashCode() >> 1);
     public override string ToString() => ToString(null, null);
-    public string ToString(string format) => ToString(format, null);
     public string ToString(string format, IFormatProvider formatProvider)
     {
         format = string.IsNullOrEmpty(format) ? "F2" : format;
@@ -759,11 +512,6 @@ public class RectOffset
     public int right { get; set; }
     public int top { get; set; }
     public int bottom { get; set; }
-    public int horizontal => left + right;
-    public int vertical => top + bottom;
-
-    public Rect Add(Rect rect) => new Rect(rect.x - left, rect.y - top, rect.width + left + right, rect.height + top + bottom);
-    public Rect Remove(Rect rect) => new Rect(rect.x + left, rect.y + top, rect.width - left - right, rect.height - top - bottom);
     public override string ToString() =>
         string.Format(CultureInfo.InvariantCulture, "RectOffset (l:{0} r:{1} t:{2} b:{3})", left, right, top, bottom);
 }
@@ -771,7 +519,6 @@ public class RectOffset
 public static class Mathf
 {
     public const float PI = (float)Math.PI;
-    public const float NegativeInfinity = float.NegativeInfinity;
     public const float Deg2Rad = PI * 2f / 360f;
     public const float Rad2Deg = 1f / Deg2Rad;
     public static readonly float Epsilon = float.Epsilon;
@@ -782,39 +529,13 @@ public static class Mathf
     public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
     public static float Sqrt(float f) => (float)Math.Sqrt(f);
     public static float Exp(float power) => (float)Math.Exp(power);
-    public static float Log(float f, float p) => (float)Math.Log(f, p);
-    public static float Log(float f) => (float)Math.Log(f);
 
     public static float Abs(float f) => Math.Abs(f);
     public static int Abs(int value) => Math.Abs(value);
     public static float Min(float a, float b) => a < b ? a : b;
     public static int Min(int a, int b) => a < b ? a : b;
-    public static float Min(params float[] values)
-    {
-        if (values == null || values.Length == 0) return 0f;
-        float m = values[0]; for (int i = 1; i < values.Length; i++) if (values[i] < m) m = values[i];
-        return m;
-    }
-    public static int Min(params int[] values)
-    {
-        if (values == null || values.Length == 0) return 0;
-        int m = values[0]; for (int i = 1; i < values.Length; i++) if (values[i] < m) m = values[i];
-        return m;
-    }
     public static float Max(float a, float b) => a > b ? a : b;
     public static int Max(int a, int b) => a > b ? a : b;
-    public static float Max(params float[] values)
-    {
-        if (values == null || values.Length == 0) return 0f;
-        float m = values[0]; for (int i = 1; i < values.Length; i++) if (values[i] > m) m = values[i];
-        return m;
-    }
-    public static int Max(params int[] values)
-    {
-        if (values == null || values.Length == 0) return 0;
-        int m = values[0]; for (int i = 1; i < values.Length; i++) if (values[i] > m) m = values[i];
-        return m;
-    }
 
     // Round and RoundToInt round halves to even, as the engine does.
     public static float Floor(float f) => (float)Math.Floor(f);
@@ -828,7 +549,6 @@ public static class Mathf
     public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
     public static float Clamp01(float value) => value < 0f ? 0f : value > 1f ? 1f : value;
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-    public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
     public static float SmoothStep(float from, float to, float t)
     {
         t = Clamp01(t);

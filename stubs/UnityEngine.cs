@@ -51,7 +51,6 @@ namespace UnityEngine
 
         /// <summary>Destroys at the end of the frame, as the engine does.</summary>
         public static void Destroy(Object obj) { if (obj) World.Doomed.Add(obj); }
-        public static void Destroy(Object obj, float t) { Destroy(obj); }
         public static void DestroyImmediate(Object obj) { World.Kill(obj); }
         public static void DontDestroyOnLoad(Object target) { }
 
@@ -66,7 +65,6 @@ namespace UnityEngine
             }
             return found.ToArray();
         }
-        public static T FindFirstObjectByType<T>() where T : Object { return FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault(); }
     }
 
     public class ScriptableObject : Object
@@ -90,13 +88,10 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-        public GameObject gameObject { get { return this; } }
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool activeSelf { get { return _activeSelf; } }
         public bool activeInHierarchy { get { return !Dead && _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); } }
-        public bool CompareTag(string t) { return tag == t; }
-
         public void SetActive(bool value)
         {
             if (value == _activeSelf) return;
@@ -114,12 +109,8 @@ namespace UnityEngine
             return c;
         }
 
-        public T GetComponent<T>() { return transform.GetComponent<T>(); }
-        public T[] GetComponents<T>() { return transform.GetComponents<T>(); }
         public T GetComponentInChildren<T>() { return transform.GetComponentInChildren<T>(false); }
-        public T GetComponentInChildren<T>(bool includeInactive) { return transform.GetComponentInChildren<T>(includeInactive); }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return transform.GetComponentsInChildren<T>(includeInactive); }
-        public T GetComponentInParent<T>() { return transform.GetComponentInParent<T>(); }
     }
 
     public class Component : Object
@@ -128,7 +119,6 @@ namespace UnityEngine
         public GameObject gameObject { get { return Go; } }
         public Transform transform { get { return Go.transform; } }
         public override string name { get { return Go != null ? Go.name : base.name; } set { if (Go != null) Go.name = value; else base.name = value; } }
-        public string tag { get { return Go.tag; } set { Go.tag = value; } }
         public bool CompareTag(string t) { return Go.tag == t; }
 
         public T GetComponent<T>()
@@ -136,8 +126,6 @@ namespace UnityEngine
             foreach (Component c in Go.Parts) if (!c.Dead && c is T t) return t;
             return default;
         }
-        public T[] GetComponents<T>() { return Go.Parts.Where(c => !c.Dead).OfType<T>().ToArray(); }
-        public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
         public T GetComponentInChildren<T>(bool includeInactive) { return GetComponentsInChildren<T>(includeInactive).FirstOrDefault(); }
         public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
         public T[] GetComponentsInChildren<T>(bool includeInactive)
@@ -189,9 +177,6 @@ namespace UnityEngine
         }
         public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value.x, value.y, value.z); } }
         public Vector3 lossyScale { get { return _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale); } }
-        public Vector3 forward { get { return rotation * Vector3.forward; } }
-        public Vector3 right { get { return rotation * Vector3.right; } }
-        public Vector3 up { get { return rotation * Vector3.up; } }
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
         public Vector3 TransformPoint(Vector3 p)
@@ -207,7 +192,6 @@ namespace UnityEngine
             return new Vector3(s.x != 0f ? v.x / s.x : 0f, s.y != 0f ? v.y / s.y : 0f, s.z != 0f ? v.z / s.z : 0f);
         }
 
-        public void SetParent(Transform p) { SetParent(p, true); }
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == _parent) return;
@@ -439,8 +423,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) { Console.WriteLine(message); }
-        public static void LogWarning(object message) { Console.WriteLine("Warning: " + message); }
         public static void LogError(object message) { Console.Error.WriteLine("Error: " + message); }
         public static void LogException(Exception e) { Console.Error.WriteLine("Exception: " + e); }
     }
@@ -470,9 +452,6 @@ namespace UnityEngine
             Names[16] = "PhysGrabObject"; Names[17] = "PhysGrabObjectCart"; Names[18] = "PhysGrabObjectHinge"; Names[19] = "StaticGrabObject";
             Names[20] = "Player"; Names[21] = "Enemy";
         }
-        public int value;
-        public static implicit operator int(LayerMask m) { return m.value; }
-        public static implicit operator LayerMask(int v) { return new LayerMask { value = v }; }
         public static int NameToLayer(string layerName) { return Array.IndexOf(Names, layerName); }
         public static int GetMask(params string[] layerNames)
         {
@@ -486,7 +465,6 @@ namespace UnityEngine
     {
         internal Collider Hit;
         public Collider collider { get { return Hit; } }
-        public Transform transform { get { return Hit != null ? Hit.transform : null; } }
         public float distance { get; set; }
         public Vector3 normal { get; set; }
         public Vector3 point { get; set; }
@@ -639,7 +617,6 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public Material sharedMaterial { get; set; }
-        public Material material { get { return sharedMaterial; } set { sharedMaterial = value; } }
         public bool receiveShadows { get; set; } = true;
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
@@ -661,7 +638,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get { return sharedMesh; } set { sharedMesh = value; } }
     }
 
     public sealed class Mesh : Object
@@ -696,13 +672,10 @@ namespace UnityEngine
         public bool Dynamic { get; private set; }
 
         public void MarkDynamic() { Dynamic = true; }
-        public void Clear() { _vertices = new Vector3[0]; _triangles = new int[0]; normals = new Vector3[0]; uv = new Vector2[0]; }
         public void SetVertices(List<Vector3> inVertices) { vertices = inVertices.ToArray(); }
         public void SetNormals(List<Vector3> inNormals) { normals = inNormals.ToArray(); }
         public void SetUVs(int channel, Vector2[] uvs) { if (channel == 0) uv = (Vector2[])uvs.Clone(); }
-        public void SetUVs(int channel, List<Vector2> uvs) { SetUVs(channel, uvs.ToArray()); }
         public void SetTriangles(List<int> tris, int submesh) { triangles = tris.ToArray(); }
-        public void SetTriangles(int[] tris, int submesh) { triangles = tris; }
         public void RecalculateBounds()
         {
             if (_vertices.Length == 0) { bounds = new Bounds(Vector3.zero, Vector3.zero); return; }
@@ -747,30 +720,18 @@ namespace UnityEngine
         public readonly HashSet<string> Keywords = new HashSet<string>();
 
         public Material(Shader shader) { this.shader = shader; }
-        public Material(Material source)
-        {
-            shader = source.shader;
-            foreach (var kv in source._values) _values[kv.Key] = kv.Value;
-            Keywords.UnionWith(source.Keywords);
-            renderQueue = source.renderQueue;
-        }
 
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = 2000;
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
         public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
-        public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
 
         public bool HasProperty(int nameID) { return shader != null && shader.Properties.Contains(nameID); }
         public bool HasProperty(string name) { return HasProperty(Shader.PropertyToID(name)); }
         public void SetColor(int nameID, Color value) { _values[nameID] = value; }
-        public void SetColor(string name, Color value) { SetColor(Shader.PropertyToID(name), value); }
         public Color GetColor(int nameID) { return _values.TryGetValue(nameID, out object v) && v is Color c ? c : Color.white; }
-        public Color GetColor(string name) { return GetColor(Shader.PropertyToID(name)); }
         public void SetFloat(int nameID, float value) { _values[nameID] = value; }
         public void SetFloat(string name, float value) { SetFloat(Shader.PropertyToID(name), value); }
-        public float GetFloat(int nameID) { return _values.TryGetValue(nameID, out object v) && v is float f ? f : 0f; }
-        public float GetFloat(string name) { return GetFloat(Shader.PropertyToID(name)); }
         public void SetInt(string name, int value) { SetFloat(name, value); }
         public void SetTexture(int nameID, Texture value) { _values[nameID] = value; }
         public void SetTexture(string name, Texture value) { SetTexture(Shader.PropertyToID(name), value); }
@@ -796,7 +757,6 @@ namespace UnityEngine
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { format = textureFormat; Reinitialize(width, height); }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) : this(width, height, textureFormat, mipChain) { }
 
         public TextureFormat format { get; private set; }
         public int Applied { get; private set; }
@@ -843,5 +803,5 @@ namespace UnityEngine.Rendering
 namespace UnityEngine.SceneManagement
 {
     /// <summary>Named only in a using line of the plug-in (Themes.6.cs); a namespace needs a type.</summary>
-    public struct Scene { public string name; }
+    public struct Scene { }
 }

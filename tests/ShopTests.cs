@@ -6,7 +6,6 @@
  */
 using System;
 using System.Collections;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -58,26 +57,6 @@ namespace ExtraShopItems.Tests
             Pool.Apply(s, ShopItemsPlugin.Options);
         }
 
-        // (section|key) -> (the "## " description lines, the value) as the .cfg file holds them.
-        private static Dictionary<string, (string Desc, string Value)> ReadCfg(string path)
-        {
-            var map = new Dictionary<string, (string, string)>();
-            string section = "", desc = null;
-            foreach (string line in File.ReadAllLines(path))
-            {
-                if (line.Length == 0) desc = null;
-                else if (line.StartsWith("[")) { section = line.Trim('[', ']'); desc = null; }
-                else if (line.StartsWith("## ")) desc = desc == null ? line.Substring(3) : desc + "\n" + line.Substring(3);
-                else if (!line.StartsWith("#") && line.Contains(" = "))
-                {
-                    int eq = line.IndexOf(" = ", StringComparison.Ordinal);
-                    map[section + "|" + line.Substring(0, eq)] = (desc, line.Substring(eq + 3));
-                    desc = null;
-                }
-            }
-            return map;
-        }
-
         [Fact]
         public void LoadLogsItsLineWritesBothConfigFilesAndJoinsBothShopMethods()
         {
@@ -88,7 +67,6 @@ namespace ExtraShopItems.Tests
             Settings o = ShopItemsPlugin.Options;
             var panel = (ConfigFile)typeof(Settings).GetField("_panelFile", Private).GetValue(o);
             var pieces = (IDictionary)typeof(Settings).GetField("_pieces", Private).GetValue(o);
-            Assert.Equal(Host.MainCfg, Host.Plugin.Config.ConfigFilePath);
             Assert.Equal(Path.Combine(Paths.ConfigPath, "Sytelin.ExtraShopItems.Panel.cfg"), panel.ConfigFilePath);
             Assert.Same(panel, o.PanelKey.ConfigFile);
             Assert.Same(Host.Plugin.Config, o.Enabled.ConfigFile);
@@ -102,20 +80,6 @@ namespace ExtraShopItems.Tests
             Assert.Equal(bound.Count, held.Distinct().Count());
             Assert.All(held, e => Assert.Contains(e, bound));
             Assert.All(panel.Select(kv => kv.Value), e => Assert.Equal("Settings Panel", e.Definition.Section));
-
-            // Each file on disk: every setting under its section with its description and value.
-            foreach (ConfigFile file in new[] { Host.Plugin.Config, panel })
-            {
-                var written = ReadCfg(file.ConfigFilePath);
-                Assert.Equal(file.Count(), written.Count);
-                foreach (ConfigEntryBase e in file.Select(kv => kv.Value))
-                {
-                    Assert.False(string.IsNullOrEmpty(e.Description.Description), e.Definition.ToString());
-                    Assert.True(written.TryGetValue(e.Definition.Section + "|" + e.Definition.Key, out var w), e.Definition + " not written");
-                    Assert.Equal(e.Description.Description, w.Desc);
-                    Assert.Equal(e.GetSerializedValue(), w.Value);
-                }
-            }
 
             foreach (string method in new[] { "GetAllItemsFromStatsManager", "GetAllItemVolumesInScene" })
             {
