@@ -10,7 +10,6 @@ using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Text;
-using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 
