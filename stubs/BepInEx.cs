@@ -81,11 +81,6 @@ namespace BepInEx
 
         /// <summary>The plug-in's component once it exists.</summary>
         public BaseUnityPlugin Instance { get; set; }
-
-        public override string ToString()
-        {
-            return Metadata == null ? "(no metadata)" : Metadata.Name + " " + Metadata.Version;
-        }
     }
 }
 
@@ -346,8 +341,6 @@ namespace BepInEx.Configuration
                 writer.WriteLine("# Acceptable values: " + string.Join(", ", Enum.GetNames(SettingType)));
             }
         }
-
-        public override string ToString() { return Definition + " = " + GetSerializedValue(); }
     }
 
     /// <summary>One bound setting of type T.</summary>

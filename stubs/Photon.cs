@@ -24,31 +24,15 @@ namespace ExitGames.Client.Photon
             }
             set { base[key] = value; }
         }
-
-        public override string ToString()
-        {
-            var parts = new List<string>();
-            foreach (KeyValuePair<object, object> kv in this)
-                parts.Add("(" + (kv.Key == null ? "null" : kv.Key.GetType().Name) + ")" + kv.Key + "=" +
-                          (kv.Value == null ? "null" : "(" + kv.Value.GetType().Name + ")" + kv.Value));
-            return "{" + string.Join(", ", parts) + "}";
-        }
     }
 }
 
 namespace Photon.Realtime
 {
-    /// <summary>What is known of a room: its name and its custom properties.</summary>
+    /// <summary>What is known of a room: its custom properties.</summary>
     public class RoomInfo
     {
         protected Hashtable customProperties = new Hashtable();
-
-        protected RoomInfo(string roomName)
-        {
-            Name = roomName;
-        }
-
-        public string Name { get; }
 
         public Hashtable CustomProperties { get { return customProperties; } }
     }
@@ -56,8 +40,6 @@ namespace Photon.Realtime
     /// <summary>The room the local player is in.</summary>
     public class Room : RoomInfo
     {
-        public Room(string roomName) : base(roomName) { }
-
         /// <summary>
         /// Merges the given properties into CustomProperties: keys are strings (others are left out, as
         /// Photon does), a null value removes the key. With expectedProperties, nothing changes and false
@@ -78,11 +60,6 @@ namespace Photon.Realtime
                 else customProperties[kv.Key] = kv.Value;
             }
             return true;
-        }
-
-        public override string ToString()
-        {
-            return "Room '" + Name + "' " + customProperties;
         }
     }
 }
@@ -109,7 +86,7 @@ namespace Photon.Pun
         public static bool CreateRoom(string roomName)
         {
             if (Rooms.ContainsKey(roomName)) return false;
-            var room = new Room(roomName);
+            var room = new Room();
             Rooms.Add(roomName, room);
             CurrentRoom = room;
             _master = true;

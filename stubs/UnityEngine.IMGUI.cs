@@ -42,7 +42,6 @@ namespace UnityEngine
         public GUIContent(string text) { this.text = text ?? ""; }
         public string text { get; set; }
         public static GUIContent none { get; } = new GUIContent("");
-        public override string ToString() => text;
     }
 
     /// <summary>One layout option (Width, Height or ExpandWidth).</summary>
@@ -175,8 +174,6 @@ namespace UnityEngine
             if (isHover) return hover;
             return on ? onNormal : normal;
         }
-
-        public override string ToString() => "GUIStyle '" + name + "'";
     }
 
     /// <summary>The default look. Every style is made when the skin is made, and GUI.skin makes that skin on first use.</summary>
@@ -276,8 +273,6 @@ namespace UnityEngine
             if (type == EventType.Layout || type == EventType.Repaint) return;
             type = EventType.Used;
         }
-
-        public override string ToString() => type + " at " + mousePosition;
     }
 
     public static class GUIUtility

@@ -6,14 +6,7 @@ using System.Globalization;
 
 namespace UnityEngine;
 
-internal static class MathFmt
-{
-    internal static string F(float v, string format, IFormatProvider provider) =>
-        v.ToString(format, provider ?? CultureInfo.InvariantCulture);
-    internal static IFormatProvider P(IFormatProvider provider) => provider ?? CultureInfo.InvariantCulture;
-}
-
-public struct Vector2 : IEquatable<Vector2>, IFormattable
+public struct Vector2
 {
     public float x, y;
 
@@ -26,19 +19,9 @@ public struct Vector2 : IEquatable<Vector2>, IFormattable
     public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
     public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
-
-    public bool Equals(Vector2 other) => x == other.x && y == other.y;
-    public override bool Equals(object other) => other is Vector2 v && Equals(v);
-    public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
-    public override string ToString() => ToString(null, null);
-    public string ToString(string format, IFormatProvider formatProvider)
-    {
-        format = string.IsNullOrEmpty(format) ? "F2" : format;
-        return string.Format(MathFmt.P(formatProvider), "({0}, {1})", MathFmt.F(x, format, formatProvider), MathFmt.F(y, format, formatProvider));
-    }
 }
 
-public struct Vector3 : IEquatable<Vector3>, IFormattable
+public struct Vector3
 {
     public float x, y, z;
 
@@ -84,38 +67,18 @@ public struct Vector3 : IEquatable<Vector3>, IFormattable
     public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
     public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
 
-    public bool Equals(Vector3 other) => x == other.x && y == other.y && z == other.z;
-    public override bool Equals(object other) => other is Vector3 v && Equals(v);
-    public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2);
-    public override string ToString() => ToString(null, null);
-    public string ToString(string format) => ToString(format, null);
-    public string ToString(string format, IFormatProvider formatProvider)
-    {
-        format = string.IsNullOrEmpty(format) ? "F2" : format;
-        return string.Format(MathFmt.P(formatProvider), "({0}, {1}, {2})", MathFmt.F(x, format, formatProvider),
-            MathFmt.F(y, format, formatProvider), MathFmt.F(z, format, formatProvider));
-    }
+    public string ToString(string format) => "(" + x.ToString(format, CultureInfo.InvariantCulture) + ", " +
+        y.ToString(format, CultureInfo.InvariantCulture) + ", " + z.ToString(format, CultureInfo.InvariantCulture) + ")";
 }
 
-public struct Vector4 : IEquatable<Vector4>, IFormattable
+public struct Vector4
 {
     public float x, y, z, w;
 
     public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-
-    public bool Equals(Vector4 other) => x == other.x && y == other.y && z == other.z && w == other.w;
-    public override bool Equals(object other) => other is Vector4 v && Equals(v);
-    public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
-    public override string ToString() => ToString(null, null);
-    public string ToString(string format, IFormatProvider formatProvider)
-    {
-        format = string.IsNullOrEmpty(format) ? "F2" : format;
-        return string.Format(MathFmt.P(formatProvider), "({0}, {1}, {2}, {3})", MathFmt.F(x, format, formatProvider),
-            MathFmt.F(y, format, formatProvider), MathFmt.F(z, format, formatProvider), MathFmt.F(w, format, formatProvider));
-    }
 }
 
-public struct Quaternion : IEquatable<Quaternion>, IFormattable
+public struct Quaternion
 {
     public float x, y, z, w;
 
@@ -257,21 +220,10 @@ public struct Quaternion : IEquatable<Quaternion>, IFormattable
             (xy + wz) * point.x + (1f - (xx + zz)) * point.y + (yz - wx) * point.z,
             (xz - wy) * point.x + (yz + wx) * point.y + (1f - (xx + yy)) * point.z);
     }
-
-    public bool Equals(Quaternion other) => x == other.x && y == other.y && z == other.z && w == other.w;
-    public override bool Equals(object other) => other is Quaternion q && Equals(q);
-    public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
-    public override string ToString() => ToString(null, null);
-    public string ToString(string format, IFormatProvider formatProvider)
-    {
-        format = string.IsNullOrEmpty(format) ? "F5" : format;
-        return string.Format(MathFmt.P(formatProvider), "({0}, {1}, {2}, {3})", MathFmt.F(x, format, formatProvider),
-            MathFmt.F(y, format, formatProvider), MathFmt.F(z, format, formatProvider), MathFmt.F(w, format, formatProvider));
-    }
 }
 
 // Column-major: mRC is row R, column C; this[i] walks down the columns (i = row + column * 4).
-public struct Matrix4x4 : IEquatable<Matrix4x4>, IFormattable
+public struct Matrix4x4
 {
     public float m00, m10, m20, m30;
     public float m01, m11, m21, m31;
@@ -302,8 +254,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>, IFormattable
 
     public static Matrix4x4 zero => new Matrix4x4();
     public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
-
-    public Vector4 GetColumn(int index) => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
 
     public static Matrix4x4 operator *(Matrix4x4 lhs, Matrix4x4 rhs)
     {
@@ -354,27 +304,9 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>, IFormattable
         for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) res[r, c] = (float)a[r, 4 + c];
         return res;
     }
-
-    public bool Equals(Matrix4x4 other)
-    {
-        for (int i = 0; i < 16; i++) if (this[i] != other[i]) return false;
-        return true;
-    }
-    public override bool Equals(object other) => other is Matrix4x4 m && Equals(m);
-    public override int GetHashCode() => GetColumn(0).GetHashCode() ^ (GetColumn(1).GetHashCode() << 2) ^ (GetColumn(2).GetHashCode() >> 2) ^ (GetColumn(3).GetHashCode() >> 1);
-    public override string ToString() => ToString(null, null);
-    public string ToString(string format, IFormatProvider formatProvider)
-    {
-        format = string.IsNullOrEmpty(format) ? "F5" : format;
-        var sb = new System.Text.StringBuilder();
-        for (int r = 0; r < 4; r++)
-            sb.Append(MathFmt.F(this[r, 0], format, formatProvider)).Append('\t').Append(MathFmt.F(this[r, 1], format, formatProvider)).Append('\t')
-              .Append(MathFmt.F(this[r, 2], format, formatProvider)).Append('\t').Append(MathFmt.F(this[r, 3], format, formatProvider)).Append('\n');
-        return sb.ToString();
-    }
 }
 
-public struct Color : IEquatable<Color>, IFormattable
+public struct Color
 {
     public float r, g, b, a;
 
@@ -398,40 +330,22 @@ public struct Color : IEquatable<Color>, IFormattable
         float r = lhs.r - rhs.r, g = lhs.g - rhs.g, b = lhs.b - rhs.b, a = lhs.a - rhs.a;
         return r * r + g * g + b * b + a * a >= 1e-10f;
     }
-    public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
     public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
     public static implicit operator Color32(Color c) => new Color32(To8(c.r), To8(c.g), To8(c.b), To8(c.a));
     static byte To8(float v) => (byte)Math.Round(Mathf.Clamp01(v) * 255f);
 
-    public bool Equals(Color other) => r == other.r && g == other.g && b == other.b && a == other.a;
-    public override bool Equals(object other) => other is Color c && Equals(c);
-    public override int GetHashCode() => ((Vector4)this).GetHashCode();
-    public override string ToString() => ToString(null, null);
-    public string ToString(string format, IFormatProvider formatProvider)
-    {
-        format = string.IsNullOrEmpty(format) ? "F3" : format;
-        return string.Format(MathFmt.P(formatProvider), "RGBA({0}, {1}, {2}, {3})", MathFmt.F(r, format, formatProvider),
-            MathFmt.F(g, format, formatProvider), MathFmt.F(b, format, formatProvider), MathFmt.F(a, format, formatProvider));
-    }
+    public override bool Equals(object other) => other is Color c && r == c.r && g == c.g && b == c.b && a == c.a;
+    public override int GetHashCode() => HashCode.Combine(r, g, b, a);
 }
 
-public struct Color32 : IFormattable
+public struct Color32
 {
     public byte r, g, b, a;
 
     public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
-
-    public override string ToString() => ToString(null, null);
-    public string ToString(string format, IFormatProvider formatProvider)
-    {
-        IFormatProvider p = MathFmt.P(formatProvider);
-        return string.IsNullOrEmpty(format)
-            ? string.Format(p, "RGBA({0}, {1}, {2}, {3})", r, g, b, a)
-            : string.Format(p, "RGBA({0}, {1}, {2}, {3})", r.ToString(format, p), g.ToString(format, p), b.ToString(format, p), a.ToString(format, p));
-    }
 }
 
-public struct Bounds : IEquatable<Bounds>, IFormattable
+public struct Bounds
 {
     Vector3 _center, _extents;
 
@@ -452,20 +366,9 @@ public struct Bounds : IEquatable<Bounds>, IFormattable
         Vector3 lo = min, hi = max;
         return point.x >= lo.x && point.x <= hi.x && point.y >= lo.y && point.y <= hi.y && point.z >= lo.z && point.z <= hi.z;
     }
-
-    public bool Equals(Bounds other) => _center.Equals(other._center) && _extents.Equals(other._extents);
-    public override bool Equals(object other) => other is Bounds b && Equals(b);
-    public override int GetHashCode() => _center.GetHashCode() ^ (_extents.GetHashCode() << 2);
-    public override string ToString() => ToString(null, null);
-    public string ToString(string format, IFormatProvider formatProvider)
-    {
-        format = string.IsNullOrEmpty(format) ? "F2" : format;
-        return string.Format(MathFmt.P(formatProvider), "Center: {0}, Extents: {1}",
-            _center.ToString(format, formatProvider), _extents.ToString(format, formatProvider));
-    }
 }
 
-public struct Rect : IEquatable<Rect>, IFormattable
+public struct Rect
 {
     float _x, _y, _w, _h;
 
@@ -490,17 +393,6 @@ public struct Rect : IEquatable<Rect>, IFormattable
     public float yMax { get => _h + _y; set => _h = value - _y; }
 
     public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
-
-    public bool Equals(Rect other) => x == other.x && y == other.y && width == other.width && height == other.height;
-    public override bool Equals(object other) => other is Rect r && Equals(r);
-    public override int GetHashCode() => x.GetHashCode() ^ (width.GetHashCode() << 2) ^ (y.GetHashCode() >> 2) ^ (height.GetHashCode() >> 1);
-    public override string ToString() => ToString(null, null);
-    public string ToString(string format, IFormatProvider formatProvider)
-    {
-        format = string.IsNullOrEmpty(format) ? "F2" : format;
-        return string.Format(MathFmt.P(formatProvider), "(x:{0}, y:{1}, width:{2}, height:{3})", MathFmt.F(x, format, formatProvider),
-            MathFmt.F(y, format, formatProvider), MathFmt.F(width, format, formatProvider), MathFmt.F(height, format, formatProvider));
-    }
 }
 
 public class RectOffset
@@ -512,8 +404,6 @@ public class RectOffset
     public int right { get; set; }
     public int top { get; set; }
     public int bottom { get; set; }
-    public override string ToString() =>
-        string.Format(CultureInfo.InvariantCulture, "RectOffset (l:{0} r:{1} t:{2} b:{3})", left, right, top, bottom);
 }
 
 public static class Mathf

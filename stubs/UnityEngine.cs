@@ -47,7 +47,6 @@ namespace UnityEngine
         public static implicit operator bool(Object o) { return !(o is null) && !o.Dead; }
         public override bool Equals(object other) { return other is Object o ? this == o : other == null && Dead; }
         public override int GetHashCode() { return _id; }
-        public override string ToString() { return name + " (" + GetType().Name + ")"; }
 
         /// <summary>Destroys at the end of the frame, as the engine does.</summary>
         public static void Destroy(Object obj) { if (obj) World.Doomed.Add(obj); }
