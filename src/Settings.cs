@@ -97,7 +97,7 @@ namespace ExtraShopItems
                     new AcceptableValueRange<int>(0, 3)));
 
             AutoShelves = file.Bind(Shop, "Auto Extra Shelves", true,
-                "Host: a second shelf is added by itself where a shop room has room for it (up to 3). The longest shelf that fits a wall is always chosen.");
+                "Host: when the shop has more items than spots, more shelves are added by themselves where a shop room has room (up to 3). The longest shelf that fits a wall is always chosen.");
 
             ShowUnaffordable = file.Bind(Shop, "Show Items You Cannot Afford", true,
                 "Host: items that cost more than the team has are put on the shelves too (the game leaves most of them out).");

@@ -253,19 +253,24 @@ namespace ExtraShopItems
         private static GameObject[] LampsOf(Transform root)
         {
             List<GameObject> result = new List<GameObject>();
-            // Inactive children are included, so lamps that are currently switched off are still
-            // found.
+            // Inactive children are included, so lamps under a switched-off part are still found;
+            // a lamp the item has switched off itself is left out, so it stays off when it leaves.
             foreach (Transform t in root.GetComponentsInChildren<Transform>(true))
             {
                 string n = t.name;
-                if (n == "Item Light" || n == "Light - Small Lamp" || n == "Light") result.Add(t.gameObject);
+                if ((n == "Item Light" || n == "Light - Small Lamp" || n == "Light") && t.gameObject.activeSelf) result.Add(t.gameObject);
             }
             return result.ToArray();
         }
 
         /// <summary>
-        /// The look is freed before listeners are told the shelf is gone.
+        /// The lamps it switched off come back on and the look is freed before listeners are told
+        /// the shelf is gone.
         /// </summary>
-        private void OnDestroy() { DropLook(); ShelfEnv.Removed?.Invoke(this); }
+        private void OnDestroy()
+        {
+            foreach (GameObject[] lamps in _dimmed.Values) foreach (GameObject l in lamps) if (l != null) l.SetActive(true);
+            DropLook(); ShelfEnv.Removed?.Invoke(this);
+        }
     }
 }

@@ -72,10 +72,9 @@ namespace ExtraShopItems
             int want = Mathf.Clamp(o.ShelfCount.Value, 0, MaxShelves);
             if (o.AutoShelves.Value && want > 0)
             {
-                // Only Needed's note is kept, and its count is discarded. want becomes MaxShelves,
-                // so a setting of 1 still asks ShopSpots for 3 spots.
-                Needed(shop, o, out AutoNote);
-                want = MaxShelves;
+                // The shelves the shop needs are added when they are more than the setting, up
+                // to MaxShelves; Needed's note is kept for the log and the panel.
+                want = Mathf.Min(Mathf.Max(want, Needed(shop, o, out AutoNote)), MaxShelves);
             }
 
             var theme = Themes.Resolve(o.Theme.Value);

@@ -75,7 +75,7 @@ internal static partial class Themes
         {
             // Only the s > 0 arm is raised, by -150° about x, when waving; otherwise both arms
             // splay outward ±15°.
-            var lift = pose == BotPose.Wave && s > 0 ? rot * Quaternion.Euler(-150f, 0f, 0f) : rot * Quaternion.Euler(s * 15f, 0f, 0f);
+            var lift = pose == BotPose.Wave && s > 0 ? rot * Quaternion.Euler(-150f, 0f, 0f) : rot * Quaternion.Euler(-s * 15f, 0f, 0f);
             var shoulder = at + rot * new Vector3(0f, 0.22f + legDrop, s * 0.075f);
             // Arm and hand offsets are rotated by lift, so the cylinder centre (0.06 down) and the
             // hand (0.125 down, at its tip) follow the arm whether it hangs or is raised.

@@ -374,7 +374,7 @@ namespace ExtraShopItems
                 C(1f, 0.25f, 0.3f), C(0.3f, 0.8f, 1f), C(1f, 0.85f, 0.2f), C(0.6f, 1f, 0.35f),
                 C(0.85f, 0.4f, 1f), White,
             };
-            for (int i = 0; i < Themes.DaysBefore; i++)
+            for (int i = 0; i < 14; i++)
             {
                 // Each sweet lands at a random angle and a random distance up to 0.07 from the
                 // bucket's axis, at a height from 0.17 to 0.21, so it sits on the fill.

@@ -249,7 +249,7 @@ internal static partial class Themes
             {
                 // The vine hangs 0.03 inside each shelf end, mirrored by side.
                 float edgeZ = side * (ShelfFrame.HalfLength - 0.03f);
-                int n = look.Count(DaysBefore);
+                int n = look.Count(14);
                 for (int i = 0; i < n; i++)
                 {
                     // The column always spans 1.5 in height whatever n is. With n = 10, leaves

@@ -91,10 +91,10 @@ namespace ExtraShopItems
             // The launch spark uses White and colour a, with step 0 where the ray sparks below
             // pass their own step i.
             b.Spark(at, 0.040f, White, a, 0, delay); // the launch point
-            // The loop runs DaysBefore times, and ray n is placed at n fourteenths of a full turn.
+            // The loop runs 14 times, and ray n is placed at n fourteenths of a full turn.
             // Odd rays are turned 0.1 radian further so the two colour sets do not sit exactly
             // symmetric.
-            for (int n = 0; n < DaysBefore; ++n)
+            for (int n = 0; n < 14; ++n)
             {
                 float ang = n * Mathf.PI * 2f / 14f + (n % 2) * 0.1f;
                 for (int i = 1; i <= 4; ++i)

@@ -92,7 +92,7 @@ namespace ExtraShopItems.Tests
         }
 
         [Fact]
-        public void WithoutAutoShelvesTheCountIsKeptAndWithItEveryRoomWithAFreeWallGetsOne()
+        public void WithoutAutoShelvesTheCountIsKeptAndWithItTheShelvesTheItemsNeedAreAdded()
         {
             Host.Load("[1. Shop]", "Enabled = false", "Auto Extra Shelves = false", "Shelf Theme = Classic");
             // A second room, built with the mod off and taken out of its level, stands beside the next shops.
@@ -110,6 +110,13 @@ namespace ExtraShopItems.Tests
                 GameWorld.StartShop(SmallRoom("B", 0f));
                 Assert.Equal(new[] { "A", "B" }, ShelfYard.Live.Select(s => s.SpotId.Split('-')[0]).OrderBy(r => r));
                 Assert.Contains("[SHELF] 2 extra shelf/shelves", Host.Line("extra shelf"));
+
+                // Without launchers and with one bat, the items with no spot fit on one shelf.
+                ShopItemsPlugin.Options.KindOf(SemiFunc.itemType.gun_launcher).InShop.Value = 0;
+                ShopItemsPlugin.Options.KindOf(SemiFunc.itemType.item_melee).InShop.Value = 1;
+                GameWorld.StartShop(SmallRoom("B", 0f));
+                Assert.Single(ShelfYard.Live);
+                Assert.EndsWith("| auto: 6 small item(s) without a spot, one shelf holds 30", Host.Line("extra shelf"));
             }
             finally { Object.DestroyImmediate(other.gameObject); }
         }
