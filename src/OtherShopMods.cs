@@ -9,7 +9,6 @@ using System;
 using System.Collections.Generic;
 using HarmonyLib;
 using BepInEx.Bootstrap;
-using UnityEngine;
 
 namespace ExtraShopItems
 {

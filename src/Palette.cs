@@ -4,7 +4,6 @@
  * animation is on and how many of something to make.
  */
 using System;
-using HarmonyLib;
 using UnityEngine;
 
 namespace ExtraShopItems

@@ -7,10 +7,7 @@
  * a box, resolves each hit to its prop root and deactivates roots whose renderers lie within the
  * box footprint.
  */
-using System;
 using System.Collections.Generic;
-using System.Linq;
-using BepInEx;
 using Photon.Pun;
 using UnityEngine;
 

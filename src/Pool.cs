@@ -6,7 +6,6 @@
  * purchase and upgrade stats, and the item's current price against the team's currency. The
  * remembered amounts and the set of game item names are static and kept for the whole session.
  */
-using System;
 using System.Collections.Generic;
 using System.Text;
 using UnityEngine;

@@ -7,10 +7,7 @@
  * the lamps of items held inside the shelf's guard box, and every 0.1 seconds it pulses the
  * emission of two baked materials according to the theme's motion.
  */
-using System;
 using System.Collections.Generic;
-using System.Linq;
-using Photon.Pun;
 using UnityEngine;
 
 namespace ExtraShopItems

@@ -7,7 +7,6 @@
  */
 using System;
 using BepInEx;
-using BepInEx.Configuration;
 using BepInEx.Logging;
 using UnityEngine;
 

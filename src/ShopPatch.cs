@@ -7,7 +7,6 @@
  */
 using System;
 using System.Diagnostics;
-using BepInEx.Logging;
 using HarmonyLib;
 
 namespace ExtraShopItems

@@ -9,8 +9,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using BepInEx.Logging;
-using HarmonyLib;
 using UnityEngine;
 
 namespace ExtraShopItems

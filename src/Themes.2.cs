@@ -7,15 +7,7 @@
  * order, so adding, removing or reordering a draw shifts every later placement. Besides meshes,
  * the Baker also collects Glass and Globes entries (a centre with 0.2 in w) and a Snowfall amount.
  */
-using System;
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
-using MyCasualPhotonGame;
-using Photon.Pun;
-using Photon.Realtime;
 using UnityEngine;
-using UnityEngine.InputSystem;
 
 namespace ExtraShopItems;
 

@@ -7,8 +7,6 @@
  * black cats, and a cross stone with a second gravestone. One System.Random is passed down to the
  * builders that vary sizes, angles and sweets, and Web draws its strands through Strand.
  */
-using System;
-using BepInEx.Configuration;
 using UnityEngine;
 using static ExtraShopItems.ShelfFrame;
 

@@ -7,7 +7,6 @@
  * alternate props. The egg helpers Shell, ShellWidth and Band place painted bands and dots that
  * follow a tapered egg outline for every PaintedEgg.
  */
-using System;
 using UnityEngine;
 using Random = System.Random;
 

@@ -7,16 +7,7 @@
  * props that take a yaw rotate the whole frame by it. Props that take a System.Random pass it down
  * in a fixed order, so the same sequence of draws always gives the same layout.
  */
-using BepInEx;
-using BepInEx.Configuration;
-using ExitGames.Client.Photon;
-using HarmonyLib;
-using Photon.Pun;
-using Photon.Realtime;
-using System;
-using System.IO.Compression;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 
 namespace ExtraShopItems
 {

@@ -107,13 +107,3 @@ namespace Photon.Pun
     {
     }
 }
-
-// src/Themes.2.cs names this namespace only in a using line and uses nothing from it; a namespace
-// exists only while it holds a type, so it holds this one empty class of the kind a Photon sample
-// game keeps there.
-namespace MyCasualPhotonGame
-{
-    public static class GameConstants
-    {
-    }
-}

@@ -798,9 +798,3 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
     public enum IndexFormat { UInt16, UInt32 }
 }
-
-namespace UnityEngine.SceneManagement
-{
-    /// <summary>Named only in a using line of the plug-in (Themes.6.cs); a namespace needs a type.</summary>
-    public struct Scene { }
-}
