@@ -291,20 +291,20 @@ namespace ExtraShopItems
                     {
                         // The neighbour keeps its visible place and glides from there to its
                         // new slot.
-                        string neK = Key(tab, list[to].Title);
+                        string nbKey = Key(tab, list[to].Title);
                         // Example moving down: dragged slot at 100 (80 high, yMax 180), neighbour
                         // at 190, so the gap is 10. The neighbour's new slot top is 100, and its
                         // offset becomes 190 - 100 = 90, so it is first drawn where it was. Moving
                         // up: neighbour at 100 (yMax 180), dragged card at 190 (60 high), gap 10,
                         // new slot 170, offset -70.
-                        var nbr = _cardRects[neK];
+                        var nbr = _cardRects[nbKey];
                         float gap = to > from ? nbr.y - gr.yMax : gr.y - nbr.yMax;
-                        float oldY = to > from ? gr.y : nbr.y + gr.height + gap;
+                        float newSlotY = to > from ? gr.y : nbr.y + gr.height + gap;
                         float nbOff;
-                        _cardOff.TryGetValue(neK, out nbOff);
+                        _cardOff.TryGetValue(nbKey, out nbOff);
                         // Any glide still in progress is added, so a card that swaps again
                         // mid-glide does not jump.
-                        _cardOff[neK] = (nbr.y + nbOff) - oldY;
+                        _cardOff[nbKey] = (nbr.y + nbOff) - newSlotY;
 
                         // The dragged card needs no offset change here, because CardOffset always
                         // places it from the mouse.
@@ -637,7 +637,7 @@ namespace ExtraShopItems
         /// </summary>
         private void OnApplicationQuit() { SaveNow(); }
 
-        private void Set(BepInEx.Configuration.ConfigEntryBase entry, object value)
+        private void Set(ConfigEntryBase entry, object value)
         {
             // Setting an equal value does nothing, so rows that redraw every frame never mark the
             // config dirty.
@@ -1129,8 +1129,8 @@ namespace ExtraShopItems
                 DrawPreview(shown);
                 // Suffix: Auto explains the date rule; a chosen theme that differs from the shown
                 // one is reported as still locked; otherwise nothing is added.
-                string auto = P.Theme.Value == ShelfTheme.Auto ? " (Auto: by today's date)" : P.Theme.Value != shown ? " (" + Themes.Title(P.Theme.Value) + " is still locked)" : "";
-                Hint("Theme: " + Themes.Title(shown) + auto);
+                string suffix = P.Theme.Value == ShelfTheme.Auto ? " (Auto: by today's date)" : P.Theme.Value != shown ? " (" + Themes.Title(P.Theme.Value) + " is still locked)" : "";
+                Hint("Theme: " + Themes.Title(shown) + suffix);
                 if (InShop())
                 {
                     Hint(ShopShelves.Count > 0
@@ -1149,7 +1149,7 @@ namespace ExtraShopItems
                 ThemeChoice();
                 // The item range in the description is computed at draw time from the spot counts
                 // of two shelf layouts.
-                SliderInt(P.ShelfCount, "Extra shelves", "At least this many extra shelves (host, at most 3). A shop without free room for all of them gets fewer. A shelf has 2 to 8 columns (as many as fit the wall) and holds " + ShelfFrame.Layout("UB").Spots.Count + " to " + ShelfFrame.Layout(ShelfFrame.Pattern(8)).Spots.Count + " items.");
+                SliderInt(P.ShelfCount, "Extra shelves", "At least this many extra shelves (host, at most 3). A shop without free room for all of them gets fewer. A shelf has 2 to 8 columns (as many as fit the wall) and holds " + ShelfFrame.Layout("UB").Spots.Count + " to " + ShelfFrame.Layout(ShelfFrame.Pattern(ShelfFrame.MaxColumns)).Spots.Count + " items.");
                 Switch(P.AutoShelves, "Auto extra shelves", "When the shop has more items than spots (also when other mods add items), more shelves come by themselves, up to 3.");
                 Switch(P.ShelfLights, "Shelf lamps", "Two soft lamps per shelf. Off = no extra lights at all (fastest).");
             });
@@ -1173,10 +1173,10 @@ namespace ExtraShopItems
                 var spot = GUILayoutUtility.GetRect(230f, 34f, GUILayout.Width(230f), GUILayout.Height(34f));
                 // GUI.enabled is restored right after the button, so the controls after it are not
                 // disabled as well.
-                bool wasOnS = GUI.enabled;
+                bool wasEnabled = GUI.enabled;
                 GUI.enabled = why == null;
                 var clicked = ButtonAt(spot, Shuffle.Busy ? "Shuffling..." : "Shuffle the shop", _accent);
-                GUI.enabled = wasOnS;
+                GUI.enabled = wasEnabled;
                 // The reason also shows on hover over the disabled button.
                 Tip(spot, why);
                 GUILayout.FlexibleSpace();
@@ -1359,11 +1359,11 @@ namespace ExtraShopItems
             Card("How many of each item", delegate
             {
                 // Negative values read "game".
-                foreach (var ib in P.Kinds) KindSlider(ib.InShop, ib.Label, "-1 = the game's own number.", true);
+                foreach (var kind in P.Kinds) KindSlider(kind.InShop, kind.Label, "-1 = the game's own number.", true);
             }, "Host. Per item: with 3 guns, every kind of gun can be in the shop up to 3 times. Applies when the next shop loads.");
-            var ita = new List<ConfigEntryBase>();
-            foreach (var ib in P.Kinds) ita.Add(ib.InShop);
-            Below(() => ResetPageButton(ita.ToArray()));
+            var entries = new List<ConfigEntryBase>();
+            foreach (var kind in P.Kinds) entries.Add(kind.InShop);
+            Below(() => ResetPageButton(entries.ToArray()));
         }
 
         // One row per item type: the purchase cap of that type, for the whole run.
@@ -1372,11 +1372,11 @@ namespace ExtraShopItems
             Card("Most you can buy", delegate
             {
                 // Zero reads "none".
-                foreach (var ib in P.Kinds) KindSlider(ib.Limit, ib.Label, "Per item, for the whole run. 0 = no limit.", false);
+                foreach (var kind in P.Kinds) KindSlider(kind.Limit, kind.Label, "Per item, for the whole run. 0 = no limit.", false);
             }, "Host. When the limit is reached the item is no longer put on the shelves, and one visit never shows more than can still be bought.");
-            var ita = new List<ConfigEntryBase>();
-            foreach (var ib in P.Kinds) ita.Add(ib.Limit);
-            Below(() => ResetPageButton(ita.ToArray()));
+            var entries = new List<ConfigEntryBase>();
+            foreach (var kind in P.Kinds) entries.Add(kind.Limit);
+            Below(() => ResetPageButton(entries.ToArray()));
         }
 
         private void KindSlider(ConfigEntry<int> e, string title, string desc, bool minusIsGame)
@@ -1625,7 +1625,7 @@ namespace ExtraShopItems
             foreach (var l in m.Lights) Dot(px, depth, w, h, x0, l.Pos, Mathf.Max(0.020f, l.Size * 0.6f), l.Color);
             // Item spots: small grey dots at their place on the shelf.
             foreach (var s in ShelfFrame.Spots)
-                Dot(px, depth, w, h, x0, s.Pos + new Vector3(-0.31f - s.Pos.x + 0.05f, 0, 0), 0.05f, new Color(0.55f, 0.6f, 0.62f));
+                Dot(px, depth, w, h, x0, s.Pos + new Vector3(ShelfFrame.Front - s.Pos.x + 0.05f, 0, 0), 0.05f, new Color(0.55f, 0.6f, 0.62f));
 
             // The texture is made once and reused, or resized when the picture size changes.
             // HideAndDontSave keeps it out of scenes, so it lives until destroyed.
@@ -1688,17 +1688,17 @@ namespace ExtraShopItems
 
         private static void Dot(Color32[] px, float[] depth, int w, int h, float x0, Vector3 p, float radius, Color c)
         {
-            var P = Pix(p, x0, h, out float z);
+            var centre = Pix(p, x0, h, out float z);
             // Radius in pixels, at least 1. Example: 0.05 gives 6 px.
             int r = Mathf.Max(1, Mathf.RoundToInt(radius * PxPerM));
             // Light is fullbright, and needs no light source to glow.
-            var fire = (Color32)new Color(Mathf.Min(1f, c.r * 1.2f), Mathf.Min(1f, c.g * 1.2f), Mathf.Min(1f, c.b * 1.2f), 1f);
+            var bright = (Color32)new Color(Mathf.Min(1f, c.r * 1.2f), Mathf.Min(1f, c.g * 1.2f), Mathf.Min(1f, c.b * 1.2f), 1f);
             for (int dy = -r; dy <= r; dy++)
                 for (int dx = -r; dx <= r; dx++)
                 {
                     // Only pixels inside the circle.
                     if (dx * dx + dy * dy > r * r) continue;
-                    int x = Mathf.RoundToInt(P.x) + dx, y = Mathf.RoundToInt(P.y) + dy;
+                    int x = Mathf.RoundToInt(centre.x) + dx, y = Mathf.RoundToInt(centre.y) + dy;
                     if (x < 0 || y < 0 || x >= w || y >= h) continue;
                     int i = y * w + x;
                     // A little in front of the surface it sits on.
@@ -1706,7 +1706,7 @@ namespace ExtraShopItems
                     // The dot is written 0.02 nearer than its own point, so it wins over the
                     // surface at the same depth.
                     depth[i] = z - 0.02f;
-                    px[i] = fire;
+                    px[i] = bright;
                 }
         }
 
@@ -1923,7 +1923,7 @@ namespace ExtraShopItems
 
         private bool NavItem(string label, bool on)
         {
-            // Each item is 38 px high; the highlight box is 4 px lower.
+            // Each item is 38 px high; the highlight box is 4 px shorter.
             var r = GUILayoutUtility.GetRect(10, 38, GUILayout.ExpandWidth(true));
             bool hover = r.Contains(Event.current.mousePosition);
             if (Event.current.type == EventType.Repaint)
@@ -2067,14 +2067,14 @@ namespace ExtraShopItems
 
             GUI.SetNextControlName(NumControl);
             // At most 8 characters.
-            string nb = GUI.TextField(r, _editBuf ?? "", 8, Field());
-            if (nb != _editBuf)
+            string typed = GUI.TextField(r, _editBuf ?? "", 8, Field());
+            if (typed != _editBuf)
             {
-                var sbN = new StringBuilder();
-                foreach (char ch in nb)
+                var allowed = new StringBuilder();
+                foreach (char ch in typed)
                     if ((ch >= '0' && ch <= '9') || ch == '-' || (!integer && (ch == '.' || ch == ',')))
-                        sbN.Append(ch);
-                _editBuf = sbN.ToString();
+                        allowed.Append(ch);
+                _editBuf = allowed.ToString();
             }
             bool focused = GUI.GetNameOfFocusedControl() == NumControl;
             // Focus is given on the first Repaint after the click, once the field exists.
