@@ -155,17 +155,17 @@ namespace ExtraShopItems
             // A negative InShop turns the extra count off for the kind. Single-purchase items only
             // get it when SingleUseUpgrades is set.
             bool extra = ours && kind.InShop.Value >= 0 && (!single || o.SingleUseUpgrades.Value);
-            bool bought = ours && kind.Limit.Value > 0;
-            bool ok = Price(s, item) <= s.totalCurrency;
-            bool show = !ok && gameCount == 0 && o.ShowUnaffordable.Value;
+            bool limited = ours && kind.Limit.Value > 0;
+            bool affordable = Price(s, item) <= s.totalCurrency;
+            bool show = !affordable && gameCount == 0 && o.ShowUnaffordable.Value;
             // When no rule applies, the game's own count is kept unchanged.
-            if (!extra && !bought && !show)
+            if (!extra && !limited && !show)
             {
                 return gameCount;
             }
             // An item the player cannot afford, and that the game did not already list, gets no
             // entries unless ShowUnaffordable is set. Items the game listed itself keep going on.
-            if (!ok && gameCount == 0 && !o.ShowUnaffordable.Value)
+            if (!affordable && gameCount == 0 && !o.ShowUnaffordable.Value)
             {
                 return 0;
             }
@@ -185,7 +185,7 @@ namespace ExtraShopItems
                     n = Mathf.Min(n, item.maxPurchaseAmount - upgraded);
                 }
             }
-            if (bought)
+            if (limited)
             {
                 // The kind's Limit also caps the count. For example, Limit 3 with 2 upgrades
                 // bought leaves at most 1.

@@ -66,8 +66,8 @@ namespace ExtraShopItems
 
                 if (!Active)
                 {
-                    // our item rules stand down for this shop; still measure the pool the
-                    // mods left behind, so their run keeps the amounts it was built with.
+                    // our item rules stand down for this shop; the game's own four amounts
+                    // are put back.
                     Pool.GameAmounts(__instance);
                     // The message is logged only when the mod is enabled but steps aside for
                     // another mod, not when it is simply switched off.

@@ -180,11 +180,11 @@ namespace ExtraShopItems
                     var ch = new char[N, N];
                     for (int a = 0; a < N; a++)
                         for (int b = 0; b < N; b++)
-                            ch[a, b] = g.C[a, b] == 5 ? ' ' :
-                                g.C[a, b] == 4 ? 'o' :
-                                g.C[a, b] == 3 ? 'D' :
-                                g.C[a, b] == 2 ? 'p' :
-                                g.C[a, b] == 1 ? '#' :
+                            ch[a, b] = g.C[a, b] == NoFloor ? ' ' :
+                                g.C[a, b] == Loose ? 'o' :
+                                g.C[a, b] == Door ? 'D' :
+                                g.C[a, b] == Prop ? 'p' :
+                                g.C[a, b] == Solid ? '#' :
                                 g.Near[a, b] ? ',' : '.';
 
                     // Candidate footprints only overwrite '.' and 'p' cells so walls and doors
@@ -212,7 +212,7 @@ namespace ExtraShopItems
                         line.Length = 0;
                         for (int w = 0; w < N; w++)
                             line.Append(ch[w, r]);
-                        plan.AppendLine("  " + (-7.5f + (r + 0.5f) * Cell).ToString("0.00").PadLeft(6) + " |" + line + "|");
+                        plan.AppendLine("  " + (-Half + (r + 0.5f) * Cell).ToString("0.00").PadLeft(6) + " |" + line + "|");
                     }
                 }
                 // Appends rather than overwrites, so each run adds to the same file under the
@@ -411,7 +411,6 @@ namespace ExtraShopItems
             PropRules.Forget();
             FloorSpots.Clear();
             Elevated.Clear();
-            var elevated = new List<Vector3>();
             int mask = LayerMask.GetMask("Default");
             foreach (ItemVolume v in Object.FindObjectsByType<ItemVolume>(FindObjectsSortMode.None))
             {
@@ -436,9 +435,8 @@ namespace ExtraShopItems
                 }
                 else
                 {
-                    // elevated feeds the keep-clear list below, while Elevated is what Fits later
-                    // checks a shelf's volume against.
-                    elevated.Add(pos);
+                    // Elevated feeds the keep-clear list below, and Fits later checks a shelf's
+                    // volume against it.
                     Elevated.Add(pos);
                 }
             }
@@ -452,7 +450,7 @@ namespace ExtraShopItems
                 keep.Add(new KeyValuePair<Vector3, float>(keeper.transform.position, FromShopKeeper));
             foreach (StaticGrabObject button in Object.FindObjectsByType<StaticGrabObject>(FindObjectsSortMode.None))
                 keep.Add(new KeyValuePair<Vector3, float>(button.transform.position, FromButton));
-            foreach (Vector3 spot in elevated)
+            foreach (Vector3 spot in Elevated)
                 keep.Add(new KeyValuePair<Vector3, float>(spot, FromSpot));
 
             var all = new List<Candidate>();
@@ -883,16 +881,16 @@ namespace ExtraShopItems
                 if (m.Room != g.Name) continue;
                 if (Mathf.Abs(Mathf.DeltaAngle(m.Yaw, yaw)) > 30f) continue;
                 if (m.MaxColumns > 0 && cols > m.MaxColumns) continue;
-                // indep is the distance along the wall and depth the distance across it, chosen by
+                // along is the distance along the wall and depth the distance across it, chosen by
                 // which axis the wall runs on.
-                float indep = c.Dir < 2 ? Mathf.Abs(m.Z - c.Cz) : Mathf.Abs(m.X - c.Cx);
+                float along = c.Dir < 2 ? Mathf.Abs(m.Z - c.Cz) : Mathf.Abs(m.X - c.Cx);
                 float depth = c.Dir < 2 ? Mathf.Abs(m.X - c.Cx) : Mathf.Abs(m.Z - c.Cz);
 
                 float width = ShelfFrame.WidthOf(c.Layout);
                 // A mark within half the width plus 0.6 m along the wall and 4.5 m across adds up
                 // to 100, minus 10 per metre along.
-                if (indep < width * 0.5f + 0.6f && depth < 4.5f)
-                    s += 100f - indep * 10f;
+                if (along < width * 0.5f + 0.6f && depth < 4.5f)
+                    s += 100f - along * 10f;
             }
             return s;
         }
@@ -933,11 +931,11 @@ namespace ExtraShopItems
         {
             // Starts at the middle of the footprint's front edge, the side away from the wall, and
             // steps outward.
-            int x0 = (c.X0 + c.X1) / 2, z0 = (c.Z0 + c.Z1) / 2;
+            int midX = (c.X0 + c.X1) / 2, midZ = (c.Z0 + c.Z1) / 2;
             int dx = c.Dir == 0 ? -1 : c.Dir == 1 ? 1 : 0;
             int dz = c.Dir == 2 ? -1 : c.Dir == 3 ? 1 : 0;
-            int x = dx < 0 ? c.X0 : dx > 0 ? c.X1 : x0;
-            int z = dz < 0 ? c.Z0 : dz > 0 ? c.Z1 : z0;
+            int x = dx < 0 ? c.X0 : dx > 0 ? c.X1 : midX;
+            int z = dz < 0 ? c.Z0 : dz > 0 ? c.Z1 : midZ;
             int n = 0;
             // Counts up to 24 walkable cells (6 m) and stops at the first blocked cell or the grid
             // edge.
@@ -1214,7 +1212,7 @@ namespace ExtraShopItems
                 {
                     Vector3 probe = pos + rot * new Vector3(depth, 3.05f, s);
                     float d;
-                    if (!FirstFixed(probe, Vector3.up, 2f, mask, -1, out d)) continue;
+                    if (!FirstFixed(probe, Vector3.up, CeilingLook, mask, -1, out d)) continue;
                     // The probe nearest the room (-0.48) must have at least 0.85 m clear above it.
                     if (depth == -0.48000002f && d < 0.85f)
                     {
