@@ -87,10 +87,10 @@ namespace ExtraShopItems
         private void Build(ShelfLook look, List<UnityEngine.Object> owned)
         {
             Shape blank = MeshKit.Note;
-            int notes = _notes.Length, verts = blank.V.Length;
-            _verts = new Vector3[notes * verts];
-            Vector3[] normals = new Vector3[notes * verts];
-            Vector2[] uvs = new Vector2[notes * verts];
+            int notes = _notes.Length, perNote = blank.V.Length;
+            _verts = new Vector3[notes * perNote];
+            Vector3[] normals = new Vector3[notes * perNote];
+            Vector2[] uvs = new Vector2[notes * perNote];
             int[] tris = new int[notes * blank.T.Length];
             Color[] colors = MeshKit.NoteColors;
 
@@ -100,13 +100,13 @@ namespace ExtraShopItems
                 // through the colours: with 4 colours, note 5 uses texel 1, at u = 1.5 / 4 =
                 // 0.375.
                 Vector2 uv = new Vector2((n % colors.Length + 0.5f) / colors.Length, 0.5f);
-                for (int i = 0; i < verts; i++)
+                for (int i = 0; i < perNote; i++)
                 {
-                    normals[n * verts + i] = blank.N[i];
-                    uvs[n * verts + i] = uv;
+                    normals[n * perNote + i] = blank.N[i];
+                    uvs[n * perNote + i] = uv;
                 }
                 for (int i = 0; i < blank.T.Length; i++)
-                    tris[n * blank.T.Length + i] = n * verts + blank.T[i];
+                    tris[n * blank.T.Length + i] = n * perNote + blank.T[i];
             }
 
             Texture2D ramp = new Texture2D(colors.Length, 1, TextureFormat.RGBA32, false)
@@ -301,7 +301,7 @@ namespace ExtraShopItems
             // Only Default-layer, non-trigger colliders are considered.
             int hits = Physics.OverlapBoxNonAlloc(center, half, Hits, rot,
                 LayerMask.GetMask("Default"), QueryTriggerInteraction.Ignore);
-            HashSet<Transform> cleared = new HashSet<Transform>();
+            HashSet<Transform> found = new HashSet<Transform>();
             for (int i = 0; i < hits; i++)
             {
                 Transform root = HideableRoot(Hits[i], mode);
@@ -309,10 +309,10 @@ namespace ExtraShopItems
                 // A root reached through several colliders is tested once; the count returned
                 // includes roots that were found but not hidden because they reach outside the
                 // box.
-                if (root == null || !cleared.Add(root)) continue;
+                if (root == null || !found.Add(root)) continue;
                 if (Inside(root, center, half, rot, mode)) root.gameObject.SetActive(false);
             }
-            return cleared.Count;
+            return found.Count;
         }
 
         // True when every renderer corner of the root lies within the box's footprint plus the mode's margin.

@@ -94,7 +94,7 @@ namespace ExtraShopItems
             ShelfCount = file.Bind(Shop, "Extra Shelves", 1,
                 new ConfigDescription("How many extra shelves are placed in the shop at least (host, at most 3). 0 = none. " +
                     "A shop without free room for them gets fewer.",
-                    new AcceptableValueRange<int>(0, 3)));
+                    new AcceptableValueRange<int>(0, ShopShelves.MaxShelves)));
 
             AutoShelves = file.Bind(Shop, "Auto Extra Shelves", true,
                 "Host: when the shop has more items than spots, more shelves are added by themselves where a shop room has room (up to 3). The longest shelf that fits a wall is always chosen.");

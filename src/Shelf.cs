@@ -32,7 +32,7 @@ namespace ExtraShopItems
     {
         public string Code;
         public float HalfLength, Gable;
-        public float HeaderH = 0.85f;
+        public float HeaderH = ShelfFrame.DefaultHeader;
         public float Inner;
         public float[] Dividers;
         public readonly List<Column> Columns = new List<Column>();
@@ -203,8 +203,8 @@ namespace ExtraShopItems
             if (_motion == Motion.Flicker && _lamps != null)
             {
                 // Lamp intensity stays between 1.15 × 0.85 ≈ 0.98 and 1.15.
-                float it = 1.15f * (0.85f + 0.15f * lit);
-                for (int i = 0; i < _lamps.Length; i++) if (_lamps[i] != null) _lamps[i].intensity = it;
+                float intensity = ShelfFrame.LampIntensity * (0.85f + 0.15f * lit);
+                for (int i = 0; i < _lamps.Length; i++) if (_lamps[i] != null) _lamps[i].intensity = intensity;
             }
         }
 
@@ -214,7 +214,7 @@ namespace ExtraShopItems
         {
             Transform t = transform;
             // Fixed width and height; the depth matches the layout's inner half-length.
-            Vector3 half = new Vector3(0.31f, 1.41f, Layout.Inner);
+            Vector3 half = new Vector3(ShelfFrame.Back, 1.41f, Layout.Inner);
             Vector3 center = t.position + t.rotation * ShelfFrame.GuardCenter;
             int hits = Physics.OverlapBoxNonAlloc(center, half, Hits, t.rotation, ItemLayers);
             Seen.Clear();

@@ -92,7 +92,7 @@ internal sealed class LightsFx : MonoBehaviour {
         // At most 1100 bulbs are built; further LightDots are ignored by both the mesh and the
         // animation.
         int n = Mathf.Min(lights.Count, 1100);
-        var meshS = MeshKit.Bulb;
+        var bulb = MeshKit.Bulb;
         var colours = new List<Color32>();
         var cells = new int[n]; var cells2 = new int[n];
         for (int i = 0; i < n; i++) {
@@ -117,25 +117,25 @@ internal sealed class LightsFx : MonoBehaviour {
         // Every created asset goes into owned; nothing here destroys them.
         owned.Add(tex);
 
-        int per = meshS.V.Length;
+        int per = bulb.V.Length;
         var v = new Vector3[n * per]; var nr = new Vector3[n * per];
-        var uv = new Vector2[n * per]; var tris = new int[n * meshS.T.Length];
+        var uv = new Vector2[n * per]; var tris = new int[n * bulb.T.Length];
         for (int i = 0; i < n; i++) {
             var d = lights[i];
             // The cell chosen now is the full-bright one. The flicker rewrites it.
             Vector2 u = Uv(cells[i]);
             for (int k = 0; k < per; k++) {
-                var p = meshS.V[k];
+                var p = bulb.V[k];
                 // Template vertices are scaled by Size, with Stretch lengthening only y when it is
                 // above zero, and then moved to the bulb's position.
                 v[i * per + k] = d.Pos + new Vector3(p.x * d.Size,
                     p.y * d.Size * (d.Stretch > 0 ? d.Stretch : 1f), p.z * d.Size);
-                nr[i * per + k] = meshS.N[k];
+                nr[i * per + k] = bulb.N[k];
                 uv[i * per + k] = u;
             }
             // Triangle indices are shifted by the bulb's first vertex, so each copy points at its
             // own vertices.
-            for (int k = 0; k < meshS.T.Length; k++) tris[i * meshS.T.Length + k] = i * per + meshS.T[k];
+            for (int k = 0; k < bulb.T.Length; k++) tris[i * bulb.T.Length + k] = i * per + bulb.T[k];
         }
         var mesh = new Mesh { name = "ESI Lights", hideFlags = HideFlags.DontSave };
         // Marked dynamic because the UV channel is rewritten during play.

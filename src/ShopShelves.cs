@@ -92,7 +92,7 @@ namespace ExtraShopItems
                     Plans.Add(plan);
                     // The column count is the layout's columns; "UW@4.0h1.40" gives 2. A Clear of 1
                     // or 2 adds a back-room or fixed-place note.
-                    LastSpots.Add(plan.Id + " (" + ShelfFrame.Layout(plan.Layout).Columns.Count + " columns, " + ShelfFrame.WidthOf(plan.Layout).ToString("0.00") + " m" + (plan.Clear == 1 ? ", back room" : plan.Clear == 2 ? ", fixed place" : "") + ")");
+                    LastSpots.Add(plan.Id + " (" + ShelfFrame.Layout(plan.Layout).Columns.Count + " columns, " + ShelfFrame.WidthOf(plan.Layout).ToString("0.00") + " m" + (plan.Clear == PropRules.Back ? ", back room" : plan.Clear == PropRules.Forced ? ", fixed place" : "") + ")");
                 }
             }
 
@@ -134,11 +134,11 @@ namespace ExtraShopItems
             }
 
             int shelves = 0;
-            for (int size_i = 0; size_i < size; size_i++)
+            for (int vol = 0; vol < size; vol++)
             {
                 // The number of items of this volume that one shelf with the UWBT layout takes.
-                int holds   = ShelfFrame.Holds((SemiFunc.itemVolume)size_i, "UWBT");
-                int missing = demand[size_i] - free[size_i];
+                int holds   = ShelfFrame.Holds((SemiFunc.itemVolume)vol, "UWBT");
+                int missing = demand[vol] - free[vol];
                 if (missing <= 0 || holds <= 0) continue;
                 // For example, 7 missing items and a shelf holding 3 give CeilToInt(7/3f) = 3. The
                 // largest need across volumes wins, and its note is kept.
@@ -146,7 +146,7 @@ namespace ExtraShopItems
                 if (need > shelves)
                 {
                     shelves = need;
-                    note = missing + " " + (SemiFunc.itemVolume)size_i + " item(s) without a spot, one shelf holds " + holds;
+                    note = missing + " " + (SemiFunc.itemVolume)vol + " item(s) without a spot, one shelf holds " + holds;
                 }
             }
             note = shelves > 0 ? note : "the game's own spots are enough";
