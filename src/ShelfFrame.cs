@@ -105,7 +105,7 @@ namespace ExtraShopItems
         /// <summary>
         /// Half the prop's height, which is the distance from its base to its centre.
         /// </summary>
-        internal static float MarkerOf(SemiFunc.itemVolume t) { return BoxOf(t).y * 0.5f; }
+        internal static float HalfHeightOf(SemiFunc.itemVolume t) { return BoxOf(t).y * 0.5f; }
 
         internal static float HeaderH { get { return Current.HeaderH; } }
         /// <summary>
@@ -226,7 +226,7 @@ namespace ExtraShopItems
         internal static string Pattern(int n)
         {
             // Counts outside 2..8 are clamped, so 1 gives Small and 12 gives the eight-column mix.
-            n = Mathf.Clamp(n, 2, 8);
+            n = Mathf.Clamp(n, MinColumns, MaxColumns);
             switch (n)
             {
                 case 2: return Small;
@@ -246,19 +246,19 @@ namespace ExtraShopItems
             // plus 1.00 + 1.04 + 1.20, for 3.44 in all.
             float w = 0f;
             foreach (var ch in pattern) w += WidthOfKind(ch);
-            return 0.10f + 0.05f * (pattern.Length - 1) + w;
+            return 0.10f + Side * (pattern.Length - 1) + w;
         }
 
         /// <summary>
         /// Uses the same frame allowance with every column at MaxColumnWidth, so UBT gives 0.20 +
         /// 4.35 = 4.55.
         /// </summary>
-        internal static float MaxWidth(string pattern) { return 0.10f + 0.05f * (pattern.Length - 1) + MaxColumnWidth * pattern.Length; }
+        internal static float MaxWidth(string pattern) { return 0.10f + Side * (pattern.Length - 1) + MaxColumnWidth * pattern.Length; }
 
         internal static string Fill(float length)
         {
-            int best = 8;
-            while (best > 2 && MinWidth(Pattern(best)) > length) best--;
+            int best = MaxColumns;
+            while (best > MinColumns && MinWidth(Pattern(best)) > length) best--;
             string pattern = Pattern(best);
             if (MinWidth(pattern) > length) return null;
             float width = Mathf.Min(length, MaxWidth(pattern));
@@ -289,7 +289,7 @@ namespace ExtraShopItems
             float total = 0f;
             for (int k = 0; k < pattern.Length; k++) { lengths[k] = WidthOfKind(pattern[k]); total += lengths[k]; }
             // The frame allowance is 0.05 for each end post plus 0.05 per divider.
-            float baseLength = 0.10f + 0.05f * (pattern.Length - 1);
+            float baseLength = 0.10f + Side * (pattern.Length - 1);
             // A length at or under the letters' widths plus frame leaves every column at its
             // minimum, so a missing or too-short @ never shrinks the shelf.
             if (length > baseLength + total)
@@ -412,12 +412,12 @@ namespace ExtraShopItems
             for (int side = -1; side <= 1; side += 2)
             {
                 float z = side * (l.HalfLength - Edge);
-                b.Box(Layer.Solid, frame, new Vector3(0f, HeaderBottom * 0.5f, z), new Vector3(Depth, HeaderBottom, 0.05f));
+                b.Box(Layer.Solid, frame, new Vector3(0f, HeaderBottom * 0.5f, z), new Vector3(Depth, HeaderBottom, Side));
                 b.Box(Layer.Solid, trim, new Vector3(-0.314f, HeaderBottom * 0.5f, z), new Vector3(0.008f, 2.92f, PostW - 0.02f));
             }
             foreach (float z in l.Dividers)
             {
-                b.Box(Layer.Solid, frame, new Vector3(0f, bodyY, z), new Vector3(Depth - BoardThick, bodyH, 0.05f));
+                b.Box(Layer.Solid, frame, new Vector3(0f, bodyY, z), new Vector3(Depth - BoardThick, bodyH, Side));
                 b.Box(Layer.Solid, trim, new Vector3(-0.314f, bodyY, z), new Vector3(0.008f, bodyH - 0.02f, PostW - 0.02f));
             }
 
@@ -506,7 +506,6 @@ namespace ExtraShopItems
             float top = Top;
             float half = w * 0.5f;
             float overhang = 0.12f;
-            float thick = RoofThick;
             Color face = pal.Header, shade = Darker(pal.Header, 0.82f), frame = pal.Frame, trim = pal.Trim;
 
             // At least six slices of about 16 cm each, stepped in height to form a triangle that
@@ -525,15 +524,15 @@ namespace ExtraShopItems
             // Each roof plank spans the run from ridge to overhang and the rise of gable plus
             // slab. It is tilted about x by that slope's angle and centred halfway along the run.
             float run = half + overhang;
-            float rise = g + thick;
-            float slope = Mathf.Sqrt(run * run + rise * rise);
+            float rise = g + RoofThick;
+            float slant = Mathf.Sqrt(run * run + rise * rise);
             float angle = Mathf.Atan2(rise, run) * Mathf.Rad2Deg;
             float x = -0.19f, depth = 1.08f;
             for (int side = -1; side <= 1; side += 2)
             {
                 var pos = new Vector3(x, top + g - rise * 0.5f + 0.03f, side * run * 0.5f);
-                b.Box(Layer.Solid, frame, pos, new Vector3(depth, 0.05f, slope), Quaternion.Euler(side * angle, 0f, 0f));
-                b.Box(Layer.Solid, trim, pos + new Vector3(-depth * 0.5f - 0.008f, 0f, 0f), new Vector3(0.016f, 0.07f, slope), Quaternion.Euler(side * angle, 0f, 0f));
+                b.Box(Layer.Solid, frame, pos, new Vector3(depth, 0.05f, slant), Quaternion.Euler(side * angle, 0f, 0f));
+                b.Box(Layer.Solid, trim, pos + new Vector3(-depth * 0.5f - 0.008f, 0f, 0f), new Vector3(0.016f, 0.07f, slant), Quaternion.Euler(side * angle, 0f, 0f));
             }
             // The ridge cylinder lies along x at the peak, just above the planks.
             b.Cyl(Layer.Shiny, trim, new Vector3(x, top + g + 0.05f, 0f), 0.035f, depth + 0.02f, Quaternion.Euler(0f, 0f, 90f));
@@ -563,9 +562,9 @@ namespace ExtraShopItems
             Col(body, new Vector3(0f, Base * 0.5f, 0f), new Vector3(Depth, Base, length));
             Col(body, new Vector3(Back - BoardThick * 0.5f, HeaderBottom * 0.5f, 0f), new Vector3(BoardThick, HeaderBottom, length));
             for (int side = -1; side <= 1; side += 2)
-                Col(body, new Vector3(0f, HeaderBottom * 0.5f, side * (l.HalfLength - Edge)), new Vector3(Depth, HeaderBottom, 0.05f));
+                Col(body, new Vector3(0f, HeaderBottom * 0.5f, side * (l.HalfLength - Edge)), new Vector3(Depth, HeaderBottom, Side));
             foreach (float z in l.Dividers)
-                Col(body, new Vector3(0f, bodyY, z), new Vector3(Depth, bodyH, 0.05f));
+                Col(body, new Vector3(0f, bodyY, z), new Vector3(Depth, bodyH, Side));
 
             foreach (var col in l.Columns)
             {

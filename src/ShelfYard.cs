@@ -47,16 +47,16 @@ namespace ExtraShopItems
             // Only the frame's HalfLength is used here, to size the clearance box along the
             // shelf's length.
             var frame = ShelfFrame.Layout(p.Layout);
-            // The standard-height footprint, with prop-phase clearance.
-            Quaternion yard = Quaternion.Euler(0f, p.Yaw, 0f);
+            // The standard-height footprint, cleared of props.
+            Quaternion rot = Quaternion.Euler(0f, p.Yaw, 0f);
             // The box is centred 1.495 up from the plan position, rotated by the plan's yaw, and
             // measures 0.31 by 1.445 by HalfLength. The plan's Clear mode is passed through
             // unchanged. This call comes before Shelf.Create, so the new shelf is not yet in the
             // scene when the box is cleared.
             PropRules.Clear(
-                p.Pos + yard * new Vector3(0f, 1.495f, 0f),
-                new Vector3(0.31f, 1.445f, frame.HalfLength),
-                yard, p.Clear);
+                p.Pos + rot * new Vector3(0f, 1.495f, 0f),
+                new Vector3(ShelfFrame.Back, 1.445f, frame.HalfLength),
+                rot, p.Clear);
             // The rotation is rebuilt from the same yaw, so the shelf faces the same way as the
             // cleared box.
             var s = Shelf.Create(parent, p.Pos, Quaternion.Euler(0f, p.Yaw, 0f), p.Id, p.Layout, look, host, index);
@@ -125,8 +125,8 @@ namespace ExtraShopItems
                   .Append(p.Yaw.ToString("0.#", Inv)).Append(',')
                   .Append((p.Id ?? "").Replace(";", "").Replace(",", "").Replace("|", "")).Append(',')
                   .Append(p.Layout ?? "UBT")
-                  .Append(p.Clear == 1 ? ",b"
-                        : p.Clear == 2 ? ",f" : "");
+                  .Append(p.Clear == PropRules.Back ? ",b"
+                        : p.Clear == PropRules.Forced ? ",f" : "");
             }
             return sb.ToString();
         }
@@ -207,9 +207,9 @@ namespace ExtraShopItems
         private static ShopSnow _instance;
         /// <summary>
         /// _home holds each flake's place as fractions in [0,1) of the column's width, height and
-        /// depth. _speed and _sway are per-flake fall rate and phase.
+        /// depth. _speed and _phase are per-flake fall rate and phase.
         /// </summary>
-        private Vector3[] _home; private float[] _speed, _sway;
+        private Vector3[] _home; private float[] _speed, _phase;
         private Vector3[] _verts; private Mesh _mesh; private float _next;
         private Transform _owner;   // the root whose lifetime the snowfall follows
 
@@ -239,14 +239,14 @@ namespace ExtraShopItems
             var r = new System.Random(count * 31 + 7);
             fx._home = new Vector3[count];
             fx._speed = new float[count];
-            fx._sway = new float[count];
+            fx._phase = new float[count];
             for (int i = 0; i < count; i++)
             {
                 fx._home[i] = new Vector3((float)r.NextDouble(), (float)r.NextDouble(), (float)r.NextDouble());
                 // Fall speeds are 0.35 to 0.65 per second, and sway phases spread over one full
                 // turn.
                 fx._speed[i] = 0.35f + (float)r.NextDouble() * 0.30f;
-                fx._sway[i] = (float)r.NextDouble() * 6.283f;
+                fx._phase[i] = (float)r.NextDouble() * 6.283f;
             }
             fx._verts = new Vector3[count * 6];
             var normals = new Vector3[count * 6];
@@ -302,7 +302,7 @@ namespace ExtraShopItems
             for (int i = 0; i < _home.Length; i++)
             {
                 Vector3 h = _home[i];
-                float sway = Mathf.Sin(time * 0.8f + _sway[i]) * 0.25f;
+                float sway = Mathf.Sin(time * 0.8f + _phase[i]) * 0.25f;
                 // Each flake keeps a fixed world position (h.x × 16 plus sway), wrapped into the
                 // 16-wide window that starts at cp.x − 8. For example, with the camera at x = 20,
                 // h.x = 0.25 and no sway, Repeat(4 − 12, 16) = 8, so x = 20. As the camera walks

@@ -258,7 +258,7 @@ namespace ExtraShopItems
         private static readonly Color White = C(0.95f, 0.95f, 0.95f);
         private static readonly Color Black = C(0.03f, 0.03f, 0.03f);
         private static readonly Color Gold = C(1.00f, 0.78f, 0.25f);
-        private static float _zk = 1f;
+        private static float _zScale = 1f;
 
         private static readonly Color Wood = C(0.40f, 0.25f, 0.13f);
         private static readonly Color Leaf = C(0.18f, 0.55f, 0.20f);

@@ -1,7 +1,7 @@
 /*
  * Chooses a seasonal theme, either by date or by the player's choice, and builds that theme's
  * shelf dressing through a Baker. Decorate is the entry point: it resets the shared placement
- * state (the _zk scale and the Placed list of claimed stage slices), seeds a Random from the shelf
+ * state (the _zScale and the Placed list of claimed stage slices), seeds a Random from the shelf
  * seed and the theme, and runs the theme's own builder. It then runs FillStage, which measures the
  * unclaimed gaps and fills them through FillOne. Every stage piece claims its slice through Fit
  * before it is built, so fixed pieces must go in before the filler, and Z and Fit are only
@@ -245,7 +245,7 @@ internal static partial class Themes
     // Pieces are laid out on a design stage and then scaled along Z to the
     // real one, with one factor for the whole stage.
 
-    private static float Z(float z) => z * _zk;                  // stage Z -> world Z
+    private static float Z(float z) => z * _zScale;              // stage Z -> world Z
 
     /// <summary>
     /// Design heights are measured from DesignStage and stretched by the header's real height over
@@ -259,7 +259,7 @@ internal static partial class Themes
     /// <summary>
     /// Shrinks a design height on the 3-unit body to 2.94 world units, e.g. H(2.95) is about 2.89.
     /// </summary>
-    private static float H(float y) => y * 2.94f / DesignBody;   // a design height, scaled to the body
+    private static float H(float y) => y * ShelfFrame.BodyTop / DesignBody;   // a design height, scaled to the body
 
     // ---- placement --------------------------------------------------------
 
@@ -286,7 +286,7 @@ internal static partial class Themes
     {
         // Must come before the theme builders run, because Z uses it and most fixed positions are
         // given in design units.
-        _zk = (ShelfFrame.HalfLength - 0.15f) / DesignHalf;
+        _zScale = (ShelfFrame.HalfLength - 0.15f) / DesignHalf;
         // Claims from the previous shelf or theme are dropped, so each call starts with an empty
         // stage.
         Placed.Clear();
@@ -369,7 +369,7 @@ internal static partial class Themes
                                 float z, int k, float half, ref int globes)
     {
         // The piece stands at stage height, pushed a little forward or back at random.
-        Vector3 c = new(X + Rn(r, -0.03f, 0.03f), 3f, z);
+        Vector3 c = new(X + Rn(r, -0.03f, 0.03f), Stage, z);
         switch (theme)
         {
             case ShelfTheme.Christmas:
@@ -510,10 +510,10 @@ internal static partial class Themes
 
     // ---- small helpers ----------------------------------------------------
 
-    private static float Rn(System.Random r, float a, float b) => a + (float)r.NextDouble() * (b - a);
     /// <summary>
     /// Rn returns a uniform value from a up to b.
     /// </summary>
+    private static float Rn(System.Random r, float a, float b) => a + (float)r.NextDouble() * (b - a);
     private static Quaternion Yaw(float deg) => Quaternion.Euler(0f, deg, 0f);
     /// <summary>
     /// Turns a piece a quarter turn about Y so it faces the front of the shelf.
@@ -542,13 +542,13 @@ internal static partial class Themes
             float x = -0.314f;
             for (int c = 0; c < ShelfFrame.ColumnCount; c++)
             {
-                ShelfFrame.ColumnZ(c, out var r0, out var r1);
+                ShelfFrame.ColumnZ(c, out var z0, out var z1);
                 foreach (float board in ShelfFrame.BoardsOf(c))
                 {
-                    // Tags run from 0.12 inside r0 down towards r1 and stop 0.08 short of it; the
+                    // Tags run from 0.12 inside z0 down towards z1 and stop 0.08 short of it; the
                     // step is 0.44 at Amount 1 and 0.22 at Amount 2.
-                    float z = r0 - 0.12f;
-                    while (z >= r1 + 0.08f)
+                    float z = z0 - 0.12f;
+                    while (z >= z1 + 0.08f)
                     {
                         b.Box(Layer.Solid, White, new Vector3(x, board + 0.02f, z), new Vector3(0.008f, 0.04f, 0.07f));
                         b.Box(Layer.Solid, labels[r.Next(labels.Length)], new Vector3(x - 0.0055f, board + 0.02f, z + 0.02f), new Vector3(0.004f, 0.015f, 0.015f));
@@ -580,14 +580,14 @@ internal static partial class Themes
         {
             // "EXTRA SHOP" in neon tubes, its two lines sized to the slab they are
             // written on so a narrower stage still gets both of them
-            float width = Mathf.Min(Mathf.Min(1f, (SignZ * 2f - 0.16f) / 2.46f), (SignY1 - SignY0 - 0.1f) / 0.3f);
+            float scale = Mathf.Min(Mathf.Min(1f, (SignZ * 2f - 0.16f) / 2.46f), (SignY1 - SignY0 - 0.1f) / 0.3f);
             // At scale 1, "EXTRA" is 1.236 wide, the gap 0.22 and "SHOP" 0.972, 2.428 in all,
             // which fits the 2.46 allowance. A narrower slab or a shorter one scales all three
             // down together.
-            float height = 0.3f * width;
+            float height = 0.3f * scale;
             float depth = -0.36f;
             float wEXTRA = NeonWidth("EXTRA", height), wSHOP = NeonWidth("SHOP", height);
-            float gap = 0.22f * width;
+            float gap = 0.22f * scale;
             // Text runs from zLeft towards -Z, so starting half the line's width to +Z centres it
             // on zero.
             float zLeft = (wEXTRA + gap + wSHOP) * 0.5f;      // the line centred on the stage
@@ -719,12 +719,12 @@ internal static partial class Themes
     {
         // Zero-length tubes are skipped before d is divided by its length.
         Vector3 d = c - a;
-        float gap = d.magnitude;
-        if (gap < 0.001f) return;
+        float length = d.magnitude;
+        if (length < 0.001f) return;
         // Euler(90,0,0) turns the mesh's local Y, which is scaled to the tube's length, onto
         // forward, and LookRotation then points forward along a to c.
         b.Add(MeshKit.Cylinder, Layer.Glow, col, (a + c) * 0.5f,
-              Quaternion.LookRotation(d / gap) * Quaternion.Euler(90f, 0f, 0f), new Vector3(thick, gap, thick));
+              Quaternion.LookRotation(d / length) * Quaternion.Euler(90f, 0f, 0f), new Vector3(thick, length, thick));
         // The balls round off the tube's ends so joined strokes meet without seams.
         b.Ball(Layer.Glow, col, a, thick);
         b.Ball(Layer.Glow, col, c, thick);
