@@ -290,9 +290,9 @@ namespace ExtraShopItems
             /// Adds a triangle turned to face out: when Cross(b - a, c - a) points against out, b
             /// and c are swapped. Callers can list corners in either order.
             /// </summary>
-            internal void Face(Vector3 out_, int a, int b, int c)
+            internal void Face(Vector3 outward, int a, int b, int c)
             {
-                if (Vector3.Dot(Vector3.Cross(_v[b] - _v[a], _v[c] - _v[a]), out_) < 0f) { int s = b; b = c; c = s; }
+                if (Vector3.Dot(Vector3.Cross(_v[b] - _v[a], _v[c] - _v[a]), outward) < 0f) { int s = b; b = c; c = s; }
                 _t.Add(a); _t.Add(b); _t.Add(c);
             }
 

@@ -28,9 +28,9 @@ namespace ExtraShopItems
             b.Cone(Layer.Solid, clay, at + new Vector3(0f, 0.080f, 0f),
                 0.22f, 0.16f, Quaternion.Euler(180f, 0f, 0f));
             // The rim is a thin disc at 0.155, wider than the soil (0.24 against 0.20).
-            // ShelfFrame.Darker with DesignHeader shades it darker than the clay, so it reads as a
+            // ShelfFrame.Darker with 0.85 shades it darker than the clay, so it reads as a
             // lip.
-            b.Cyl(Layer.Solid, ShelfFrame.Darker(clay, DesignHeader),
+            b.Cyl(Layer.Solid, ShelfFrame.Darker(clay, 0.85f),
                 at + new Vector3(0f, 0.155f, 0f), 0.24f, 0.030f);
             // The soil sits 0.003 below the rim's centre and is narrower, so the rim shows as a
             // ring around it.
@@ -53,7 +53,7 @@ namespace ExtraShopItems
             Color clay = C(0.72f, 0.38f, 0.22f);
             b.Cone(Layer.Solid, clay, at + new Vector3(0f, 0.080f, 0f),
                 0.22f, 0.16f, Quaternion.Euler(180f, 0f, 0f));
-            b.Cyl(Layer.Solid, ShelfFrame.Darker(clay, DesignHeader),
+            b.Cyl(Layer.Solid, ShelfFrame.Darker(clay, 0.85f),
                 at + new Vector3(0f, 0.155f, 0f), 0.24f, 0.030f);
             b.Cyl(Layer.Solid, C(0.20f, 0.13f, 0.08f),
                 at + new Vector3(0f, 0.152f, 0f), 0.20f, 0.020f);               // the soil
@@ -82,15 +82,15 @@ namespace ExtraShopItems
             }
         }
 
-        // ---------- New year - champagne towers on the 2nd shelf ----------
+        // ---------- New Year - fireworks and the champagne tower ----------
 
         // A firework burst: a spark at the launch point and fourteen rays of four sparks
         // each, in two alternating colours.
-        static void FireworkLights(Baker b, Vector3 at, Color a, Color c2, float delay)
+        static void FireworkLights(Baker b, Vector3 at, Color c1, Color c2, float delay)
         {
-            // The launch spark uses White and colour a, with step 0 where the ray sparks below
+            // The launch spark uses White and colour c1, with step 0 where the ray sparks below
             // pass their own step i.
-            b.Spark(at, 0.040f, White, a, 0, delay); // the launch point
+            b.Spark(at, 0.040f, White, c1, 0, delay); // the launch point
             // The loop runs 14 times, and ray n is placed at n fourteenths of a full turn.
             // Odd rays are turned 0.1 radian further so the two colour sets do not sit exactly
             // symmetric.
@@ -107,10 +107,10 @@ namespace ExtraShopItems
                     // angle 0 points straight along +z.
                     Vector3 p = at + new Vector3(0f,
                         Mathf.Sin(ang) * d, Mathf.Cos(ang) * d);
-                    // Even rays use a as the first colour and c2 as the second, and odd rays swap
+                    // Even rays use c1 as the first colour and c2 as the second, and odd rays swap
                     // them, which gives the two alternating ray colours.
                     b.Spark(p, 0.026f - i * 0.002f,
-                        n % 2 == 0 ? a : c2, n % 2 == 0 ? c2 : a, i, delay);
+                        n % 2 == 0 ? c1 : c2, n % 2 == 0 ? c2 : c1, i, delay);
                 }
             }
         }
@@ -120,35 +120,35 @@ namespace ExtraShopItems
         // over it; the twinkles come one after the other.
         private static void ChampagneTower(Baker b, Vector3 at)
         {
-            Color wine = C(0.85f, 0.90f, 0.95f);
+            Color glass = C(0.85f, 0.90f, 0.95f);
             Color amber = C(1.00f, 0.85f, 0.45f);
             // The gold disc is the tower's base, and the bottom row of glasses starts at 0.016,
             // the disc's thickness argument.
             b.Cyl(Layer.Shiny, Gold, at + new Vector3(0f, 0.008f, 0f), 0.46f, 0.016f);
             int[] per = { 3, 2, 1 };
-            for (int shelf = 0; shelf < 3; ++shelf)
+            for (int row = 0; row < 3; ++row)
             {
                 // Rows rise 0.150 apart (0.100 scaled by 1.5), giving y = 0.016, 0.166 and 0.316
                 // for the three rows.
-                float y = 0.016f + shelf * 0.100f * 1.5f;
-                for (int g = 0; g < per[shelf]; ++g)
+                float y = 0.016f + row * 0.100f * 1.5f;
+                for (int g = 0; g < per[row]; ++g)
                 {
                     // Glasses in a row are centred on at along z and spaced 0.1275 apart. Three
                     // give −0.1275, 0 and +0.1275, two give ±0.06375, and one sits at 0.
-                    float z = (g - (per[shelf] - 1) * 0.5f) * 0.085f * 1.5f;
+                    float z = (g - (per[row] - 1) * 0.5f) * 0.085f * 1.5f;
                     Vector3 p = at + new Vector3(0f, y, z);
                     // Each glass is built upward from p: a foot disc, a thin stem, an upturned
                     // cone for the bowl, then a thin glowing amber disc near the bowl's top.
-                    b.Cyl(Layer.Shiny, wine, p + new Vector3(0f, 0.0045f, 0f), 0.0675f, 0.009f);
-                    b.Cyl(Layer.Shiny, wine, p + new Vector3(0f, 0.060f, 0f), 0.0105f, 0.105f);
-                    b.Cone(Layer.Shiny, wine, p + new Vector3(0f, 0.1275f, 0f),
+                    b.Cyl(Layer.Shiny, glass, p + new Vector3(0f, 0.0045f, 0f), 0.0675f, 0.009f);
+                    b.Cyl(Layer.Shiny, glass, p + new Vector3(0f, 0.060f, 0f), 0.0105f, 0.105f);
+                    b.Cone(Layer.Shiny, glass, p + new Vector3(0f, 0.1275f, 0f),
                         0.1275f, 0.045f, Quaternion.Euler(180f, 0f, 0f));
                     b.Cyl(Layer.Glow, amber, p + new Vector3(0f, 0.1455f, 0f), 0.105f, 0.004f);
-                    // The twinkle offset grows by 0.23 per glass index shelf*3+g. That gives 0, 1,
+                    // The twinkle offset grows by 0.23 per glass index row*3+g. That gives 0, 1,
                     // 2 on the bottom row, 3, 4 in the middle and 6 on top, so the top glass comes
                     // 1.38 after the first.
                     b.Light(p + new Vector3(-0.010f, 0.1575f, 0f), 0.014f, White,
-                        Blinky.Twinkle, 0, (shelf * 3 + g) * 0.23f, 1f, 0f);
+                        Blinky.Twinkle, 0, (row * 3 + g) * 0.23f, 1f, 0f);
                 }
             }
         }

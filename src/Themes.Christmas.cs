@@ -152,7 +152,7 @@ internal static partial class Themes
         {
             // Thicker where the theme is set strong, so it reads as a garland
             // rather than a string of beads.
-            float step = 0.075f / Mathf.Max(FillGap, Mathf.Sqrt(look.Amount));
+            float step = 0.075f / Mathf.Max(0.6f, Mathf.Sqrt(look.Amount));
             int i = 0;
             float reach = ShelfFrame.HalfLength - 0.05f;
             for (float z = -reach; z <= reach; z += step)
@@ -184,11 +184,11 @@ internal static partial class Themes
         {
             if (look.Variant == 0)
             {
-                Tree(b, new Vector3(X, 3f, 0f), r, bulbs);
+                Tree(b, new Vector3(X, Stage, 0f), r, bulbs);
             }
             else
             {
-                GingerbreadHouse(b, new Vector3(X, 3f, 0f), r);
+                GingerbreadHouse(b, new Vector3(X, Stage, 0f), r);
             }
         }
         if (look.On(ShelfTheme.Christmas, "Snowman"))
@@ -201,22 +201,22 @@ internal static partial class Themes
                 // the other.
                 if (Fit(at, 0.15f))
                 {
-                    Snowman(b, new Vector3(X, 3f, at), red);
+                    Snowman(b, new Vector3(X, Stage, at), red);
                 }
                 if (Fit(-at, 0.15f))
                 {
-                    Snowman(b, new Vector3(X, 3f, -at), C(0.15f, 0.35f, 0.75f));
+                    Snowman(b, new Vector3(X, Stage, -at), C(0.15f, 0.35f, 0.75f));
                 }
             }
             else
             {
                 if (Fit(at, 0.12f))
                 {
-                    Nutcracker(b, new Vector3(X, 3f, at), red);
+                    Nutcracker(b, new Vector3(X, Stage, at), red);
                 }
                 if (Fit(-at, 0.12f))
                 {
-                    Nutcracker(b, new Vector3(X, 3f, -at), C(0.15f, 0.3f, 0.7f));
+                    Nutcracker(b, new Vector3(X, Stage, -at), C(0.15f, 0.3f, 0.7f));
                 }
             }
         }
@@ -240,19 +240,19 @@ internal static partial class Themes
                 float s = Rn(r, 0.16f, 0.24f);
                 // A skipped gift has already drawn its wrap and size from r, so skipping still
                 // moves every later random value.
-                if (!Fit(z, s * FillGap))
+                if (!Fit(z, s * 0.6f))
                 {
                     continue;
                 }
-                Gift(b, new Vector3(X + Rn(r, -0.03f, 0.03f), 3f, z),
+                Gift(b, new Vector3(X + Rn(r, -0.03f, 0.03f), Stage, z),
                     s, wrap, ribbon, Rn(r, -20f, 20f));
                 // A stronger theme can stack a second one on top of some of them.
                 if (look.Amount > 1f && r.NextDouble() < 0.5)
                 {
                     // The top gift starts at the bottom gift's height s, so it sits on its lid,
-                    // and is scaled by FillGap.
-                    Gift(b, new Vector3(X, 3f + s, z),
-                        s * FillGap, wraps[r.Next(wraps.Length)], Gold, Rn(r, -30f, 30f));
+                    // and is scaled by 0.6.
+                    Gift(b, new Vector3(X, Stage + s, z),
+                        s * 0.6f, wraps[r.Next(wraps.Length)], Gold, Rn(r, -30f, 30f));
                 }
             }
         }
@@ -274,7 +274,7 @@ internal static partial class Themes
             }
             for (int i = 0; i < bumps; i++)
             {
-                b.Ball(Layer.Solid, White, new Vector3(X + Rn(r, -0.08f, 0.08f), 3f, Rn(r, -Edge, Edge)),
+                b.Ball(Layer.Solid, White, new Vector3(X + Rn(r, -0.08f, 0.08f), Stage, Rn(r, -Edge, Edge)),
                     new Vector3(Rn(r, 0.12f, 0.25f), 0.035f, Rn(r, 0.12f, 0.3f)), Yaw(Rn(r, 0f, 180f)));
             }
         }
@@ -321,7 +321,7 @@ internal static partial class Themes
                 {
                     continue;
                 }
-                SnowGlobe(b, new Vector3(X, 3f, z), i % 2 == 0, red);
+                SnowGlobe(b, new Vector3(X, Stage, z), i % 2 == 0, red);
             }
         }
         if (look.On(ShelfTheme.Christmas, "Snowfall"))
@@ -336,35 +336,35 @@ internal static partial class Themes
         b.Cyl(Layer.Solid, Wood, at + new Vector3(0f, 0.03f, 0f), 0.17f, 0.06f);
         b.Cone(Layer.Solid, ShelfFrame.Darker(Wood, 0.8f), at + new Vector3(0f, 0.072f, 0f), 0.165f, 0.025f);
         b.Cyl(Layer.Shiny, Gold, at + new Vector3(0f, 0.062f, 0f), 0.175f, 0.012f);
-        // waist is the globe's centre: the scene is built just under it and the same point goes
+        // The globe's centre: the scene is built just under it and the same point goes
         // into Globes at the end.
-        var waist = at + new Vector3(0f, 0.16f, 0f);
+        var globeCentre = at + new Vector3(0f, 0.16f, 0f);
         // A flat white ellipsoid forms the snow floor inside the globe.
-        b.Ball(Layer.Solid, White, waist + new Vector3(0f, -0.064f, 0f),
+        b.Ball(Layer.Solid, White, globeCentre + new Vector3(0f, -0.064f, 0f),
             new Vector3(0.164f, 0.024f, 0.164f), Quaternion.identity);
         if (tree)
         {
-            b.Cyl(Layer.Solid, Wood, waist + new Vector3(0f, -0.048f, 0f), 0.012f, 0.02f);
-            b.Cone(Layer.Solid, C(0.08f, 0.4f, 0.16f), waist + new Vector3(0f, -0.026f, 0f), 0.075f, 0.065f);
-            b.Cone(Layer.Solid, C(0.1f, 0.47f, 0.18f), waist + new Vector3(0f, -0.004f, 0f), 0.055f, 0.05f);
-            b.Add(MeshKit.Star, Layer.Glow, Gold, waist + new Vector3(0f, 0.024f, 0f),
+            b.Cyl(Layer.Solid, Wood, globeCentre + new Vector3(0f, -0.048f, 0f), 0.012f, 0.02f);
+            b.Cone(Layer.Solid, C(0.08f, 0.4f, 0.16f), globeCentre + new Vector3(0f, -0.026f, 0f), 0.075f, 0.065f);
+            b.Cone(Layer.Solid, C(0.1f, 0.47f, 0.18f), globeCentre + new Vector3(0f, -0.004f, 0f), 0.055f, 0.05f);
+            b.Add(MeshKit.Star, Layer.Glow, Gold, globeCentre + new Vector3(0f, 0.024f, 0f),
                 FaceFront, Vector3.one * 0.03f);
         }
         else
         {
-            b.Box(Layer.Solid, red, waist + new Vector3(0f, -0.034f, 0f), new Vector3(0.05f, 0.04f, 0.06f));
-            b.Box(Layer.Solid, White, waist + new Vector3(0f, -0.012f, 0.016f),
+            b.Box(Layer.Solid, red, globeCentre + new Vector3(0f, -0.034f, 0f), new Vector3(0.05f, 0.04f, 0.06f));
+            b.Box(Layer.Solid, White, globeCentre + new Vector3(0f, -0.012f, 0.016f),
                 new Vector3(0.056f, 0.008f, 0.04f), Quaternion.Euler(-40f, 0f, 0f));
-            b.Box(Layer.Solid, White, waist + new Vector3(0f, -0.012f, -0.016f),
+            b.Box(Layer.Solid, White, globeCentre + new Vector3(0f, -0.012f, -0.016f),
                 new Vector3(0.056f, 0.008f, 0.04f), Quaternion.Euler(40f, 0f, 0f));
             // A thin glowing box on the house's front face reads as a lit window.
-            b.Box(Layer.Glow, C(1f, 0.8f, 0.35f), waist + new Vector3(-0.026f, -0.034f, 0f),
+            b.Box(Layer.Glow, C(1f, 0.8f, 0.35f), globeCentre + new Vector3(-0.026f, -0.034f, 0f),
                 new Vector3(0.002f, 0.016f, 0.014f));
         }
         // A small glowing streak up and to one side of the front gives the glass a highlight.
-        b.Ball(Layer.Glow, C(0.9f, 0.96f, 1f), waist + new Vector3(-0.072f, 0.04f, 0.032f),
+        b.Ball(Layer.Glow, C(0.9f, 0.96f, 1f), globeCentre + new Vector3(-0.072f, 0.04f, 0.032f),
             new Vector3(0.006f, 0.04f, 0.02f), Quaternion.Euler(-30f, 0f, 0f));
-        b.Globes.Add(new Vector4(waist.x, waist.y, waist.z, 0.2f));
+        b.Globes.Add(new Vector4(globeCentre.x, globeCentre.y, globeCentre.z, 0.2f));
     }
 
     private static void Tree(Baker b, Vector3 at, System.Random r, Color[] bulbs)
@@ -377,7 +377,7 @@ internal static partial class Themes
         b.Cone(Layer.Solid, boughs, at + new Vector3(0f, 0.58f, 0f), 0.24f, 0.2f);
         b.Add(MeshKit.Star, Layer.Glow, Gold, at + new Vector3(0f, 0.74f, 0f),
             FaceFront, Vector3.one * 0.15f);
-        var ball = new Color[] { C(0.85f, 0.1f, 0.12f), Gold, C(0.2f, 0.4f, 0.9f), C(0.85f, 0.85f, 0.9f) };
+        var ornaments = new Color[] { C(0.85f, 0.1f, 0.12f), Gold, C(0.2f, 0.4f, 0.9f), C(0.85f, 0.85f, 0.9f) };
         // Nine ornaments sit at random heights and at angles of 110° to 250°, which keeps them on
         // the front (-X) half; TreeRadius + 0.01 places each just on the cone surface.
         for (int i = 0; i < 9; i++)
@@ -385,7 +385,7 @@ internal static partial class Themes
             float h = Rn(r, 0.13f, 0.58f);
             float a = Rn(r, 110f, 250f) * Mathf.Deg2Rad;
             float rad = TreeRadius(h) + 0.01f;
-            b.Ball(Layer.Shiny, ball[i % ball.Length],
+            b.Ball(Layer.Shiny, ornaments[i % ornaments.Length],
                 at + new Vector3(Mathf.Cos(a) * rad, h, Mathf.Sin(a) * rad), 0.04f);
         }
         for (int i = 0; i < 34; i++)

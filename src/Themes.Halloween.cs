@@ -22,7 +22,7 @@ namespace ExtraShopItems
             // colours in that order.
             var orange = C(0.95f, 0.45f, 0.05f);
             var vine = C(0.25f, 0.35f, 0.10f);
-            var goldNC = C(1f, 0.75f, 0.2f);
+            var faceGlow = C(1f, 0.75f, 0.2f);
 
             // Each group is gated separately by look.On, so any subset of decorations can appear
             // and the rest of the method does not depend on which ones were skipped.
@@ -37,7 +37,7 @@ namespace ExtraShopItems
                 // The ghost goes to b.Floating rather than b, while the cauldron is built on b
                 // itself at shelf height 3.
                 if (look.Variant == 0) Ghost(b.Floating, new Vector3(X, 3.06f, 0f));
-                else Cauldron(b, new Vector3(X, 3f, 0f));
+                else Cauldron(b, new Vector3(X, Stage, 0f));
             }
 
             // Pumpkins down the shelf; the first two are the big ones.
@@ -57,26 +57,26 @@ namespace ExtraShopItems
                     // For the big pair the sign of the offset is kept and its size is floored at
                     // 0.45. For example, -1.7 becomes -max(Z(1.7), 0.45), so neither big pumpkin
                     // can land closer than 0.45 to the middle.
-                    float unit = i < 2 ? Mathf.Sign(zs[i]) * Mathf.Max(Z(Mathf.Abs(zs[i])), 0.45f) : Z(zs[i]);
+                    float z = i < 2 ? Mathf.Sign(zs[i]) * Mathf.Max(Z(Mathf.Abs(zs[i])), 0.45f) : Z(zs[i]);
                     // A pumpkin that fails Fit is skipped together with its hat or topper, because
                     // of the continue.
-                    if (!Fit(unit, d * 0.42f)) continue;
-                    Pumpkin(b, new Vector3(X, 3f, unit), d, orange, vine, goldNC, yaw);
+                    if (!Fit(z, d * 0.42f)) continue;
+                    Pumpkin(b, new Vector3(X, Stage, z), d, orange, vine, faceGlow, yaw);
 
                     // The big ones wear a witch's hat, or carry a smaller, darker pumpkin on top.
                     if (i < 2 && look.Variant == 0)
                     {
                         // The hat sits at d * 0.74 above the shelf, near the top of the body. For
                         // d = 0.36 that is y = 3.2664, and the brim scales with d.
-                        WitchHat(b, new Vector3(X, 3f + d * 0.74f, unit), d);
+                        WitchHat(b, new Vector3(X, Stage + d * 0.74f, z), d);
                     }
                     else if (i < 2)
                     {
                         // The topper is half size and slightly darker. Its yaw is mirrored so it
                         // does not face the same way as the pumpkin under it. For d = 0.36 it has
                         // size 0.18 and sits at y = 3.2592.
-                        Pumpkin(b, new Vector3(X, 3f + d * 0.72f, unit), d * 0.5f,
-                            Darker(orange, 0.92f), vine, goldNC, -yaw);
+                        Pumpkin(b, new Vector3(X, Stage + d * 0.72f, z), d * 0.5f,
+                            Darker(orange, 0.92f), vine, faceGlow, -yaw);
                     }
                 }
             }
@@ -92,9 +92,9 @@ namespace ExtraShopItems
                     // h is the wax height; every later offset in the loop is a fraction or an
                     // extension of it, so flame and drip follow the candle's size.
                     float h = Rn(r, 0.10f, 0.18f);
-                    float unit = Z(zs[i]);
-                    if (!Fit(unit, 0.035f)) continue;
-                    var baseAt = new Vector3(X - 0.05f, 3f, unit);
+                    float z = Z(zs[i]);
+                    if (!Fit(z, 0.035f)) continue;
+                    var baseAt = new Vector3(X - 0.05f, Stage, z);
                     // The wax cylinder is centred at h/2, so it stands on the shelf and reaches up
                     // to height h.
                     b.Cyl(Layer.Solid, C(0.92f, 0.88f, 0.75f), baseAt + new Vector3(0f, h * 0.5f, 0f),
@@ -128,16 +128,16 @@ namespace ExtraShopItems
                 }
                 else
                 {
-                    if (Fit(Z(0.92f), 0.12f)) BlackCat(b, new Vector3(X, 3f, Z(0.92f)), 25f);
-                    if (Fit(Z(-0.9f), 0.12f)) BlackCat(b, new Vector3(X, 3f, Z(-0.9f)), -25f);
+                    if (Fit(Z(0.92f), 0.12f)) BlackCat(b, new Vector3(X, Stage, Z(0.92f)), 25f);
+                    if (Fit(Z(-0.9f), 0.12f)) BlackCat(b, new Vector3(X, Stage, Z(-0.9f)), -25f);
                 }
             }
 
             if (look.On(ShelfTheme.Halloween, "Candy"))
             {
                 // Each bucket passes r on, so the two buckets get different sweets.
-                if (Fit(Z(2.32f), 0.13f)) CandyBucket(b, new Vector3(X, 3f, Z(2.32f)), r);
-                if (Fit(Z(-2.32f), 0.13f)) CandyBucket(b, new Vector3(X, 3f, Z(-2.32f)), r);
+                if (Fit(Z(2.32f), 0.13f)) CandyBucket(b, new Vector3(X, Stage, Z(2.32f)), r);
+                if (Fit(Z(-2.32f), 0.13f)) CandyBucket(b, new Vector3(X, Stage, Z(-2.32f)), r);
             }
 
             // A gravestone with a skull opposite, or a cross stone with a second gravestone.
@@ -148,13 +148,13 @@ namespace ExtraShopItems
                 float gz = Z(3.2f);
                 if (look.Variant == 0)
                 {
-                    if (Fit(gz, 0.14f)) Gravestone(b, new Vector3(X + 0.02f, 3f, gz));
-                    if (Fit(-gz, 0.10f)) Skull(b, new Vector3(X - 0.02f, 3f, -gz));
+                    if (Fit(gz, 0.14f)) Gravestone(b, new Vector3(X + 0.02f, Stage, gz));
+                    if (Fit(-gz, 0.10f)) Skull(b, new Vector3(X - 0.02f, Stage, -gz));
                 }
                 else
                 {
-                    if (Fit(gz, 0.14f)) CrossStone(b, new Vector3(X + 0.02f, 3f, gz));
-                    if (Fit(-gz, 0.14f)) Gravestone(b, new Vector3(X + 0.02f, 3f, -gz));
+                    if (Fit(gz, 0.14f)) CrossStone(b, new Vector3(X + 0.02f, Stage, gz));
+                    if (Fit(-gz, 0.14f)) Gravestone(b, new Vector3(X + 0.02f, Stage, -gz));
                 }
             }
 
@@ -226,11 +226,11 @@ namespace ExtraShopItems
                 // Six ribs at 60° steps, each offset d * 0.20 from the centre along its own angle
                 // and stretched taller than it is wide.
                 float ang = i * 60f;
-                var at2 = q * (Quaternion.Euler(0f, ang, 0f) * new Vector3(d * 0.20f, 0f, 0f));
+                var ribOffset = q * (Quaternion.Euler(0f, ang, 0f) * new Vector3(d * 0.20f, 0f, 0f));
                 // Odd-numbered ribs are darkened to 0.85, so light and dark ribs alternate around
                 // the body.
                 b.Ball(Layer.Solid, Darker(orange, i % 2 == 0 ? 1f : 0.85f),
-                    c + at2, new Vector3(d * 0.5f, d * 0.74f, d * 0.5f),
+                    c + ribOffset, new Vector3(d * 0.5f, d * 0.74f, d * 0.5f),
                     q * Quaternion.Euler(0f, ang, 0f));
             }
             // The stem is tilted 12° about z so it does not stand perfectly upright.
@@ -286,13 +286,13 @@ namespace ExtraShopItems
             // The two cones are flipped 180° and placed 0.075 below the hook, pointing down.
             b.Cone(Layer.Solid, c, at + q * new Vector3(0f, -0.075f, 0.012f), 0.014f, 0.025f, q * Quaternion.Euler(180f, 0f, 0f));
             b.Cone(Layer.Solid, c, at + q * new Vector3(0f, -0.075f, -0.012f), 0.014f, 0.025f, q * Quaternion.Euler(180f, 0f, 0f));
-            // sideAt takes only -1 and +1, mirroring each wing. The inner panel is tilted 25° and
+            // side takes only -1 and +1, mirroring each wing. The inner panel is tilted 25° and
             // the outer one 50° to spread the wing.
-            for (int sideAt = -1; sideAt <= 1; sideAt += 2)
+            for (int side = -1; side <= 1; side += 2)
             {
-                var wing = q * Quaternion.Euler(sideAt * 25f, 0f, 0f);
-                b.Box(Layer.Solid, m, at + q * new Vector3(0f, 0.005f, sideAt * 0.07f), new Vector3(0.008f, 0.06f, 0.10f), wing);
-                b.Box(Layer.Solid, m, at + q * new Vector3(0f, -0.005f, sideAt * 0.12f), new Vector3(0.008f, 0.04f, 0.05f), q * Quaternion.Euler(sideAt * 50f, 0f, 0f));
+                var wing = q * Quaternion.Euler(side * 25f, 0f, 0f);
+                b.Box(Layer.Solid, m, at + q * new Vector3(0f, 0.005f, side * 0.07f), new Vector3(0.008f, 0.06f, 0.10f), wing);
+                b.Box(Layer.Solid, m, at + q * new Vector3(0f, -0.005f, side * 0.12f), new Vector3(0.008f, 0.04f, 0.05f), q * Quaternion.Euler(side * 50f, 0f, 0f));
             }
             // The eyes are on the Glow layer and sit on the -x face of the head.
             b.Ball(Layer.Glow, C(1f, 0.2f, 0.1f), at + q * new Vector3(-0.026f, -0.050f, 0.010f), 0.008f);
@@ -315,16 +315,16 @@ namespace ExtraShopItems
                 b.Ball(Layer.Solid, g,
                     at + new Vector3(Mathf.Cos(ang) * 0.15f * k, 0.02f * k, Mathf.Sin(ang) * 0.15f * k), 0.09f * k);
             }
-            for (int sideAt = -1; sideAt <= 1; sideAt += 2)
+            for (int side = -1; side <= 1; side += 2)
             {
-                // The arms are tilted by sideAt * -40°, so they are raised outward on both sides.
-                b.Ball(Layer.Solid, g, at + q * new Vector3(-0.02f * k, 0.32f * k, sideAt * 0.18f * k),
-                    new Vector3(0.07f, 0.06f, 0.14f) * k, q * Quaternion.Euler(sideAt * -40f, 0f, 0f));
-                b.Ball(Layer.Solid, Black, at + q * new Vector3(-0.122f * k, 0.48f * k, sideAt * 0.045f * k),
+                // The arms are tilted by side * -40°, so they are raised outward on both sides.
+                b.Ball(Layer.Solid, g, at + q * new Vector3(-0.02f * k, 0.32f * k, side * 0.18f * k),
+                    new Vector3(0.07f, 0.06f, 0.14f) * k, q * Quaternion.Euler(side * -40f, 0f, 0f));
+                b.Ball(Layer.Solid, Black, at + q * new Vector3(-0.122f * k, 0.48f * k, side * 0.045f * k),
                     0.045f * k);
-                b.Ball(Layer.Glow, White, at + q * new Vector3(-0.14f * k, 0.495f * k, sideAt * 0.040f * k),
+                b.Ball(Layer.Glow, White, at + q * new Vector3(-0.14f * k, 0.495f * k, side * 0.040f * k),
                     0.014f * k);
-                b.Ball(Layer.Solid, pink, at + q * new Vector3(-0.115f * k, 0.42f * k, sideAt * 0.075f * k),
+                b.Ball(Layer.Solid, pink, at + q * new Vector3(-0.115f * k, 0.42f * k, side * 0.075f * k),
                     new Vector3(0.01f, 0.030f, 0.04f) * k, q);
             }
             // Five mouth dots with the middle one lowest. With k = 0.55 the centre dot sits at
@@ -378,17 +378,17 @@ namespace ExtraShopItems
                 // bucket's axis, at a height from 0.17 to 0.21, so it sits on the fill.
                 float ang = (float)r.NextDouble() * 6.283f;
                 float dist = (float)r.NextDouble() * 0.07f;
-                var at2 = at + new Vector3(Mathf.Cos(ang) * dist, 0.17f + (float)r.NextDouble() * 0.04f,
+                var sweetAt = at + new Vector3(Mathf.Cos(ang) * dist, 0.17f + (float)r.NextDouble() * 0.04f,
                     Mathf.Sin(ang) * dist);
                 var c = sweets[r.Next(sweets.Length)];
                 // One rotation t per sweet, shared by the wrapper and both twisted ends so they
                 // stay attached.
                 var t = Quaternion.Euler(Rn(r, 0f, 180f), Rn(r, 0f, 180f), 0f);
-                b.Ball(Layer.Solid, c, at2, new Vector3(0.035f, 0.022f, 0.022f), t);
+                b.Ball(Layer.Solid, c, sweetAt, new Vector3(0.035f, 0.022f, 0.022f), t);
                 // The two cones sit at ±0.026 along the sweet's own x axis, turned ∓90° about z,
                 // so each points away from the body like a twisted wrapper end.
-                b.Cone(Layer.Solid, c, at2 + t * new Vector3(0.026f, 0f, 0f), 0.020f, 0.016f, t * Quaternion.Euler(0f, 0f, -90f));
-                b.Cone(Layer.Solid, c, at2 + t * new Vector3(-0.026f, 0f, 0f), 0.020f, 0.016f, t * Quaternion.Euler(0f, 0f, 90f));
+                b.Cone(Layer.Solid, c, sweetAt + t * new Vector3(0.026f, 0f, 0f), 0.020f, 0.016f, t * Quaternion.Euler(0f, 0f, -90f));
+                b.Cone(Layer.Solid, c, sweetAt + t * new Vector3(-0.026f, 0f, 0f), 0.020f, 0.016f, t * Quaternion.Euler(0f, 0f, 90f));
             }
         }
 
@@ -482,13 +482,13 @@ namespace ExtraShopItems
         // A little witch's hat with a glowing band and buckle.
         private static void WitchHat(Baker b, Vector3 at, float d)
         {
-            var t = C(0.08f, 0.05f, 0.1f);
+            var hat = C(0.08f, 0.05f, 0.1f);
             // The brim is a flat cylinder, d * 0.72 in radius and a fixed 0.018 thick, so only its
             // width scales with d.
-            b.Cyl(Layer.Solid, t, at + new Vector3(0f, 0.01f, 0f), d * 0.72f, 0.018f);
+            b.Cyl(Layer.Solid, hat, at + new Vector3(0f, 0.01f, 0f), d * 0.72f, 0.018f);
             // The crown cone is tilted 14° about z, so the hat leans rather than standing
             // straight.
-            b.Cone(Layer.Solid, t, at + new Vector3(0f, d * 0.32f, 0f), d * 0.42f, d * 0.62f,
+            b.Cone(Layer.Solid, hat, at + new Vector3(0f, d * 0.32f, 0f), d * 0.42f, d * 0.62f,
                 Quaternion.Euler(0f, 0f, 14f));
             b.Cyl(Layer.Glow, C(0.65f, 0.25f, 1f), at + new Vector3(0f, d * 0.10f, 0f),
                 d * 0.40f, d * 0.07f);
@@ -512,15 +512,14 @@ namespace ExtraShopItems
             {
                 float ang = Mathf.PI / 2f * i / 4f;
                 var unit = new Vector2(Mathf.Cos(ang), -Mathf.Sin(ang));
-                float dist = radius;
                 // Each rib box is centred halfway along its length from the corner, so one of its
                 // ends touches the corner.
-                var c = new Vector3(cx, centreH + unit.y * dist * 0.5f, z + dir * unit.x * dist * 0.5f);
+                var c = new Vector3(cx, centreH + unit.y * radius * 0.5f, z + dir * unit.x * radius * 0.5f);
                 // tilt turns the box's long z axis onto the rib direction. For example, at 90°
                 // unit is (0, -1), tilt is -90, and Euler(90, 0, 0) turns local z to point
                 // straight down.
                 float tilt = Mathf.Atan2(unit.y, unit.x * dir) * Mathf.Rad2Deg;
-                b.Box(Layer.Solid, silk, c, new Vector3(0.004f, 0.004f, dist),
+                b.Box(Layer.Solid, silk, c, new Vector3(0.004f, 0.004f, radius),
                     Quaternion.Euler(-tilt, 0f, 0f));
             }
 

@@ -99,7 +99,7 @@ namespace ExtraShopItems
                     // A side is skipped entirely when Fit rejects it; the other side is still
                     // drawn.
                     if (!Fit(z, 0.16f)) continue;
-                    Vector3 at = new Vector3(X, 3f, z);
+                    Vector3 at = new Vector3(X, Stage, z);
                     // Variant 1 swaps the disco ball for a champagne tower; every other variant
                     // value gets the ball.
                     if (look.Variant == 1) ChampagneTower(b, at);
@@ -128,7 +128,7 @@ namespace ExtraShopItems
                         // Variant 0 places one bottle per side. The Fit check is shifted 0.08
                         // toward the centre, where Champagne puts its two glasses.
                         float bz = side * Z(3f);
-                        if (Fit(bz - side * 0.08f, 0.17f)) Champagne(b, new Vector3(X, 3f, bz), side);
+                        if (Fit(bz - side * 0.08f, 0.17f)) Champagne(b, new Vector3(X, Stage, bz), side);
                     }
                     else
                     {
@@ -136,11 +136,11 @@ namespace ExtraShopItems
                         // side +1. The outer one picks 2-(side+1)/2: index 2 on side -1 and index
                         // 1 on side +1.
                         Color[] colours = { Gold, C(.82f, .84f, .9f), C(.1f, .1f, .12f) };
-                        if (Fit(side * Z(DesignStage), 0.1f))
-                            Balloon(b.Floating, new Vector3(X - 0.04f, 3f, side * Z(DesignStage)),
+                        if (Fit(side * Z(3.05f), 0.1f))
+                            Balloon(b.Floating, new Vector3(X - 0.04f, Stage, side * Z(3.05f)),
                                 colours[(side + 1) / 2], false, 0.52f);
                         if (Fit(side * Z(2.72f), 0.1f))
-                            Balloon(b.Floating, new Vector3(-0.46f, 3f, side * Z(2.72f)),
+                            Balloon(b.Floating, new Vector3(-0.46f, Stage, side * Z(2.72f)),
                                 colours[2 - (side + 1) / 2], false, 0.44f);
                     }
                 }
@@ -151,7 +151,6 @@ namespace ExtraShopItems
                 // The shared four New Year colours plus white and a red.
                 Color[] palette = { Gold, confetti[1], confetti[2], confetti[3], White,
                     C(1f, .35f, .3f) };
-                float confettiX = 0f;
                 // The piece count scales with the shelf's half-length relative to DesignHalf and
                 // never drops below 10. For example, with look.Count(70) returning 70 on a shelf
                 // half as long as DesignHalf, 35 pieces are made.
@@ -164,8 +163,8 @@ namespace ExtraShopItems
                     // the two surfaces split the count evenly.
                     bool onTable = i % 2 == 0;
                     Vector3 p = onTable
-                        ? new Vector3(confettiX + Rn(r, -0.26f, 0.26f), ShelfFrame.Top + 0.003f, Rn(r, -confettiZ, confettiZ))
-                        : new Vector3(X + Rn(r, -0.15f, 0.14f), 3.003f, Rn(r, -confettiZ, confettiZ));
+                        ? new Vector3(Rn(r, -0.26f, 0.26f), ShelfFrame.Top + 0.003f, Rn(r, -confettiZ, confettiZ))
+                        : new Vector3(X + Rn(r, -0.15f, 0.14f), Stage + 0.003f, Rn(r, -confettiZ, confettiZ));
                     // Each piece makes four draws from r (x, z, colour, yaw). A yaw range of 0 to
                     // 180 is enough because a box looks the same turned half a turn.
                     b.Box(Layer.Solid, palette[r.Next(palette.Length)], p, new Vector3(0.022f, 0.003f, 0.014f),
@@ -177,13 +176,13 @@ namespace ExtraShopItems
         // --- CHAMPAGNE: bottle, foil, label and two glasses ---
         private static void Champagne(Baker b, Vector3 at, int side)
         {
-            Color green = C(0.12f, 0.3f, 0.16f), gold = Gold, cream = C(.95f, .92f, .82f);
+            Color green = C(0.12f, 0.3f, 0.16f), cream = C(.95f, .92f, .82f);
             // The bottle is nudged 0.02 toward the shelf centre on either side.
             Vector3 p = at + new Vector3(0, 0, side * -0.02f);
             b.Cyl(Layer.Shiny, green, p + new Vector3(0, 0.11f, 0), 0.075f, 0.22f);        // body
             b.Cone(Layer.Shiny, green, p + new Vector3(0, 0.255f, 0), 0.075f, 0.07f);      // shoulder
             b.Cyl(Layer.Shiny, green, p + new Vector3(0, 0.31f, 0), 0.026f, 0.08f);        // neck
-            b.Cyl(Layer.Shiny, gold, p + new Vector3(0, 0.33f, 0), 0.03f, 0.06f);           // foil
+            b.Cyl(Layer.Shiny, Gold, p + new Vector3(0, 0.33f, 0), 0.03f, 0.06f);           // foil
             // Radius 0.077 against the body's 0.075, so the label band shows just outside the
             // glass.
             b.Cyl(Layer.Solid, cream, p + new Vector3(0, 0.10f, 0), 0.077f, 0.07f);         // label
@@ -191,11 +190,11 @@ namespace ExtraShopItems
             {                                                                               // flanking glasses
                 // The glasses go toward the centre, 0.11 and 0.19 from the anchor, and 0.08 toward
                 // negative x from the bottle.
-                Vector3 q = at + new Vector3(-0.08f, 0, side * -(0.11f + g * 0.08f));
-                b.Cyl(Layer.Shiny, White, q + new Vector3(0, 0.004f, 0), 0.05f, 0.008f);
-                b.Cyl(Layer.Shiny, White, q + new Vector3(0, 0.05f, 0), 0.008f, 0.09f);
+                Vector3 glass = at + new Vector3(-0.08f, 0, side * -(0.11f + g * 0.08f));
+                b.Cyl(Layer.Shiny, White, glass + new Vector3(0, 0.004f, 0), 0.05f, 0.008f);
+                b.Cyl(Layer.Shiny, White, glass + new Vector3(0, 0.05f, 0), 0.008f, 0.09f);
                 // The cone is flipped 180° so the bowl opens upward above the stem.
-                b.Cone(Layer.Shiny, C(.95f, .85f, .5f), q + new Vector3(0, 0.13f, 0), 0.06f, 0.08f,
+                b.Cone(Layer.Shiny, C(.95f, .85f, .5f), glass + new Vector3(0, 0.13f, 0), 0.06f, 0.08f,
                     Quaternion.Euler(180, 0, 0));
             }
         }
@@ -254,26 +253,26 @@ namespace ExtraShopItems
             float pitch = 0.026f, drop = 0.18f;
             // n letters put dot centres from 0 to (n-1)·6+4 pitches, that is (6n-2)·pitch. For
             // example, 5 letters give 28 × 0.026 = 0.728.
-            float full = (left.Length * 6f - 2f) * pitch;       // left word, on its own board
-            float half = (right.Length * 6f - 2f) * pitch;      // right word
+            float leftWidth = (left.Length * 6f - 2f) * pitch;   // left word, on its own board
+            float rightWidth = (right.Length * 6f - 2f) * pitch; // right word
             // scale the pairs together, never different ratios, else they drift off the shelf line
-            float s = Mathf.Min(1f, (Edge - 0.03f) / (drop + Mathf.Max(full, half) + 0.03f));
+            float s = Mathf.Min(1f, (Edge - 0.03f) / (drop + Mathf.Max(leftWidth, rightWidth) + 0.03f));
             // One shared factor s keeps the dot pitch, gap and widths in proportion. For example,
             // if Edge - 0.03 were 0.75 with a 5-letter word, s = 0.75 / (0.18 + 0.728 + 0.03) ≈
             // 0.8. The 0.01 to 0.03 board margins below stay unscaled.
-            pitch *= s; drop *= s; full *= s; half *= s;
+            pitch *= s; drop *= s; leftWidth *= s; rightWidth *= s;
             float top = ShelfFrame.Top - 0.1f;
-            // The left board runs from drop to drop+full+0.03. Its text starts 0.02 inside the
-            // outer end and finishes 0.01 short of drop.
-            SignBoard(b, drop + full + 0.03f, drop, board, top, pitch);
+            // The left board runs from drop to drop+leftWidth+0.03. Its text starts 0.02 inside
+            // the outer end and finishes 0.01 short of drop.
+            SignBoard(b, drop + leftWidth + 0.03f, drop, board, top, pitch);
             // The right board mirrors the left. Its text starts 0.02 past -drop and ends 0.01
             // inside the board's far end.
-            SignBoard(b, -drop, -drop - half - 0.03f, board, top, pitch);
-            DotText(b, left, drop + full + 0.01f, top, pitch, letters);
+            SignBoard(b, -drop, -drop - rightWidth - 0.03f, board, top, pitch);
+            DotText(b, left, drop + leftWidth + 0.01f, top, pitch, letters);
             DotText(b, right, -drop - 0.02f, top, pitch, letters);
         }
 
-        // --- live blinking strip ---
+        // --- LED bulb string ---
         private static void LedString(Baker b, Color[] colours, ShelfLook look, bool bottom)
         {
             // More Amount packs the bulbs closer: Amount 1 gives 0.085 and Amount 4 gives 0.0425.
@@ -348,9 +347,9 @@ namespace ExtraShopItems
             // For height 0.36, as in the year readout, this gives glyph width 0.198, thickness
             // 0.0468, gap 0.1152 and pitch 0.3132.
             float digitW = height * 0.55f;                  // width of one glyph
-            float len = height * 0.13f;                     // segment thickness
-            float half = height * 0.32f;                    // gap between glyphs
-            float pitch = digitW + half;                    // left to right along the shelf, whatever the width
+            float thick = height * 0.13f;                   // segment thickness
+            float gap = height * 0.32f;                     // gap between glyphs
+            float pitch = digitW + gap;                     // left to right along the shelf, whatever the width
             // Centres the string on zCenter. For example, 4 characters at pitch 0.3132 start at z0
             // ≈ 0.47 and step through 0.157, -0.157 and -0.47.
             float z0 = zCenter + (text.Length - 1) * pitch * 0.5f, x = -0.322f;
@@ -360,15 +359,14 @@ namespace ExtraShopItems
                 int m = Mask(char.ToUpperInvariant(text[i]));
                 float dz = z0 - i * pitch;                  // so 'S' reads correctly left to right
                 // Horizontal bars sit at v = +h/2, -h/2 and 0 with length digitW. Vertical bars
-                // sit at u = ±digitW/2 and v = ±h/4 with length h/2. Segments' len is passed as
-                // Seg's t (the thickness).
-                Seg(b, layer, c, m, 0, x, dz, yCenter, 0f, height * 0.5f, digitW, len, true);
-                Seg(b, layer, c, m, 1, x, dz, yCenter, digitW * 0.5f, height * 0.25f, height * 0.5f, len, false);
-                Seg(b, layer, c, m, 2, x, dz, yCenter, digitW * 0.5f, -height * 0.25f, height * 0.5f, len, false);
-                Seg(b, layer, c, m, 3, x, dz, yCenter, 0f, -height * 0.5f, digitW, len, true);
-                Seg(b, layer, c, m, 4, x, dz, yCenter, -digitW * 0.5f, -height * 0.25f, height * 0.5f, len, false);
-                Seg(b, layer, c, m, 5, x, dz, yCenter, -digitW * 0.5f, height * 0.25f, height * 0.5f, len, false);
-                Seg(b, layer, c, m, 6, x, dz, yCenter, 0f, 0f, digitW, len, true);
+                // sit at u = ±digitW/2 and v = ±h/4 with length h/2.
+                Seg(b, layer, c, m, 0, x, dz, yCenter, 0f, height * 0.5f, digitW, thick, true);
+                Seg(b, layer, c, m, 1, x, dz, yCenter, digitW * 0.5f, height * 0.25f, height * 0.5f, thick, false);
+                Seg(b, layer, c, m, 2, x, dz, yCenter, digitW * 0.5f, -height * 0.25f, height * 0.5f, thick, false);
+                Seg(b, layer, c, m, 3, x, dz, yCenter, 0f, -height * 0.5f, digitW, thick, true);
+                Seg(b, layer, c, m, 4, x, dz, yCenter, -digitW * 0.5f, -height * 0.25f, height * 0.5f, thick, false);
+                Seg(b, layer, c, m, 5, x, dz, yCenter, -digitW * 0.5f, height * 0.25f, height * 0.5f, thick, false);
+                Seg(b, layer, c, m, 6, x, dz, yCenter, 0f, 0f, digitW, thick, true);
             }
         }
         private static void Seg(Baker b, Layer layer, Color c, int mask, int bit, float x, float zc,
@@ -525,6 +523,7 @@ namespace ExtraShopItems
             b.Ball(Layer.Shiny, Gold, at + new Vector3(-0.055f, 0.53f, 0), 0.03f);                           // the ball
             b.Ball(Layer.Solid, buff, at + new Vector3(0, 0.62f, 0), new Vector3(.04f, .06f, .04f), Quaternion.identity); // plume
         }
+        // --- HALLOWEEN ---
         private static void Cauldron(Baker b, Vector3 at)
         {
             Color iron = C(.07f, .07f, .08f);
@@ -556,17 +555,17 @@ namespace ExtraShopItems
         private static void BlackCat(Baker b, Vector3 at, float yaw)
         {
             Quaternion q = Yaw(yaw);
-            Color k = C(.05f, .05f, .06f);
+            Color fur = C(.05f, .05f, .06f);
             // The body offset is vertical only, so it needs no rotation; its shape is still turned
             // by q.
-            b.Ball(Layer.Solid, k, at + new Vector3(0, 0.08f, 0), new Vector3(0.12f, 0.16f, 0.10f), q);      // body
-            b.Ball(Layer.Solid, k, at + q * new Vector3(-0.02f, 0.20f, 0), 0.09f);                           // head
+            b.Ball(Layer.Solid, fur, at + new Vector3(0, 0.08f, 0), new Vector3(0.12f, 0.16f, 0.10f), q);      // body
+            b.Ball(Layer.Solid, fur, at + q * new Vector3(-0.02f, 0.20f, 0), 0.09f);                           // head
             for (int side = -1; side <= 1; side += 2)
             {
-                b.Cone(Layer.Solid, k, at + q * new Vector3(-0.015f, 0.255f, side * 0.025f), 0.03f, 0.04f, q * Quaternion.Euler(side * -15, 0, 0)); // ear
+                b.Cone(Layer.Solid, fur, at + q * new Vector3(-0.015f, 0.255f, side * 0.025f), 0.03f, 0.04f, q * Quaternion.Euler(side * -15, 0, 0)); // ear
                 // Eyes sit on the head's negative-x side, the direction the cat faces.
                 b.Ball(Layer.Glow, C(.75f, 1, .25f), at + q * new Vector3(-0.06f, 0.205f, side * 0.018f), new Vector3(.008f, .016f, .014f), q); // EYE
-                b.Ball(Layer.Solid, k, at + q * new Vector3(-0.05f, 0.015f, side * 0.025f), new Vector3(.04f, .025f, .025f), q);  // paw
+                b.Ball(Layer.Solid, fur, at + q * new Vector3(-0.05f, 0.015f, side * 0.025f), new Vector3(.04f, .025f, .025f), q);  // paw
             }
             for (int i = 0; i < 7; i++)
             {                                                                       // tail, offset from body
@@ -574,7 +573,7 @@ namespace ExtraShopItems
                 // tail curls out to 0.10 behind the body in x and drifts from z = 0.02 toward
                 // about 0.059.
                 float A = i / 6f * Mathf.PI * 0.9f;
-                b.Ball(Layer.Solid, k, at + q * new Vector3(0.06f + Mathf.Sin(A) * 0.04f, 0.02f + i * 0.03f,
+                b.Ball(Layer.Solid, fur, at + q * new Vector3(0.06f + Mathf.Sin(A) * 0.04f, 0.02f + i * 0.03f,
                     0.04f - Mathf.Cos(A) * 0.02f), 0.025f);
             }
         }

@@ -27,21 +27,21 @@ internal static partial class Themes
         Color cream = C(1f, 0.95f, 0.75f);
 
         // One centerpiece in the middle: a birdhouse, or a lotus pond for the second variant.
-        float houseBase = 0f;
+        float centerHalf = 0f;
         if (look.On(ShelfTheme.Spring, "Birdhouse"))
         {
-            // houseBase is the half-width kept clear around z = 0 for the centerpiece, and plates
+            // centerHalf is the half-width kept clear around z = 0 for the centerpiece, and plates
             // and perched birds are pushed past it. It stays 0 when the Birdhouse element is off,
             // so those items may then come closer to the middle.
-            houseBase = lavender ? 0.34f : 0.16f;
-            if (Fit(0, houseBase))
-                if (lavender) LotusPond(b, new(X, 3f, 0f), r);
-                else Birdhouse(b, new(X, 3f, 0f));
+            centerHalf = lavender ? 0.34f : 0.16f;
+            if (Fit(0, centerHalf))
+                if (lavender) LotusPond(b, new(X, Stage, 0f), r);
+                else Birdhouse(b, new(X, Stage, 0f));
         }
 
-        // quad turns true once at least one flower plate is built, and only then are birds perched
-        // on the plates later.
-        var quad = false;
+        // plateBuilt turns true once at least one flower plate is built, and only then are birds
+        // perched on the plates later.
+        var plateBuilt = false;
         if (look.On(ShelfTheme.Spring, "Flowers"))
         {
             // A wooden plate with soil on each side of the centerpiece, planted with
@@ -53,14 +53,14 @@ internal static partial class Themes
                 // gMin keeps the plate 0.05 past the centerpiece, and gMax keeps it at least 0.3
                 // long. If Z(0.45) is 0.45 and Z(1.72) is 1.72 with no centerpiece, the plate
                 // spans 0.45 to 1.72, so gz is ±1.085 and gLen is 1.27.
-                float gMin = Mathf.Max(Z(0.45f), houseBase + 0.05f);
+                float gMin = Mathf.Max(Z(0.45f), centerHalf + 0.05f);
                 float gMax = Mathf.Max(Z(1.72f), gMin + 0.3f);
                 float gz = side * (gMin + gMax) * 0.5f;
                 float gLen = gMax - gMin;
                 // A side whose plate fails Fit is skipped on its own, so one plate can appear
                 // without the other.
                 if (!Fit(gz, gLen * 0.5f)) continue;
-                quad = true;
+                plateBuilt = true;
                 b.Box(Layer.Solid, plate, new Vector3(X, 3.06f, gz), new Vector3(0.2f, 0.12f, gLen));
                 b.Box(Layer.Solid, soil, new Vector3(X, 3.121f, gz), new Vector3(0.17f, 0.004f, gLen - 0.03f));
                 b.Box(Layer.Solid, C(0.95f, 0.92f, 0.85f),
@@ -108,20 +108,20 @@ internal static partial class Themes
             // This draw happens only when Bots is on, which is one of the places where element
             // toggles shift later randoms.
             int pick = r.Next(botColors.Length);
-            bool bots;
+            bool perchBotPlaced;
             if (!lavender)
             {
-                // bots holds only the standing bot's BotAt result at -2, because that is the bot
-                // the bird perches on.
-                bots = BotAt(b, X, -2f, botColors[pick], -20f, Themes.BotPose.Stand);
-                BotAt(b, X, 2f, botColors[(pick + 2) % 6], 25f, Themes.BotPose.Wave);
+                // perchBotPlaced holds only the standing bot's BotAt result at -2, because that is
+                // the bot the bird perches on.
+                perchBotPlaced = BotAt(b, X, -2f, botColors[pick], -20f, BotPose.Stand);
+                BotAt(b, X, 2f, botColors[(pick + 2) % 6], 25f, BotPose.Wave);
             }
             else
             {
-                BotAt(b, X - 0.07f, 2f, botColors[(pick + 4) % 6], 10f, Themes.BotPose.Sit);
-                bots = BotAt(b, X, -2f, botColors[(pick + 1) % 6], -15f, Themes.BotPose.Stand);
+                BotAt(b, X - 0.07f, 2f, botColors[(pick + 4) % 6], 10f, BotPose.Sit);
+                perchBotPlaced = BotAt(b, X, -2f, botColors[(pick + 1) % 6], -15f, BotPose.Stand);
             }
-            if (bots && look.On(ShelfTheme.Spring, "Birds"))
+            if (perchBotPlaced && look.On(ShelfTheme.Spring, "Birds"))
             {
                 // The bird sits at Z(-2f), over the standing bot, in a brown/orange or
                 // yellow/cream scheme depending on the variant.
@@ -137,71 +137,70 @@ internal static partial class Themes
             // half-width. Lavender swaps the beehive for a tulip pot, and the watering can changes
             // color.
             if (Fit(Z(2.5f), 0.15f))
-                if (lavender) TulipPot(b, new(X, 3f, Z(2.5f)), r);
-                else Beehive(b, new(X, 3f, Z(2.5f)), r);
+                if (lavender) TulipPot(b, new(X, Stage, Z(2.5f)), r);
+                else Beehive(b, new(X, Stage, Z(2.5f)), r);
             if (Fit(Z(-2.5f + 0.03f), 0.15f))
-                WateringCan(b, new(X, 3f, Z(-2.5f + 0.03f)),
+                WateringCan(b, new(X, Stage, Z(-2.5f + 0.03f)),
                     lavender ? C(0.35f, 0.75f, 0.45f) : C(0.4f, 0.65f, 0.95f), 0f);
-            // The sunflower pot at +DesignStage passes 1f as its last argument, and its mirror at
-            // -DesignStage passes -1f.
-            if (Fit(Z(DesignStage), 0.12f))
-                SunflowerPot(b, new(X, 3f, Z(DesignStage)), 1f);
+            // The sunflower pot at +3.05 passes 1f as its last argument, and its mirror at
+            // -3.05 passes -1f.
+            if (Fit(Z(3.05f), 0.12f))
+                SunflowerPot(b, new(X, Stage, Z(3.05f)), 1f);
             // The mirrored sunflower pot only on a full shelf.
-            if (look.Amount >= 1f && Fit(Z(-DesignStage), 0.12f))
-                SunflowerPot(b, new(X, 3f, Z(-DesignStage)), -1f);
+            if (look.Amount >= 1f && Fit(Z(-3.05f), 0.12f))
+                SunflowerPot(b, new(X, Stage, Z(-3.05f)), -1f);
         }
 
         // Birds sitting on the flower plates, plus a flock in the air.
         if (look.On(ShelfTheme.Spring, "Birds"))
         {
-            // qx and qy are the perch point on the flower plates, shared by all four perched
+            // perchX and perchY are the perch point on the flower plates, shared by all four perched
             // birds.
-            float qx = -0.55f, qy = 3.3f - 0.18f;
-            if (quad)
+            float perchX = -0.55f, perchY = 3.3f - 0.18f;
+            if (plateBuilt)
             {
-                // Every perched bird stays at least 0.12 past houseBase, so none lands on the
+                // Every perched bird stays at least 0.12 past centerHalf, so none lands on the
                 // centerpiece. The non-lavender pair sits asymmetrically at about +1.08 and -1.3.
-                float z0 = Mathf.Max(Z(1.08f), houseBase + 0.12f);
+                float z0 = Mathf.Max(Z(1.08f), centerHalf + 0.12f);
                 if (!lavender)
                 {
-                    Bird(b, new(qx, qy, z0), blue, orange, 15f, 0.1f);
-                    Bird(b, new(qx, qy, -Mathf.Max(Z(1.3f), houseBase + 0.12f)),
+                    Bird(b, new(perchX, perchY, z0), blue, orange, 15f, 0.1f);
+                    Bird(b, new(perchX, perchY, -Mathf.Max(Z(1.3f), centerHalf + 0.12f)),
                         brown, orange, -20f, 0.55f);
                 }
                 else
                 {
-                    Bird(b, new(qx, qy, Mathf.Max(Z(1.3f), houseBase + 0.12f)),
+                    Bird(b, new(perchX, perchY, Mathf.Max(Z(1.3f), centerHalf + 0.12f)),
                         yellow, cream, 20f, 0.2f);
-                    Bird(b, new(qx, qy, -Mathf.Max(Z(0.95f), houseBase + 0.12f)),
+                    Bird(b, new(perchX, perchY, -Mathf.Max(Z(0.95f), centerHalf + 0.12f)),
                         pink, cream, -15f, 0.65f);
                 }
             }
             // A bird by the pond.
-            if (lavender && houseBase > 0f)
+            if (lavender && centerHalf > 0f)
                 Bird(b, new(-0.5f, 3.1f, -0.29f), blue, orange, -25f, 0.4f);
-            // The pond bird above is added only when houseBase is above zero, which means the
+            // The pond bird above is added only when centerHalf is above zero, which means the
             // Birdhouse element is on. The two flight tables give mirrored flock layouts, and each
             // row holds y, z and yaw.
-            float[][] beats =
+            float[][] lavenderFlock =
             {
                 // y, z, yaw
                 new[] { 3.7f, 0.75f, -65f }, new[] { 3.63f, -1.4f, 70f }, new[] { 3.7f, 2.8f, -60f }
             };
-            float[][] moons =
+            float[][] defaultFlock =
             {
                 new[] { 3.66f, 1.3f, 70f }, new[] { 3.72f, -0.85f, -70f }, new[] { 3.62f, -2.72f, 60f }
             };
             Color[] flyWings = { blue, yellow, pink };
-            // The table names are swapped against the variants: lavender flies beats, and the
-            // default look flies moons.
-            var beats2 = lavender ? beats : moons;
+            // Lavender flies lavenderFlock, and the default look flies defaultFlock.
+            var flock = lavender ? lavenderFlock : defaultFlock;
             // At most three birds fly, and fewer when look.Count(3) returns less.
-            int n = Mathf.Min(beats2.Length, look.Count(3));
+            int n = Mathf.Min(flock.Length, look.Count(3));
             // Wing colors rotate with Variant, so the same slot gets a different color in each
             // look. Only the middle bird passes 0.3, and the others pass -1.
             for (int i = 0; i < n; i++)
-                FlyingBird(b, new(X - 0.1f, Y(beats2[i][0]), Z(beats2[i][1])),
-                    flyWings[(i + look.Variant) % 3], cream, beats2[i][2],
+                FlyingBird(b, new(X - 0.1f, Y(flock[i][0]), Z(flock[i][1])),
+                    flyWings[(i + look.Variant) % 3], cream, flock[i][2],
                     i == 1 ? 0.3f : -1f);
         }
 
@@ -353,7 +352,7 @@ internal static partial class Themes
         }
     }
 
-    // ---------- Limited themes ----------
+    // ---------- Easter ----------
 
     private static void Easter(Baker b, ShelfLook look, Random r)
     {
@@ -362,8 +361,8 @@ internal static partial class Themes
         {
             // Variant 0 places a bunny, and any other variant places a fancy egg. Both need a 0.2
             // half-width clear at the center.
-            if (look.Variant == 0) Bunny(b, new(X, 3f, 0f), r);
-            else FancyEgg(b, new(X, 3f, 0f), r);
+            if (look.Variant == 0) Bunny(b, new(X, Stage, 0f), r);
+            else FancyEgg(b, new(X, Stage, 0f), r);
         }
 
         // Big painted eggs (or baskets) beside the centerpiece and at the ends.
@@ -379,13 +378,13 @@ internal static partial class Themes
                     ? Mathf.Sign(sites[k]) * Mathf.Max(Z(Mathf.Abs(sites[k])), 0.4f)
                     : Z(sites[k]);
                 if (!Fit(site, 0.16f)) continue;
-                if (look.Variant == 1) EggBasket(b, new(X, 3f, site), r);
+                if (look.Variant == 1) EggBasket(b, new(X, Stage, site), r);
                 else
                 {
                     float d = Rn(r, 0.27f, 0.31f);
                     // The egg mesh is d × 1.3d tall, so lifting by 0.65d sets its bottom on the
                     // shelf surface at y = 3.
-                    var at = new Vector3(X, 3f + d * 0.65f, site);
+                    var at = new Vector3(X, Stage + d * 0.65f, site);
                     PaintedEgg(b, at, d, Quaternion.Euler(
                         Rn(r, -6f, 6f), Rn(r, 0f, 360f), Rn(r, -8f, 8f)), r);
                 }
@@ -416,7 +415,7 @@ internal static partial class Themes
                 // The color index (3k + Variant) modulo the palette length spreads the balloons
                 // across EggColors. The last argument grows by 0.04 per balloon.
                 if (Fit(z, 0.1f))
-                    Balloon(b.Floating, new(X - 0.05f, 3f, z),
+                    Balloon(b.Floating, new(X - 0.05f, Stage, z),
                         EggColors[(k * 3 + look.Variant) % EggColors.Length], true, 0.5f + k * 0.04f);
             }
         }
@@ -430,7 +429,7 @@ internal static partial class Themes
             for (int k = 0, n = Mathf.Min(sites.Length, look.Count(2)); k < n; k++)
             {
                 float z = Z(sites[k]);
-                if (Fit(z, 0.14f)) Nest(b, new(X, 3f, z), r);
+                if (Fit(z, 0.14f)) Nest(b, new(X, Stage, z), r);
             }
         }
 
@@ -444,8 +443,8 @@ internal static partial class Themes
                 // Fit is checked at z + 0.08, about the midpoint between the big chick at z and
                 // the small one at z + 0.17, so the pair is accepted or skipped together.
                 if (!Fit(z + 0.08f, 0.14f)) continue;
-                Chick(b, new(X, 3f, z), Rn(r, -25f, 25f), 1.5f);
-                Chick(b, new(X + 0.06f, 3f, z + 0.17f), Rn(r, -40f, 40f), 1.1f);
+                Chick(b, new(X, Stage, z), Rn(r, -25f, 25f), 1.5f);
+                Chick(b, new(X + 0.06f, Stage, z + 0.17f), Rn(r, -40f, 40f), 1.1f);
             }
         }
 
@@ -496,10 +495,10 @@ internal static partial class Themes
                     : Quaternion.Euler(Rn(r, -8f, 8f), Rn(r, 0f, 360f), 0f);
                 // A standing egg's half-height is 0.65d, and a tipped egg rests on its 0.5d
                 // half-width, so both sit on y = 0.
-                float onArm = d * (lying ? 0.5f : 0.65f);
+                float restY = d * (lying ? 0.5f : 0.65f);
                 // x runs from -0.41 to -0.59, in front of the shelf.
                 float x = -0.31f - Rn(r, 0.1f, 0.28f);
-                PaintedEgg(b, new(x, onArm, z), d, q, r);
+                PaintedEgg(b, new(x, restY, z), d, q, r);
             }
         }
     }
@@ -535,8 +534,8 @@ internal static partial class Themes
 
     private static void PaintedEgg(Baker b, Vector3 at, float d, Quaternion q, Random r)
     {
-        // lying here only means a small egg with d under 0.1, whatever its rotation.
-        bool lying = d < 0.1f;
+        // small means d under 0.1, whatever the egg's rotation.
+        bool small = d < 0.1f;
         var egg = EggColors[r.Next(EggColors.Length)];
         var paint = PaintColors[r.Next(PaintColors.Length)];
         var accent = EggColors[r.Next(EggColors.Length)];
@@ -549,7 +548,7 @@ internal static partial class Themes
         // Designs 0 to 3 are picked with equal odds. Design 4, the flowers, becomes dots on small
         // eggs, so small eggs get dots two times in five.
         int design = r.Next(5);
-        if (lying && design == 4) design = 1; // small eggs get dots instead of flowers
+        if (small && design == 4) design = 1; // small eggs get dots instead of flowers
         switch (design)
         {
             case 0: // a wide band between two thin ones
@@ -558,10 +557,10 @@ internal static partial class Themes
                 Band(b, at, q, d, 0.66f, 0.05f, accent);
                 break;
             case 1: // rows of dots (one row on small eggs)
-                int rows = lying ? 1 : 2;
+                int rows = small ? 1 : 2;
                 for (int row = 0; row < rows; row++)
                 {
-                    var h01 = lying ? 0.5f : (row == 0 ? 0.38f : 0.62f);
+                    var h01 = small ? 0.5f : (row == 0 ? 0.38f : 0.62f);
                     for (int i = 0; i < 7; i++)
                     {
                         // The second row is turned half a step, 360/14 degrees, so its dots fall
@@ -569,7 +568,7 @@ internal static partial class Themes
                         var a = (i + row * 0.5f) * Mathf.PI * 2f / 7f;
                         b.Add(MeshKit.Dot, Layer.Solid, row == 0 ? paint : accent,
                             at + q * Shell(d, h01, a, 0.02f), q,
-                            Vector3.one * (d * (lying ? 0.2f : 0.16f)));
+                            Vector3.one * (d * (small ? 0.2f : 0.16f)));
                     }
                 }
                 break;

@@ -13,20 +13,18 @@ namespace ExtraShopItems
 {
     internal static partial class Themes
     {
-        // === EASTER ===
-
         // A rough cross of stone — burial marker.
         static void CrossStone(Baker b, Vector3 at)
         {
-            Color freshBlue = C(0.45f, 0.47f, 0.5f), graveStone = C(0.22f, 0.23f, 0.25f);
+            Color stone = C(0.45f, 0.47f, 0.5f), slab = C(0.22f, 0.23f, 0.25f);
             // Cyl and Box calls take a centre point, so each part's centre sits at half its
             // height: the slab spans 0 to 0.04, and the upright (centre 0.19, height 0.30) spans
             // 0.04 to 0.34.
-            b.Box(Layer.Solid, graveStone, at + new Vector3(0, 0.02f, 0), new Vector3(0.12f, 0.04f, 0.18f));
-            b.Box(Layer.Solid, freshBlue, at + new Vector3(0, 0.19f, 0), new Vector3(0.05f, 0.30f, 0.06f));
+            b.Box(Layer.Solid, slab, at + new Vector3(0, 0.02f, 0), new Vector3(0.12f, 0.04f, 0.18f));
+            b.Box(Layer.Solid, stone, at + new Vector3(0, 0.19f, 0), new Vector3(0.05f, 0.30f, 0.06f));
             // The crossbar is centred at 0.25 and is 0.2 long along z, so it crosses the upright
             // about two thirds of the way up.
-            b.Box(Layer.Solid, freshBlue, at + new Vector3(0, 0.25f, 0), new Vector3(0.05f, 0.055f, 0.2f));
+            b.Box(Layer.Solid, stone, at + new Vector3(0, 0.25f, 0), new Vector3(0.05f, 0.055f, 0.2f));
             // The small green ellipsoid sits at the foot of the stone, on its front (-x) corner.
             b.Ball(Layer.Solid, C(0.25f, 0.45f, 0.2f), at + new Vector3(-0.02f, 0.05f, -0.05f), new Vector3(0.05f, 0.03f, 0.06f), Quaternion.identity);
         }
@@ -74,13 +72,13 @@ namespace ExtraShopItems
         // Woven basket heaped with eggs.
         static void EggBasket(Baker b, Vector3 at, System.Random r)
         {
-            Color straw = C(0.6f, 0.42f, 0.22f), weave = C(0.48f, 0.32f, 0.16f), handle = C(0.45f, 0.85f, 0.35f);
+            Color straw = C(0.6f, 0.42f, 0.22f), weave = C(0.48f, 0.32f, 0.16f), grass = C(0.45f, 0.85f, 0.35f);
             // The basket body is centred at 0.065 with height 0.13, so its rim is at 0.13.
             b.Cyl(Layer.Solid, straw, at + new Vector3(0, 0.065f, 0), 0.27f, 0.13f);
             for (int i = 0; i < 4; i++)
                 b.Cyl(Layer.Solid, weave, at + new Vector3(0, 0.02f + i * 0.033f, 0), 0.275f, 0.012f);
-            // A flattened ellipsoid in the handle colour caps the open top at rim height, 0.13.
-            b.Ball(Layer.Solid, handle, at + new Vector3(0, 0.13f, 0), new Vector3(0.25f, 0.05f, 0.25f), Quaternion.identity);
+            // A flattened ellipsoid in grass green caps the open top at rim height, 0.13.
+            b.Ball(Layer.Solid, grass, at + new Vector3(0, 0.13f, 0), new Vector3(0.25f, 0.05f, 0.25f), Quaternion.identity);
             for (int i = 0; i <= 10; i++)
             {
                 // Eleven dots trace a half circle from a = 0 to π: y runs from 0.13 up to 0.33 and
@@ -96,19 +94,19 @@ namespace ExtraShopItems
         // Balloons: round or egg-shaped, string up to where they're tied.
         static void Balloon(Baker b, Vector3 at, Color col, bool egg, float height)
         {
-            // `knot` is the centre of the balloon body, set `height` above the anchor.
-            Vector3 knot = at + new Vector3(0, height, 0);
-            if (egg) b.Add(MeshKit.EggShape, Layer.Shiny, col, knot, Quaternion.identity, new Vector3(0.15f, 0.2f, 0.15f));
-            else b.Ball(Layer.Shiny, col, knot, new Vector3(0.17f, 0.2f, 0.17f), Quaternion.identity);
+            // `centre` is the centre of the balloon body, set `height` above the anchor.
+            Vector3 centre = at + new Vector3(0, height, 0);
+            if (egg) b.Add(MeshKit.EggShape, Layer.Shiny, col, centre, Quaternion.identity, new Vector3(0.15f, 0.2f, 0.15f));
+            else b.Ball(Layer.Shiny, col, centre, new Vector3(0.17f, 0.2f, 0.17f), Quaternion.identity);
             // The small cone is flipped 180° and placed 0.105 below the centre, so it hangs under
             // the body.
-            b.Cone(Layer.Shiny, col, knot + new Vector3(0, -0.105f, 0), 0.03f, 0.025f, Quaternion.Euler(180, 0, 0));
+            b.Cone(Layer.Shiny, col, centre + new Vector3(0, -0.105f, 0), 0.03f, 0.025f, Quaternion.Euler(180, 0, 0));
             // The string is height - 0.12 long and centred at half that length, so it runs from
             // the anchor up to 0.12 below the balloon centre. For example, height 0.6 gives a 0.48
             // string centred at 0.24.
             b.Cyl(Layer.Solid, C(0.9f, 0.9f, 0.9f), at + new Vector3(0, (height - 0.12f) * 0.5f, 0), 0.004f, height - 0.12f);
             // A small glowing ellipsoid high on the front-left of the balloon.
-            b.Ball(Layer.Glow, White, knot + new Vector3(-0.06f, 0.04f, 0.03f), new Vector3(0.012f, 0.04f, 0.025f), Quaternion.Euler(-20, 0, 0));
+            b.Ball(Layer.Glow, White, centre + new Vector3(-0.06f, 0.04f, 0.03f), new Vector3(0.012f, 0.04f, 0.025f), Quaternion.Euler(-20, 0, 0));
         }
 
         /// <summary>
@@ -130,7 +128,7 @@ namespace ExtraShopItems
             }
             // A central blossom ball in a colour made from the petal colour fills the middle of
             // the three petals.
-            b.Ball(Layer.Solid, ShelfFrame.Darker(petal, DesignHeader), blossom, new Vector3(0.04f, 0.06f, 0.04f) * k, Quaternion.identity);
+            b.Ball(Layer.Solid, ShelfFrame.Darker(petal, 0.85f), blossom, new Vector3(0.04f, 0.06f, 0.04f) * k, Quaternion.identity);
         }
 
         // Sunflower: the stem bows forward under the flower's weight and the
@@ -138,7 +136,7 @@ namespace ExtraShopItems
         static void Sunflower(Baker b, Vector3 at, float height, float d)
         {
             Color stem = C(0.3f, 0.6f, 0.22f), disc = C(0.36f, 0.2f, 0.08f);
-            Color dark = C(1f, 0.8f, 0.1f), pale = C(1f, 0.68f, 0.05f);
+            Color yellow = C(1f, 0.8f, 0.1f), orange = C(1f, 0.68f, 0.05f);
             b.Cyl(Layer.Solid, stem, at + new Vector3(0, height * 0.5f, 0), 0.02f, height);
             for (int s = -1; s <= 1; s += 2)
                 b.Ball(Layer.Solid, Leaf, at + new Vector3(-0.01f, height * (s > 0 ? 0.38f : 0.58f), s * 0.05f), new Vector3(0.06f, 0.012f, 0.1f), Quaternion.Euler(s * -25f, 0, 0));
@@ -160,10 +158,10 @@ namespace ExtraShopItems
                 // get different twists (+8° or -4°), so the two petal colours also differ in
                 // angle.
                 Quaternion q = lean * Quaternion.Euler(0, -a * Mathf.Rad2Deg, 0) * Quaternion.Euler(0, 0, i % 2 == 0 ? 8 : -4);
-                Vector3 out_ = lean * new Vector3(Mathf.Cos(a), 0, Mathf.Sin(a));
+                Vector3 outward = lean * new Vector3(Mathf.Cos(a), 0, Mathf.Sin(a));
                 // Petal centres sit at r0 + 0.45·span from the face. With d = 0.5 that is 0.11 +
                 // 0.063 = 0.173, for a petal 0.14 long.
-                b.Add(MeshKit.Dot, Layer.Solid, i % 2 == 0 ? dark : pale, face + out_ * (r0 + span * 0.45f), q, new Vector3(span, 0.012f, d * 0.12f));
+                b.Add(MeshKit.Dot, Layer.Solid, i % 2 == 0 ? yellow : orange, face + outward * (r0 + span * 0.45f), q, new Vector3(span, 0.012f, d * 0.12f));
             }
         }
 
@@ -184,8 +182,8 @@ namespace ExtraShopItems
             {
                 float a = i * Mathf.PI * 2 / 10;
                 Quaternion q = lean * Quaternion.Euler(0, -a * Mathf.Rad2Deg, 0);
-                Vector3 out_ = lean * new Vector3(Mathf.Cos(a), 0, Mathf.Sin(a));
-                b.Add(MeshKit.Dot, Layer.Solid, petal, face + out_ * (r0 + span * 0.42f), q, new Vector3(span, 0.01f, d * 0.15f));
+                Vector3 outward = lean * new Vector3(Mathf.Cos(a), 0, Mathf.Sin(a));
+                b.Add(MeshKit.Dot, Layer.Solid, petal, face + outward * (r0 + span * 0.42f), q, new Vector3(span, 0.01f, d * 0.15f));
             }
         }
 
@@ -198,13 +196,13 @@ namespace ExtraShopItems
             if (pad) b.Cyl(Layer.Solid, C(0.25f, 0.6f, 0.3f), at + new Vector3(0, 0.003f, 0), 0.18f * k, 0.006f);
             // The outer ring uses the petal colour blended 45% toward white, so it is paler than
             // the inner cup.
-            Color cup = Color.Lerp(petal, White, 0.45f);
+            Color ring = Color.Lerp(petal, White, 0.45f);
             for (int i = 0; i < 8; i++)
             {
                 // There are eight outer petals, 45° apart, each leaning 30° from flat and 0.02k
                 // above the anchor.
                 Quaternion q = Yaw(i * 45f) * Quaternion.Euler(0, 0, 30);
-                b.Ball(Layer.Solid, cup, at + q * new Vector3(0.04f * k, 0, 0) + new Vector3(0, 0.02f * k, 0), new Vector3(0.075f, 0.014f, 0.04f) * k, q);
+                b.Ball(Layer.Solid, ring, at + q * new Vector3(0.04f * k, 0, 0) + new Vector3(0, 0.02f * k, 0), new Vector3(0.075f, 0.014f, 0.04f) * k, q);
             }
             for (int i = 0; i < 6; i++)
             {
@@ -221,14 +219,14 @@ namespace ExtraShopItems
         // of lotus up in the middle, two buds off to the side and a frog.
         static void LotusPond(Baker b, Vector3 at, System.Random r)
         {
-            Color soil = C(0.66f, 0.64f, 0.6f), water = C(0.32f, 0.62f, 0.9f), pad = C(0.25f, 0.6f, 0.3f);
+            Color stone = C(0.66f, 0.64f, 0.6f), water = C(0.32f, 0.62f, 0.9f), pad = C(0.25f, 0.6f, 0.3f);
             Color stem = C(0.3f, 0.6f, 0.25f), rose = C(1f, 0.45f, 0.7f), frogG = C(0.35f, 0.75f, 0.25f), frogBelly = C(0.85f, 0.95f, 0.6f);
             Quaternion up = Quaternion.identity;
             // The basin is stacked up from the floor: a stone body from 0 to 0.09, a wider, darker
             // lip at 0.09, and a thin water disc at 0.1. The water is narrower than the lip so a
             // stone rim shows around it.
-            b.Add(MeshKit.Cylinder, Layer.Solid, soil, at + new Vector3(0, 0.045f, 0), up, new Vector3(0.3f, 0.09f, 0.62f));
-            b.Add(MeshKit.Cylinder, Layer.Solid, ShelfFrame.Darker(soil, 0.9f), at + new Vector3(0, 0.09f, 0), up, new Vector3(0.32f, 0.02f, 0.66f));
+            b.Add(MeshKit.Cylinder, Layer.Solid, stone, at + new Vector3(0, 0.045f, 0), up, new Vector3(0.3f, 0.09f, 0.62f));
+            b.Add(MeshKit.Cylinder, Layer.Solid, ShelfFrame.Darker(stone, 0.9f), at + new Vector3(0, 0.09f, 0), up, new Vector3(0.32f, 0.02f, 0.66f));
             b.Add(MeshKit.Cylinder, Layer.Shiny, water, at + new Vector3(0, 0.1f, 0), up, new Vector3(0.26f, 0.006f, 0.56f));
             // The water disc is centred at 0.1 and 0.006 thick, so its top is at 0.103. At 0.104,
             // pads and other parts placed at w sit just above the water rather than inside it.
@@ -392,7 +390,7 @@ namespace ExtraShopItems
             {
                 // The negative sin puts angles between 0 and π below the centre, so the seven dots
                 // curve down into a smile of radius 0.22·d, raised by 0.02·d.
-                float a = Mathf.PI * (0.2f + FillGap * i / 6);
+                float a = Mathf.PI * (0.2f + 0.6f * i / 6);
                 b.Ball(Layer.Solid, C(0.35f, 0.2f, 0.05f), c + new Vector3(-0.012f, -Mathf.Sin(a) * d * 0.22f + d * 0.02f, Mathf.Cos(a) * d * 0.22f), d * 0.05f);
             }
             for (int i = 0; i < 16; i++)
