@@ -253,7 +253,7 @@ namespace ExtraShopItems
             }
             // Unless forced, a root whose next ancestor carries geometry of its own is part of
             // something larger and is left alone.
-            if (mode != PropRules.Forced &&
+            if (mode != Forced &&
                 up != null && up != module.transform &&
                 (up.GetComponent<Renderer>() != null || up.GetComponent<Collider>() != null ||
                  up.GetComponent<LODGroup>() != null))

@@ -145,7 +145,7 @@ namespace ExtraShopItems
                     }
                 }
             }
-            // confetti scattered over the table and the header
+            // confetti scattered over the header and the ledge
             if (look.On(ShelfTheme.NewYear, "Confetti"))
             {
                 // The shared four New Year colours plus white and a red.
@@ -159,10 +159,10 @@ namespace ExtraShopItems
                 float confettiZ = ShelfFrame.HalfLength - 0.05f;
                 for (int i = 0; i < pieces; i++)
                 {
-                    // Even indices land on the table, and odd ones on the header at y = 3.003, so
-                    // the two surfaces split the count evenly.
-                    bool onTable = i % 2 == 0;
-                    Vector3 p = onTable
+                    // Even indices land on top of the header, and odd ones on the ledge at
+                    // y = 3.003, so the two surfaces split the count evenly.
+                    bool onHeader = i % 2 == 0;
+                    Vector3 p = onHeader
                         ? new Vector3(Rn(r, -0.26f, 0.26f), ShelfFrame.Top + 0.003f, Rn(r, -confettiZ, confettiZ))
                         : new Vector3(X + Rn(r, -0.15f, 0.14f), Stage + 0.003f, Rn(r, -confettiZ, confettiZ));
                     // Each piece makes four draws from r (x, z, colour, yaw). A yaw range of 0 to
